@@ -537,6 +537,7 @@ namespace EBD_Ixvito.Models
         public string Iniciais => string.IsNullOrEmpty(Nome) ? "?"
             : string.Join("", Nome.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(p => p[0].ToString().ToUpper()));
 
+#if WINDOWS
         /// <summary>
         /// Excluded from JSON because it is a UI image built from the photo URL, preferring the
         /// full URL over the stored path.
@@ -544,6 +545,7 @@ namespace EBD_Ixvito.Models
         [JsonIgnore]
         public System.Windows.Media.ImageSource? AvatarImage =>
             EBD_Ixvito.Services.AvatarCache.Get(FotoPerfilUrl ?? FotoPerfil);
+#endif
 
         public int? Idade
         {

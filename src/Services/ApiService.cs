@@ -37,7 +37,7 @@ namespace EBD_Ixvito.Services
         {
             _http = new HttpClient
             {
-                BaseAddress = new Uri(BaseUrl),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("EBD_API_URL") is { Length: > 0 } url ? url : BaseUrl),
                 Timeout = TimeSpan.FromSeconds(30)
             };
 

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EBD_Ixvito
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
 using Newtonsoft.Json;

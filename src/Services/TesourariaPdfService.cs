@@ -1,3 +1,4 @@
+using System.IO;
 using EBD_Ixvito.Models;
 using SkiaSharp;
 

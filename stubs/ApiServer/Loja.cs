@@ -20,6 +20,11 @@ public static class Loja
     static Loja()
     {
         CriarIgreja("Igreja Exemplo", "Administrador", EmailAdmin, SenhaAdmin);
+        Tabela("configuracoes").Add(new JsonObject
+        {
+            ["chave"] = "versao_minima_android", ["valor"] = "1.0.0",
+            ["descricao"] = "Versão mínima do aplicativo Android", ["atualizado_em"] = Agora()
+        });
     }
 
     public static List<JsonObject> Tabela(string nome)

@@ -6,8 +6,8 @@ namespace ApiServer;
 
 public static class RotasConta
 {
-    /// <summary>The user as the client reads him: church name, subscription and photo URL
-    /// added, nothing secret.</summary>
+    /// <summary>The user as the client reads him: church name, subscription, photo URL and the
+    /// first class he teaches added, nothing secret.</summary>
     public static JsonObject Publico(Pedido p, JsonObject u)
     {
         var visto = (JsonObject)u.DeepClone();
@@ -17,6 +17,9 @@ public static class RotasConta
         visto["graca_ativa"] = false;
         visto["periodo_graca_ativo"] = false;
         visto["foto_perfil_url"] = p.Url((string?)u["foto_perfil"]);
+        var classe = Loja.Tabela("classes").FirstOrDefault(c => (string?)c["professor_id"] == (string?)u["id"] && c["deletado_em"] == null);
+        visto["classe_id"] = (string?)classe?["id"];
+        visto["classe_nome"] = (string?)classe?["nome"];
         return visto;
     }
 
@@ -35,6 +38,7 @@ public static class RotasConta
         var token = Loja.NovoToken();
         Loja.Tokens[token] = (string)u["id"]!;
         u["ultimo_acesso"] = Loja.Agora();
+        RotasHistorico.Registrar(p, "usuarios", "LOGIN", $"{u["nome"]} entrou no sistema.", u);
         return Ok(new { token, usuario = Publico(p, u) });
     }
 

@@ -33,6 +33,8 @@ public sealed class Pedido
     public Arquivo? Arquivo { get; init; }
     public JsonObject? Usuario { get; set; }
     public string BaseUrl { get; init; } = "";
+    public string? Ip { get; init; }
+    public string? Dispositivo { get; init; }
 
     public string this[string parametro] => Parametros[parametro];
     public string UsuarioId => (string)Usuario!["id"]!;
@@ -115,7 +117,9 @@ public static class Servidor
             Query = req.Query,
             Corpo = corpo,
             Arquivo = arquivo,
-            BaseUrl = $"{req.Scheme}://{req.Host}"
+            BaseUrl = $"{req.Scheme}://{req.Host}",
+            Ip = ctx.Connection.RemoteIpAddress?.ToString(),
+            Dispositivo = req.Headers["X-EBD-Device"].FirstOrDefault()
         };
         await Escrever(ctx, Despachar(pedido, rota, req.Headers.Authorization.FirstOrDefault()));
     }

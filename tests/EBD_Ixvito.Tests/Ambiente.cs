@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using ApiServer;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -42,5 +43,17 @@ public static class Ambiente
         var r = await Services.ApiService.Instance.Login(new Models.LoginRequest { Email = email, Senha = senha });
         Services.SessionService.Instance.Salvar(r!.Token!, r.Usuario!);
         return r.Usuario!;
+    }
+
+    /// <summary>Runs the call and answers the code that the server printed meanwhile instead of
+    /// e-mailing it.</summary>
+    public static async Task<string> CodigoImpresso(Func<Task> chamada)
+    {
+        var antes = Console.Out;
+        var saida = new StringWriter();
+        Console.SetOut(saida);
+        try { await chamada(); }
+        finally { Console.SetOut(antes); }
+        return Regex.Match(saida.ToString(), @"código (\w+)").Groups[1].Value;
     }
 }

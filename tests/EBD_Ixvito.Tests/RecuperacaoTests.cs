@@ -1,0 +1,42 @@
+using EBD_Ixvito.Models;
+using EBD_Ixvito.Services;
+using Xunit;
+
+namespace EBD_Ixvito.Tests;
+
+public class RecuperacaoTests
+{
+    private static ApiService Api => ApiService.Instance;
+
+    private static Task<string> PedirCodigo(string email) =>
+        Ambiente.CodigoImpresso(() => Api.SolicitarRecuperacao(new RecuperacaoSolicitarRequest { Email = email }));
+
+    [Fact]
+    public async Task Codigo_impresso_redefine_a_senha_e_o_login_aceita_a_nova()
+    {
+        var (email, _) = Ambiente.NovaIgreja();
+        var codigo = await PedirCodigo(email.ToUpperInvariant());
+
+        await Api.RedefinirSenha(new RecuperacaoRedefinirRequest { Email = email, Codigo = codigo, NovaSenha = "recuperada" });
+
+        var r = await Api.Login(new LoginRequest { Email = email, Senha = "recuperada" });
+        Assert.False(string.IsNullOrEmpty(r!.Token));
+    }
+
+    [Fact]
+    public async Task Codigo_errado_ou_ja_usado_e_recusado_com_a_mensagem_do_servidor()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        var codigo = await PedirCodigo(email);
+
+        var errado = await Assert.ThrowsAsync<ApiException>(() => Api.RedefinirSenha(new RecuperacaoRedefinirRequest
+            { Email = email, Codigo = codigo == "000000" ? "000001" : "000000", NovaSenha = "outra" }));
+        Assert.Equal(400, errado.StatusCode);
+        Assert.Equal("Código inválido ou expirado.", errado.Message);
+        await Api.Login(new LoginRequest { Email = email, Senha = senha });
+
+        await Api.RedefinirSenha(new RecuperacaoRedefinirRequest { Email = email, Codigo = codigo, NovaSenha = "nova" });
+        await Assert.ThrowsAsync<ApiException>(() => Api.RedefinirSenha(new RecuperacaoRedefinirRequest
+            { Email = email, Codigo = codigo, NovaSenha = "de-novo" }));
+    }
+}

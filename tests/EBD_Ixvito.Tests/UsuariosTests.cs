@@ -1,0 +1,116 @@
+using System.Text.Json.Nodes;
+using ApiServer;
+using EBD_Ixvito.Models;
+using EBD_Ixvito.Services;
+using Xunit;
+
+namespace EBD_Ixvito.Tests;
+
+public class UsuariosTests
+{
+    private static ApiService Api => ApiService.Instance;
+
+    /// <summary>Creates a user as ProfessoresPage does and answers his id and e-mail.</summary>
+    internal static async Task<(string Id, string Email)> CriarUsuario(string nome, string perfil = "PROFESSOR")
+    {
+        var email = $"{nome.ToLowerInvariant()}-{Guid.NewGuid():N}@teste.local";
+        var r = await Api.CriarUsuario(new UsuarioCreateRequest { Nome = nome, Email = email, Senha = "senha-u", Perfil = perfil });
+        return (r!.Id!, email);
+    }
+
+    private static async Task<UsuarioDto?> Listado(string id, string status = "todos") =>
+        (await Api.ListarUsuarios(status))!.Itens.SingleOrDefault(u => u.Id == id);
+
+    [Fact]
+    public async Task Usuario_criado_editado_desativado_e_reativado()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+        var (id, emailU) = await CriarUsuario("Paulo");
+
+        await Api.AtualizarUsuario(id, new UsuarioUpdateRequest { Nome = "Paulo Silva", Email = emailU, Perfil = "SECRETARIO" });
+        var editado = await Listado(id, "ativos");
+        Assert.Equal(("Paulo Silva", "SECRETARIO"), (editado!.Nome, editado.Perfil));
+        await Api.Login(new LoginRequest { Email = emailU, Senha = "senha-u" });
+
+        await Api.ExcluirUsuario(id);
+        Assert.Null(await Listado(id, "ativos"));
+        Assert.False((await Listado(id))!.Ativo);
+        await Assert.ThrowsAsync<ApiException>(() => Api.Login(new LoginRequest { Email = emailU, Senha = "senha-u" }));
+
+        await Api.ReativarUsuario(id);
+        Assert.True((await Listado(id, "ativos"))!.Ativo);
+    }
+
+    [Fact]
+    public async Task Professor_ligado_a_uma_classe_mostra_a_classe_ate_ser_desligado()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        var admin = await Ambiente.Entrar(email, senha);
+        var classe = new JsonObject { ["id"] = Loja.NovoId(), ["nome"] = "Jovens", ["igreja_id"] = admin.IgrejaId };
+        lock (Loja.Trava) Loja.Tabela("classes").Add(classe);
+        var classeId = (string)classe["id"]!;
+        var (id, emailU) = await CriarUsuario("Marcos");
+
+        await Api.AtualizarClassesDoUsuario(id, new UsuarioClassesUpdateRequest { ClassesIds = [classeId] });
+        await Api.AtualizarUsuario(id, new UsuarioUpdateRequest { Nome = "Marcos", Email = emailU, Perfil = "PROFESSOR" });
+
+        var professor = await Listado(id);
+        Assert.Equal((classeId, "Jovens"), (professor!.ClasseId, professor.ClasseNome));
+        Assert.Equal("Jovens", (await Api.ListarClassesDoUsuario(id))!.Itens.Single().Nome);
+
+        await Api.AtualizarClassesDoUsuario(id, new UsuarioClassesUpdateRequest { ClassesIds = [] });
+        Assert.Null((await Listado(id))!.ClasseNome);
+        Assert.Empty((await Api.ListarClassesDoUsuario(id))!.Itens);
+    }
+
+    [Fact]
+    public async Task Foto_de_outro_usuario_e_servida_em_url_absoluta_e_removida()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+        var (id, _) = await CriarUsuario("Rita");
+        var foto = Path.Combine(Ambiente.Pasta, "rita.jpg");
+        File.WriteAllBytes(foto, [0xFF, 0xD8, 0xFF, 9]);
+
+        var r = await Api.UploadFotoUsuario(id, foto);
+
+        Assert.StartsWith(Ambiente.Endereco, r!.Url);
+        Assert.Equal(r.Url, (await Listado(id))!.FotoPerfilUrl);
+        await Api.RemoverFotoUsuario(id);
+        Assert.Null((await Listado(id))!.FotoPerfilUrl);
+    }
+
+    [Fact]
+    public async Task Email_repetido_em_criar_ou_editar_responde_409_com_a_mensagem_da_tela()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+        var (id, _) = await CriarUsuario("Lucas");
+
+        var criar = await Assert.ThrowsAsync<ApiException>(() => Api.CriarUsuario(new UsuarioCreateRequest
+            { Nome = "Outro", Email = email.ToUpperInvariant(), Senha = "x" }));
+        var editar = await Assert.ThrowsAsync<ApiException>(() => Api.AtualizarUsuario(id, new UsuarioUpdateRequest
+            { Nome = "Lucas", Email = Loja.EmailAdmin, Perfil = "PROFESSOR" }));
+
+        Assert.All(new[] { criar, editar }, ex => Assert.Equal((409, "Já existe um usuário com este e-mail."), (ex.StatusCode, ex.Message)));
+    }
+
+    [Fact]
+    public async Task Usuario_e_igreja_de_outra_igreja_nao_sao_vistos_nem_alterados()
+    {
+        var (emailB, senhaB) = Ambiente.NovaIgreja();
+        var adminB = await Ambiente.Entrar(emailB, senhaB);
+        var (idB, emailU) = await CriarUsuario("Bia");
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+
+        Assert.Null(await Listado(idB));
+        var editar = await Assert.ThrowsAsync<ApiException>(() => Api.AtualizarUsuario(idB, new UsuarioUpdateRequest
+            { Nome = "Bia", Email = emailU, Perfil = "ADMIN" }));
+        Assert.Equal(404, editar.StatusCode);
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => Api.ObterIgreja(adminB.IgrejaId))).StatusCode);
+        await Assert.ThrowsAsync<ApiException>(() => Api.EnviarMensagem(new MensagemCreateRequest
+            { Titulo = "Oi", Corpo = "Oi", Destinatarios = [idB] }));
+    }
+}

@@ -1,0 +1,142 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
+using ApiServer;
+using EBD_Ixvito.Models;
+using EBD_Ixvito.Services;
+using Xunit;
+
+namespace EBD_Ixvito.Tests;
+
+public class CadastrosTests
+{
+    private static ApiService Api => ApiService.Instance;
+
+    /// <summary>A teacher of the church, put in the store as the users' routes would.</summary>
+    internal static string NovoProfessor(string igrejaId, string nome)
+    {
+        var id = Loja.NovoId();
+        lock (Loja.Trava)
+            Loja.Tabela("usuarios").Add(new JsonObject
+            {
+                ["id"] = id, ["nome"] = nome, ["email"] = $"{id}@teste.local", ["perfil"] = "PROFESSOR", ["igreja_id"] = igrejaId
+            });
+        return id;
+    }
+
+    private static async Task<List<FaixaEtariaDto>> Faixas() => (await Api.ListarFaixasEtarias())!.Itens;
+
+    [Fact]
+    public async Task Faixas_da_igreja_sao_criadas_editadas_ocultadas_e_excluidas_e_as_universais_so_se_ocultam()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+        var adultos = (await Faixas()).Single(f => f.Nome == "Adultos");
+        Assert.True(adultos.Universal);
+
+        var criada = (await Api.CriarFaixaEtaria(new FaixaEtariaRequest { Nome = "Casais", IdadeMin = 25 }))!.Item!;
+        Assert.False(criada.Universal);
+        Assert.True(criada.OrdemExibicao > adultos.OrdemExibicao);
+        await Api.AtualizarFaixaEtaria(criada.Id, new FaixaEtariaRequest { Nome = "Casais jovens", IdadeMin = 20, IdadeMax = 35 });
+        await Api.AlternarVisibilidadeFaixa(adultos.Id, new VisibilidadeRequest { Ocultar = true });
+
+        var lista = await Faixas();
+        var editada = lista.Single(f => f.Id == criada.Id);
+        Assert.Equal(("Casais jovens", 20, 35, criada.OrdemExibicao), (editada.Nome, editada.IdadeMin, editada.IdadeMax, editada.OrdemExibicao));
+        Assert.True(lista.Single(f => f.Id == adultos.Id).Oculta);
+
+        var ex = await Assert.ThrowsAsync<ApiException>(() => Api.ExcluirFaixaEtaria(adultos.Id));
+        Assert.Equal(403, ex.StatusCode);
+        Assert.Equal("Faixas universais não podem ser excluídas. Use ocultar.", ex.Message);
+        await Api.ExcluirFaixaEtaria(criada.Id);
+        lista = await Faixas();
+        Assert.DoesNotContain(lista, f => f.Id == criada.Id);
+        Assert.Contains(lista, f => f.Id == adultos.Id);
+
+        // Another church sees the universal group visible and not this church's own.
+        var outra = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(outra.Email, outra.Senha);
+        await Api.CriarFaixaEtaria(new FaixaEtariaRequest { Nome = "Terceira idade" });
+        await Ambiente.Entrar(email, senha);
+        lista = await Faixas();
+        Assert.DoesNotContain(lista, f => f.Nome == "Terceira idade");
+        await Ambiente.Entrar(outra.Email, outra.Senha);
+        Assert.False((await Faixas()).Single(f => f.Id == adultos.Id).Oculta);
+    }
+
+    [Fact]
+    public async Task Classe_criada_traz_faixa_e_professor_editada_perde_o_professor_e_desativada_sai_da_lista()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        var admin = await Ambiente.Entrar(email, senha);
+        var jovens = (await Faixas()).Single(f => f.Nome == "Jovens");
+        var professor = NovoProfessor(admin.IgrejaId, "Paulo");
+
+        var id = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "Jovens A", FaixaEtariaId = jovens.Id, ProfessorId = professor }))!.Id!;
+        var classe = (await Api.ListarClasses())!.Itens.Single();
+        Assert.Equal((id, "Jovens", professor, "Paulo"), (classe.Id, classe.FaixaEtariaNome, classe.PrimeiroProfessorId, classe.PrimeiroProfessorNome));
+
+        await Api.AtualizarClasse(id, new ClasseCreateRequest { Nome = "Jovens B", FaixaEtariaId = jovens.Id, Descricao = "Sala 2" });
+        classe = (await Api.ListarClasses())!.Itens.Single();
+        Assert.Equal(("Jovens B", "Sala 2"), (classe.Nome, classe.Descricao));
+        Assert.Null(classe.PrimeiroProfessorNome);
+
+        await Api.ExcluirClasse(id);
+        Assert.Empty((await Api.ListarClasses())!.Itens);
+    }
+
+    [Fact]
+    public async Task Aluno_criado_editado_desativado_sai_dos_ativos_e_reativado_volta()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+        var faixa = (await Faixas()).First().Id;
+        var classeA = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "A", FaixaEtariaId = faixa }))!.Id!;
+        var classeB = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "B", FaixaEtariaId = faixa }))!.Id!;
+        var ana = (await Api.CriarAluno(new AlunoCreateRequest { Nome = "Ana", Sexo = "F", ClasseId = classeA, DataNascimento = "2010-05-04" }))!.Id!;
+        var bruno = (await Api.CriarAluno(new AlunoCreateRequest { Nome = "Bruno", ClasseId = classeB }))!.Id!;
+
+        await Api.AtualizarAluno(ana, new AlunoCreateRequest { Nome = "Ana Maria", Sexo = "F", ClasseId = classeA, Telefone = "11 9999-0000" });
+        var daClasseA = (await Api.ListarAlunos(classeA))!.Itens.Single();
+        Assert.Equal((ana, "Ana Maria", "A", "11 9999-0000"), (daClasseA.Id, daClasseA.Nome, daClasseA.ClasseNome, daClasseA.Telefone));
+
+        await Api.ExcluirAluno(ana);
+        Assert.Equal([bruno], (await Api.ListarAlunos(status: "ativos"))!.Itens.Select(a => a.Id));
+        Assert.Equal([bruno], (await Api.ListarAlunos())!.Itens.Select(a => a.Id));
+        var inativo = (await Api.ListarAlunos(status: "inativos"))!.Itens.Single();
+        Assert.Equal(ana, inativo.Id);
+        Assert.False(inativo.Ativo);
+        Assert.Equal(2, (await Api.ListarAlunos(status: "todos"))!.Itens.Count);
+
+        await Api.ReativarAluno(ana);
+        Assert.Equal(["Ana Maria", "Bruno"], (await Api.ListarAlunos(status: "ativos"))!.Itens.Select(a => a.Nome));
+    }
+
+    [Fact]
+    public async Task Foto_do_aluno_enviada_pela_rota_e_pela_rota_reserva_e_servida_e_removida()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+        var classe = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "A", FaixaEtariaId = (await Faixas()).First().Id }))!.Id!;
+        var aluno = (await Api.CriarAluno(new AlunoCreateRequest { Nome = "Ana", ClasseId = classe }))!.Id!;
+        var arquivo = Path.Combine(Ambiente.Pasta, "ebd_foto_aluno.jpg");
+        var bytes = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 9, 8, 7 };
+        File.WriteAllBytes(arquivo, bytes);
+        using var http = new HttpClient();
+
+        var r = await Api.UploadFotoAluno(aluno, arquivo);
+        Assert.StartsWith(Ambiente.Endereco, r!.Url);
+        Assert.Equal(bytes, await http.GetByteArrayAsync(r.Url));
+        Assert.Equal(r.Url, (await Api.ListarAlunos())!.Itens.Single().FotoPerfilUrl);
+
+        // The route UploadFotoAluno falls back to when the nested one answers 405, sent the same way.
+        var upload = typeof(ApiService).GetMethod("UploadFileAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .MakeGenericMethod(typeof(FotoUploadResponse));
+        var reserva = await (Task<FotoUploadResponse?>)upload.Invoke(Api, [$"alunos-fotos/{aluno}", "foto", arquivo])!;
+        Assert.NotEqual(r.Url, reserva!.Url);
+        Assert.Equal(bytes, await http.GetByteArrayAsync(reserva.Url));
+        Assert.Equal(reserva.Url, (await Api.ListarAlunos())!.Itens.Single().FotoPerfilUrl);
+
+        await Api.RemoverFotoAluno(aluno);
+        Assert.Null((await Api.ListarAlunos())!.Itens.Single().FotoPerfilUrl);
+    }
+}

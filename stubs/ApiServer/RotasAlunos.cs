@@ -46,6 +46,7 @@ public static class RotasAlunos
         var a = new JsonObject { ["id"] = Loja.NovoId(), ["igreja_id"] = p.IgrejaId, ["criado_em"] = Loja.Agora() };
         Campos.Copiar(a, p.Corpo, CamposAluno);
         Loja.Tabela("alunos").Add(a);
+        RotasHistorico.Registrar(p, "alunos", "CRIAR", $"Aluno {a["nome"]} cadastrado.");
         return Ok(new { id = (string)a["id"]!, mensagem = "Aluno cadastrado." });
     }
 
@@ -54,6 +55,7 @@ public static class RotasAlunos
     {
         if (Loja.DaIgreja("alunos", p["id"], p.IgrejaId) is not { } a) return Erro(404, "Aluno não encontrado.");
         Campos.Copiar(a, p.Corpo, CamposAluno);
+        RotasHistorico.Registrar(p, "alunos", "EDITAR", $"Aluno {a["nome"]} alterado.");
         return Ok(new { id = p["id"], mensagem = "Aluno atualizado." });
     }
 
@@ -62,6 +64,7 @@ public static class RotasAlunos
     {
         if (Loja.DaIgreja("alunos", p["id"], p.IgrejaId) is not { } a) return Erro(404, "Aluno não encontrado.");
         a["deletado_em"] = Loja.Agora();
+        RotasHistorico.Registrar(p, "alunos", "EXCLUIR", $"Aluno {a["nome"]} desativado.");
         return Ok(new { mensagem = "Aluno desativado." });
     }
 
@@ -70,6 +73,7 @@ public static class RotasAlunos
     {
         if (Loja.DaIgreja("alunos", p["id"], p.IgrejaId) is not { } a) return Erro(404, "Aluno não encontrado.");
         a.Remove("deletado_em");
+        RotasHistorico.Registrar(p, "alunos", "EDITAR", $"Aluno {a["nome"]} reativado.");
         return Ok(new { id = p["id"], mensagem = "Aluno reativado." });
     }
 

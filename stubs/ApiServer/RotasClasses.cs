@@ -47,6 +47,7 @@ public static class RotasClasses
         var c = new JsonObject { ["id"] = Loja.NovoId(), ["igreja_id"] = p.IgrejaId, ["criado_em"] = Loja.Agora() };
         Campos.Copiar(c, p.Corpo, CamposClasse);
         Loja.Tabela("classes").Add(c);
+        RotasHistorico.Registrar(p, "turmas", "CRIAR", $"Classe {c["nome"]} criada.");
         return Ok(new { id = (string)c["id"]!, mensagem = "Classe criada." });
     }
 
@@ -55,6 +56,7 @@ public static class RotasClasses
     {
         if (Loja.DaIgreja("classes", p["id"], p.IgrejaId) is not { } c) return Erro(404, "Classe não encontrada.");
         Campos.Copiar(c, p.Corpo, CamposClasse);
+        RotasHistorico.Registrar(p, "turmas", "EDITAR", $"Classe {c["nome"]} alterada.");
         return Ok(new { id = p["id"], mensagem = "Classe atualizada." });
     }
 
@@ -63,6 +65,7 @@ public static class RotasClasses
     {
         if (Loja.DaIgreja("classes", p["id"], p.IgrejaId) is not { } c) return Erro(404, "Classe não encontrada.");
         c["deletado_em"] = Loja.Agora();
+        RotasHistorico.Registrar(p, "turmas", "EXCLUIR", $"Classe {c["nome"]} desativada.");
         return Ok(new { mensagem = "Classe desativada." });
     }
 }

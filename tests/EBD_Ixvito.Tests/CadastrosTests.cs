@@ -82,6 +82,7 @@ public class CadastrosTests
 
         await Api.ExcluirClasse(id);
         Assert.Empty((await Api.ListarClasses())!.Itens);
+        Assert.Equal(["EXCLUIR", "EDITAR", "CRIAR"], (await Api.ListarHistorico(entidade: "turmas", ordem: "desc"))!.Dados!.Historico.Select(h => h.Acao));
     }
 
     [Fact]
@@ -109,6 +110,7 @@ public class CadastrosTests
 
         await Api.ReativarAluno(ana);
         Assert.Equal(["Ana Maria", "Bruno"], (await Api.ListarAlunos(status: "ativos"))!.Itens.Select(a => a.Nome));
+        Assert.Equal(["CRIAR", "CRIAR", "EDITAR", "EXCLUIR", "EDITAR"], (await Api.ListarHistorico(entidade: "alunos", ordem: "asc"))!.Dados!.Historico.Select(h => h.Acao));
     }
 
     [Fact]

@@ -11,6 +11,10 @@ namespace EBD_Ixvito.Services
     {
         private const string UpdateUrl = "https://updates.example/?request=update";
 
+        /// <summary>O feed vem de EBD_UPDATE_URL quando definida; senão, da constante.</summary>
+        private static string Url =>
+            Environment.GetEnvironmentVariable("EBD_UPDATE_URL") is { Length: > 0 } url ? url : UpdateUrl;
+
         private static bool _manual;
 
         /// <summary>Versão atual da aplicação (ex.: "10.0.0").</summary>
@@ -43,14 +47,14 @@ namespace EBD_Ixvito.Services
             // The flag decides whether errors and "already up to date" get shown; it is set before
             // Start because the handler reads it.
             _manual = false;
-            AutoUpdater.Start(UpdateUrl);
+            AutoUpdater.Start(Url);
         }
 
         /// <summary>Usado pelo botão "Verificar Atualizações" na MainWindow.</summary>
         public static void VerificarManual()
         {
             _manual = true;
-            AutoUpdater.Start(UpdateUrl);
+            AutoUpdater.Start(Url);
         }
 
         private static void OnCheckForUpdate(UpdateInfoEventArgs args)

@@ -1,12 +1,14 @@
 // Stand-in for the EBD Ixvito REST server, which can't be had: a small in-memory ASP.NET Core
 // program that answers the routes of src/Services/ApiService.cs (`?request=<route>&...`,
 // PUT/PATCH/DELETE as POST with X-HTTP-Method-Override, JSON with the client's field names,
-// errors as non-2xx with `erro`, 401 without a valid Bearer token on non-public routes).
+// errors as non-2xx with `erro`, 401 without a valid Bearer token on non-public routes), and the
+// update feed (XML) at `?request=update`.
 // The routes live in the Rotas*.cs files, one [Rota] method each.
 using System.Reflection;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 
 namespace ApiServer;
 
@@ -161,6 +163,13 @@ public static class Servidor
     private static async Task Escrever(HttpContext ctx, Resposta resposta)
     {
         ctx.Response.StatusCode = resposta.Status;
+        // An XML body (the update feed) goes out as it is; everything else as JSON.
+        if (resposta.Corpo is XElement xml)
+        {
+            ctx.Response.ContentType = "application/xml; charset=utf-8";
+            await ctx.Response.WriteAsync(xml.ToString());
+            return;
+        }
         ctx.Response.ContentType = "application/json; charset=utf-8";
         await ctx.Response.WriteAsync(JsonSerializer.Serialize(resposta.Corpo, Json));
     }

@@ -23,6 +23,7 @@ public partial class MainShell : Window
     /// </summary>
     private static readonly List<NavItem> Menu = new()
     {
+        new NavItem { Icon = "📊", Label = "Relatórios", Page = "Relatorios" },
     };
 
     private readonly DispatcherTimer _autoRefresh = new();
@@ -69,6 +70,7 @@ public partial class MainShell : Window
     {
         Page? destino = page switch
         {
+            "Relatorios" => new Pages.RelatoriosPage(),
             _ => null
         };
         if (destino == null) return;

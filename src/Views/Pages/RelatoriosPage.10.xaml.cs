@@ -54,5 +54,25 @@ namespace EBD_Ixvito.Views.Pages
                 LoadL1.Visibility = System.Windows.Visibility.Collapsed;
             }
         }
+
+        /// <summary>
+        /// A closed general report makes the lesson FECHADO; otherwise it keeps its roll-call status
+        /// (INICIADA, CONCLUIDA), and a lesson the statuses don't list is PENDENTE.
+        /// </summary>
+        private static LicaoStatusVM MapLicao(LicaoDto licao, Dictionary<string, string> statuses, Dictionary<string, RelatorioGeralDto> relGerais)
+        {
+            relGerais.TryGetValue(licao.Id, out var rel);
+            return new LicaoStatusVM
+            {
+                NumeroAula = licao.NumeroAula,
+                Id = licao.Id,
+                LicaoId = licao.Id,
+                RelGeralId = rel?.Id!,
+                Titulo = licao.Titulo,
+                DataAula = licao.DataAula,
+                DataFormatada = licao.DataFormatada,
+                Status = rel?.Status == "FECHADO" ? "FECHADO" : statuses.GetValueOrDefault(licao.Id, "PENDENTE")
+            };
+        }
     }
 }

@@ -33,7 +33,8 @@ public partial class RelatoriosPage : Page, IRefreshable
             await Task.WhenAll(tAna, tLic, tRel, tFreqTrim);
 
             var analytics = tAna.Result?.Item;
-            var licoes = tLic.Result?.Itens ?? new();
+            // The lesson list has every lesson; only the selected quarter's are kept.
+            var licoes = (tLic.Result?.Itens ?? new()).Where(InTrimestre).ToList();
             var relatorios = tRel.Result?.Itens ?? new();
             var frequenciasTrim = tFreqTrim.Result?.Itens ?? new();
 
@@ -41,11 +42,11 @@ public partial class RelatoriosPage : Page, IRefreshable
 
             // Filtra e ordena cronologicamente
             var trimRelatorios = relatorios
-                .Where(r => licoes.Any(l => l.Id == r.IdLicao))
+                .Where(r => licoes.Any(l => l.Id == r.LicaoId))
                 .Select(r => new
                 {
                     Relatorio = r,
-                    Licao = titulosLicoes.TryGetValue(r.IdLicao, out var l) ? l : null!,
+                    Licao = titulosLicoes.TryGetValue(r.LicaoId, out var l) ? l : null!,
                     Pres = r.TotalPresentes + r.TotalAusentes
                 })
                 .Select(x => new

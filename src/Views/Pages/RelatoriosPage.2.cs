@@ -13,7 +13,7 @@ namespace EBD_Ixvito.Views.Pages
     public partial class RelatoriosPage : System.Windows.Controls.Page, IRefreshable
     {
         // Paleta de medalhas para o pódio
-        private static readonly (string hex1, string hex2, string hex3)[] MedalPalette = new(string, string, string)[]
+        private static readonly (string G1, string G2, string Fita)[] MedalPalette = new(string, string, string)[]
         {
             ("#FFE082", "#F4B400", "#C62828"),
             ("#ECEFF1", "#9FB0BA", "#546E7A"),

@@ -51,7 +51,7 @@ public partial class RelatoriosPage : Page, IRefreshable
         Loaded += async (_, _) =>
         {
             AnimateIn(RootGrid);
-            await CarregarTab1();
+            await LoadAsync();
             await AplicarIntentNavegacao();
         };
     }
@@ -78,8 +78,8 @@ public partial class RelatoriosPage : Page, IRefreshable
         if (!string.IsNullOrEmpty(licaoId))
         {
             MainTab.SelectedIndex = 0;
-            // Looked up in the list CarregarTab1 just filled. If the id is not in the current
-            // year's list, the Lessons tab still opens but the selection stays as it was.
+            // Looked up in the list LoadAsync just filled. If the id is not in the selected
+            // quarter's list, the Lessons tab still opens but the selection stays as it was.
             var alvo = _licoes.FirstOrDefault(l => l.Id == licaoId);
             if (alvo is not null) LstLicoes.SelectedItem = alvo;
             return;
@@ -192,8 +192,8 @@ public partial class RelatoriosPage : Page, IRefreshable
         {
             // Fire-and-forget; each loader handles its own errors. The analysis tab is not
             // reloaded here, so a quarter change does not refresh it.
-            case 0: _ = CarregarTab1(); break;
-            case 1: _ = CarregarTab2(); break;
+            case 0: _ = LoadAsync(); break;
+            case 1: _ = LoadT2Data(); break;
             default: break;
         }
     }
@@ -420,68 +420,6 @@ public partial class RelatoriosPage : Page, IRefreshable
     // ═══════════════════════════════════════════════════════════════════
     //  TAB 1 — STATUS DAS LIÇÕES (master-detail)
     // ═══════════════════════════════════════════════════════════════════
-
-    private async Task CarregarTab1()
-    {
-        LoadL1.Visibility = Visibility.Visible;
-        try
-        {
-            var service = new ApiService();
-            // Both requests run at the same time. WhenAll surfaces the first failure, which goes
-            // to the message box below. The lesson list is fetched for the whole year, not the
-            // selected quarter.
-            var tasks = service.GetLicoesStatusAsync(_ano);
-            var task  = service.GetRelatorioSaudeLicaoAsync(_ano, _trim);
-
-            await Task.WhenAll(tasks, task);
-
-            _licoes = await tasks;
-            var r = await task;
-
-            // Divided by 100 and then multiplied back when passed to SetArc, so the arc receives
-            // the percentage unchanged.
-            var pctBrutos = r.PctAulasDadas / 100.0;
-
-            SetArc(ArcL1, TbPctL1, pctBrutos * 100);
-            TbMatL1.Text = r.PctMatriculados.ToString("F0") + "%";
-            TbPreL1.Text = r.PctPresentes.ToString("F0") + "%";
-            TbAusL1.Text = r.PctAusentes.ToString("F0") + "%";
-            TbVisL1.Text = r.PctVisitantes.ToString("F0") + "%";
-
-            // Se já existe uma selecionada (user navegou), mantém. Senão, a primeira.
-            var selecionadaAtual = LstLicoes.SelectedItem as LicaoStatusVM;
-
-            LstLicoes.ItemsSource = _licoes;
-
-            // Seleciona e envia pro detalhe a lição correspondente.
-            var selecionada = selecionadaAtual is null
-                ? null
-                : _licoes.FirstOrDefault(v => v.Id == selecionadaAtual.Id);
-            var toSelect = selecionada ?? _licoes.FirstOrDefault();
-            LstLicoes.SelectedItem = toSelect;
-
-            if (toSelect is not null)
-            {
-                _selecionada = toSelect;
-                CarregarDetalhe(toSelect);
-            }
-            else
-            {
-                _selecionada = null;
-                TbDetailEmpty.Visibility = Visibility.Visible;
-                ScrollDetail.Visibility = Visibility.Collapsed;
-                BtnPdf.Visibility = Visibility.Collapsed;
-            }
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(ex.Message, "Erro", MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-        finally
-        {
-            LoadL1.Visibility = Visibility.Collapsed;
-        }
-    }
 
     private void LstLicoes_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

@@ -74,9 +74,8 @@ namespace EBD_Ixvito.Views.Pages
                     .ContinueWith(t => t.IsFaulted ? null : t.Result);
                 await Task.WhenAll(rankTask, tesTask);
 
-                // These are cached in _detRanking and _detTesouraria below, and
-                // BuildTrimestreInput also passes them on, so they always hold the data of the
-                // last lesson whose summary loaded.
+                // These are cached in _detRanking and _detTesouraria below, so they always hold
+                // the data of the last lesson whose summary loaded.
                 var ranking = rankTask.Result;
                 var tes = tesTask.Result;
 
@@ -166,10 +165,10 @@ namespace EBD_Ixvito.Views.Pages
                 }
 
                 // This is fire-and-forget, so the summary finishes without waiting for it.
-                // CarregarClassesPendentes swallows its own errors, so nothing surfaces from this
-                // call.
+                // CarregarAvisoClassesSemChamadaAsync swallows its own errors, so nothing surfaces
+                // from this call.
                 if (vm.Status != "FECHADO")
-                    _ = CarregarClassesPendentes(vm.Id);
+                    _ = CarregarAvisoClassesSemChamadaAsync(vm.Id);
                 else
                     DetAvisoCard.Visibility = Visibility.Collapsed;
             }
@@ -177,24 +176,6 @@ namespace EBD_Ixvito.Views.Pages
             finally { LoadDetail.Visibility = Visibility.Collapsed; }
         }
 
-        private async Task CarregarClassesPendentes(string licaoId)
-        {
-            try
-            {
-                var result = await ApiService.Instance.ObterClassesPendentes(licaoId);
-                var pendentes = result?.Itens ?? new List<ClassePendenteRelatorioDto>();
-                // With nothing pending, the warning card stays collapsed as set at the top of
-                // CarregarDetalhe.
-                if (pendentes.Count == 0) return;
-
-                DetAvisoCard.Visibility = Visibility.Visible;
-                // At most four class names are listed, and an ellipsis marks the rest. With 6
-                // pending, the text shows the count 6, the first four names and "…".
-                DetAvisoTexto.Text =
-                    $"⚠️  {pendentes.Count} classe(s) ainda não enviaram o relatório: {string.Join(", ", pendentes.Take(4).Select(p => p.ClasseNome))}{(pendentes.Count > 4 ? "…" : "")}";
-            }
-            catch { }
-        }
         #endregion
 
         // =======================================================
@@ -211,9 +192,11 @@ namespace EBD_Ixvito.Views.Pages
             {
                 await ApiService.Instance.CriarRelatorioGeral(new RelatorioGeralRequest { LicaoId = _selecionada.Id, Status = "FECHADO" });
                 EbdDialog.ShowSuccess("Relatório fechado com sucesso.", "Sucesso");
-                // The first tab is reloaded so the list and the buttons reflect the new FECHADO
-                // status.
-                await CarregarTab1();
+                // The first tab is reloaded and the lesson reselected, so the list and the buttons
+                // reflect the new FECHADO status.
+                var id = _selecionada.Id;
+                await LoadAsync();
+                LstLicoes.SelectedItem = _licoes.FirstOrDefault(l => l.Id == id);
             }
             catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Erro"); }
         }
@@ -227,9 +210,11 @@ namespace EBD_Ixvito.Views.Pages
                 // Reopening goes through the same endpoint as closing, only with status ABERTO.
                 await ApiService.Instance.CriarRelatorioGeral(new RelatorioGeralRequest { LicaoId = _selecionada.Id, Status = "ABERTO" });
                 EbdDialog.ShowSuccess("Relatório reaberto com sucesso.", "Sucesso");
-                // The list is refreshed after the status change so Fechar and Reabrir swap
-                // visibility.
-                await CarregarTab1();
+                // The list is refreshed and the lesson reselected after the status change, so
+                // Fechar and Reabrir swap visibility.
+                var id = _selecionada.Id;
+                await LoadAsync();
+                LstLicoes.SelectedItem = _licoes.FirstOrDefault(l => l.Id == id);
             }
             catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Erro"); }
         }
@@ -470,93 +455,6 @@ namespace EBD_Ixvito.Views.Pages
             "RESUMO_GERAL" => ("RESUMO GERAL", "Resumo Geral"),
             _ => ("RELATÓRIO ANALÍTICO", "Relatório Analítico"),
         };
-        #endregion
-
-        // =======================================================
-        // PDF — Helpers
-        // =======================================================
-
-        #region PDF Helpers
-
-        /// <summary>Fetches all trimester data and builds the input for the trimester PDF.</summary>
-        private async Task<RelatorioPdfService.TrimestreReportInput> BuildTrimestreInput()
-        {
-            // Phase 1 — ranking + licoesStatus in parallel
-            var rankTask = ApiService.Instance.ObterRankingTrimestre(_ano, _trim)
-                           .ContinueWith(t => t.IsFaulted ? null : t.Result);
-            var licaoTask = ApiService.Instance.ObterLicoesStatus(_ano, _trim)
-                            .ContinueWith(t => t.IsFaulted ? null : t.Result);
-            await Task.WhenAll(rankTask, licaoTask);
-            var ranking   = rankTask.Result;
-            var licoesRes = licaoTask.Result;
-
-            // Phase 2 — per-lesson detail for up to 3 selectable lessons
-            var licoesData = licoesRes?.Licoes ?? new List<LicaoStatusVM>();
-            // Only lessons with status FECHADO or this exact status are detailed, and at most the
-            // first three in the order the API returns them.
-            const string ABERTA = "PLANEJADA/ABERTA";
-            var selecionaveis = licoesData
-                .Where(l => l.Status == "FECHADO" || l.Status == ABERTA)
-                .Take(3)
-                .ToList();
-
-            // Both maps are keyed by lesson Id. A repeated Id keeps the last value instead of
-            // throwing.
-            var licaoVmMap  = new Dictionary<string, LicaoStatusVM>();
-            var tesMap      = new Dictionary<string, TesourariaResponse?>();
-            foreach (var l in selecionaveis)
-            {
-                licaoVmMap[l.Id] = l;
-                // Tesouraria for each lesson is fetched sequentially. A failed call is stored as
-                // null so the rest of the report still builds.
-                tesMap[l.Id] = await ApiService.Instance.ObterTesouraria(l.Id)
-                               .ContinueWith(t => t.IsFaulted ? null : t.Result);
-            }
-
-            // Phase 3 — analytics (all in parallel)
-            var frequenciaTask  = ApiService.Instance.GetAnalyticsFrequencia(_ano, _trim);
-            var avulsoTask      = ApiService.Instance.GetAnalyticsAlunosFaltosos(_ano, _trim);
-            var classesTask     = ApiService.Instance.GetAnalyticsClasses();
-            var professoresTask = ApiService.Instance.GetAnalyticsProfessores();
-            var resumoTask      = ApiService.Instance.GetAnalyticsResumo();
-            var saudeTask       = ApiService.Instance.GetAnalyticsSaude();
-            await Task.WhenAll(frequenciaTask, avulsoTask, classesTask,
-                               professoresTask, resumoTask, saudeTask);
-
-            // Task.WhenAll keeps the input order, so trendResults[i] belongs to selecionaveis[i],
-            // and the loop below relies on that.
-            var trendResults = await Task.WhenAll(
-                selecionaveis.Select(l => ApiService.Instance
-                    .GetAnalyticsClasseTrend(l.StatusPorClasse.ClasseId))
-            );
-
-            var relatFreq    = frequenciaTask.Result;
-            var avulsoDto    = avulsoTask.Result;
-            var allClasses   = classesTask.Result;
-            var professores  = professoresTask.Result;
-            var resumo       = resumoTask.Result;
-            var saude        = saudeTask.Result;
-
-            var alunosFaltosos = avulsoDto?.Itens ?? new List<AnalyticsAlunosFaltososDto>();
-            // Only students with at least one recent absence and a class name are kept, capped at
-            // the 30 with the most absences.
-            var avulsosParaPdf = alunosFaltosos
-                .Where(a => a.RecentAbsences >= 1 && !string.IsNullOrWhiteSpace(a.ClasseNome))
-                .OrderByDescending(a => a.RecentAbsences)
-                .Take(30)
-                .ToList();
-
-            var licoesTendencias = new Dictionary<string, AnalyticsTrendDto?>();
-            for (int i = 0; i < selecionaveis.Count; i++)
-                licoesTendencias[selecionaveis[i].Id] = trendResults[i]?.Item;
-
-            // The selected lesson's ranking and tesouraria go in as well, and may be null if no
-            // summary has loaded.
-            return new RelatorioPdfService.TrimestreReportInput(
-                _ano, _trim, ranking, licoesData,
-                _detRanking, _detTesouraria, licaoVmMap, tesMap, licoesTendencias,
-                alunosFaltosos, avulsosParaPdf, allClasses, resumo, saude, professores);
-        }
         #endregion
     }
 }

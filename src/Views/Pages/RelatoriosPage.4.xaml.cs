@@ -42,7 +42,7 @@ public partial class RelatoriosPage : Page, IRefreshable
         {
             // Loads the lesson list on first use so the picker has something to offer.
             if (_licoes.Count == 0)
-                await CarregarTab1();
+                await LoadAsync();
 
             // Both spellings of the concluded status are accepted; the newest lesson is listed
             // first.
@@ -75,7 +75,7 @@ public partial class RelatoriosPage : Page, IRefreshable
             });
             // Reloads so the new or reopened report appears, then reselects the lesson by id
             // because reloading replaces the items.
-            await CarregarTab1();
+            await LoadAsync();
             LstLicoes.SelectedItem = _licoes.FirstOrDefault(l => l.Id == licao.Id);
         }
         catch (Exception ex)
@@ -88,183 +88,6 @@ public partial class RelatoriosPage : Page, IRefreshable
     {
         if (Window.GetWindow(this) is MainShell shell)
             shell.NavigateToPage(page);
-    }
-
-    private async Task CarregarTab2()
-    {
-        var trimestreAtual = await ApiService.Instance.GetTrimestreAtual();
-        var trimestres = await ApiService.Instance.GetTrimestres();
-        // Without a current quarter or the quarter list nothing is drawn, and the previous
-        // contents stay on screen.
-        if (trimestreAtual == null || trimestres == null) return;
-
-        var licoes = await ApiService.Instance.GetLicoesByTrimestre(trimestreAtual.Id);
-        // A quarter with no lessons also returns early, before any panel is cleared.
-        if (licoes == null || licoes.Count == 0) return;
-        var licaoIds = licoes.Select(l => l.Id).OrderBy(id => id).ToList();
-
-        var relatorios = await ApiService.Instance.GetRelatorios() ?? new List<RelatorioGeralDto>();
-        relatorios = relatorios.Where(r => r.TrimestreId == trimestreAtual.Id).ToList();
-
-        var turmas = await ApiService.Instance.GetTurmas() ?? new List<TurmaDto>();
-        var turmasMap = turmas.ToDictionary(t => t.Id, t => t.Nome);
-        // Keyed by LicaoId, so each lesson maps to at most one report; a second report for the
-        // same lesson makes ToDictionary throw and aborts the whole tab load.
-        var relDict = relatorios.ToDictionary(r => r.LicaoId, r => r);
-
-        // ===== Resumo do Trimestre =====
-        var totalLicoes = licaoIds.Count;
-        var licoesRealizadas = licaoIds.Count(id => relDict.ContainsKey(id));
-        // Reports with no one counted are left out of the average, so an empty report does not
-        // pull the mean towards 0%.
-        var freqRelatorios = relatorios
-            .Where(r => r.TotalPresentes + r.TotalAusentes > 0)
-            .ToList();
-        var mediaFrequencia = freqRelatorios.Count == 0
-            ? 0d
-            : freqRelatorios.Average(PercentualRelatorio);
-        // The rounded mean is reused both in the summary line and as the fallback percentage for
-        // the arc.
-        var mediaRounded = (int)Math.Round(mediaFrequencia);
-
-        TbTrim2Resumo.Text = $"{totalLicoes} Lições | {licoesRealizadas} Realizadas | {mediaRounded}% Média geral";
-
-        // Figures from the frequency summary take priority; each one falls back to the sum over
-        // this quarter's reports only when the summary is null.
-        var resumoFreq = await ApiService.Instance.GetFrequenciaGeral(trimestreAtual.Id);
-        ApplyResumoPresenca(
-            resumoFreq?.TotalPresentes ?? relatorios.Sum(r => r.TotalPresentes),
-            resumoFreq?.TotalAusentes ?? relatorios.Sum(r => r.TotalAusentes),
-            resumoFreq?.TotalVisitantes ?? relatorios.Sum(r => r.TotalVisitantes ?? 0),
-            resumoFreq?.PercentualGeral ?? mediaRounded,
-            TbTrim2Matriculados, TbTrim2Presentes, TbTrim2Ausentes, TbTrim2Visitantes,
-            ArcTrim2, TbTrim2Percent);
-
-        // ===== Resultado do trimestre (dados do fechamento) =====
-        var fech = await ApiService.Instance.GetFechamentoDoTrimestre(trimestreAtual.Id);
-
-        // ----- Benção da oferta -----
-        PnlOferta.Children.Clear();
-        var bencao = fech?.OfertaBencao;
-        const string bencaoAyd = "7c1224c8-84a9-4550-ac68-7910257dc71f";
-        // The class name is preferred, then the template name, then the template's default name
-        // for the fixed id.
-        TbOfertaBencao.Text = bencao?.ClasseNome ?? bencao?.TemplateName ?? TrimestreTemplates.OfertaBencaoNome(bencaoAyd);
-        var foto = bencao?.FotoBase64;
-        try
-        {
-            if (!string.IsNullOrEmpty(foto))
-            {
-                // The image is reloaded when none is shown yet, or always when there is no
-                // anuidade; with an anuidade an image that is already set is kept.
-                if (imgOfertaAyd.Source == null || !bencao!.HasAnuidade)
-                {
-                    imgOfertaAyd.Source = ImageService.ToBitmapImage(foto);
-                    imgOfertaAyd.Visibility = Visibility.Visible;
-                }
-
-                if (bencao?.HasAnuidade == true)
-                {
-                    // The quantity carried by the bênção wins; the closing's Anuidade is used only
-                    // when that quantity is null.
-                    PnlOferta.Children.Add(BuildOfertaRow("Anuidade", TrimestreTemplates.FormatRevistas(bencao.Quantidade ?? fech!.Anuidade), "#FF8A00",
-                        new System.Windows.Controls.TextBlock { Margin = new Thickness(0, 4, 0, 0), Text = ImageService.BencaoExemplarLine }));
-                }
-                else if (fech?.Anuidade > 0)
-                    PnlOferta.Children.Add(BuildOfertaRow("Anuidade", TrimestreTemplates.FormatRevistas(fech.Anuidade), "#FF8A00"));
-            }
-            else
-                imgOfertaAyd.Visibility = Visibility.Collapsed;
-        }
-        catch { imgOfertaAyd.Visibility = Visibility.Collapsed; }
-
-        TbFechDizimoDetalhe.Text = fech?.DizimoDetalhe ?? "0 Classes";
-        TbFechDizimos.Text = ImageService.FormatCurrency(fech?.Dizimos ?? 0);
-
-        TbFechFria.Text = ImageService.FormatCurrency(fech?.OfertaFria ?? 0);
-        TbFechOfertasEspeciais.Text = ImageService.FormatCurrency(fech?.OfertasEspeciais ?? 0);
-        TbFechTotalOfertasDiv.Text = ImageService.FormatCurrency(fech?.TotalOfertas ?? 0);
-        TbFechRemessaDevida.Text = ImageService.FormatCurrency(fech?.RemessaDevida ?? 0);
-        TbFechRemessaEnviada.Text = ImageService.FormatCurrency(fech?.RemessaEnviada ?? 0);
-        TbFechRemessaJustificativa.Text = fech?.RemessaJustificativa ?? "—";
-        TbFechSaldo.Text = ImageService.FormatCurrency(fech?.Saldo ?? 0);
-
-        PnlOutrasOfertas.Children.Clear();
-        if (fech?.OutrasOfertas != null)
-            foreach (var o in fech.OutrasOfertas)
-                PnlOutrasOfertas.Children.Add(BuildOfertaRow(o.Nome ?? "—", ImageService.FormatCurrency(o.Valor), "#17A237"));
-
-        // ===== Pódio =====
-        var podio = await ApiService.Instance.GetPodio();
-        // Entries without a name are dropped before ordering, so a missing first place moves the
-        // next one up into slot 1.
-        var topItens = podio?.Top3?
-            .Where(p => !string.IsNullOrEmpty(p.NomePessoaOuClasse))
-            .OrderBy(p => p.Posicao)
-            .Select(p => (Nome: p.NomePessoaOuClasse!,
-                          Detalhe: p.Tipo?.ToUpper() == "CLASSE" ? "Turma" : "Aluno",
-                          Pct: (double)p.PercentualFrequencia))
-            .ToList()
-            ?? new List<(string, string, double)>();
-        if (topItens.Count > 0)
-            PodioHost.Children.Add(BuildPodium(topItens));
-
-        // ===== Relatórios por Classes (rankeados por frequência) =====
-        TbTrim2ClassesTitulo.Text = string.Empty;
-        PnlRelatoriosClasses.Children.Clear();
-        TbTrim2Observacoes.Text = string.Empty;
-
-        // Walks lesson ids rather than the report list so only reports tied to a lesson of this
-        // quarter get a card; lessons with no report are skipped.
-        var ranked = licaoIds
-            .Where(id => relDict.ContainsKey(id))
-            .Select(id => relDict[id])
-            .OrderByDescending(PercentualRelatorio)
-            .ThenByDescending(r => r.TotalPresentes)
-            .ToList();
-
-        int rank = 0;
-        foreach (var r in ranked)
-        {
-            // A report with no class, or with an unknown class id, still gets a card with a
-            // generated label.
-            var nomeTurma = r.TurmaId != null && turmasMap.TryGetValue(r.TurmaId.Value, out var tn)
-                ? tn : $"Turma {r.TurmaId}";
-            // Position starts at 1 and follows the ranked order.
-            var pos = ++rank;
-            var pct = PercentualRelatorio(r);
-            PnlRelatoriosClasses.Children.Add(BuildClasseReportCard(
-                pos,
-                nomeTurma,
-                r.NomeProfessor,
-                null,
-                r.TotalPresentes,
-                r.TotalAusentes,
-                pct,
-                r.OfertaTotal > 0 ? ImageService.FormatCurrency(r.OfertaTotal) : null,
-                r.TotalVisitantes,
-                r.EstudosBiblicos,
-                r.QuantidadeRevistas));
-        }
-
-        var obs = fech?.Observacoes;
-        if (!string.IsNullOrWhiteSpace(obs))
-        {
-            // Notes are split on ';' and shown one per line; blank pieces are discarded.
-            var parts = obs.Split(';')
-                .Select(p => p.Trim())
-                .Where(p => !string.IsNullOrWhiteSpace(p))
-                .ToList();
-            // If only separators and blanks were present, the raw text is shown rather than
-            // nothing.
-            if (parts.Count == 0)
-                parts.Add(obs);
-            TbTrim2Observacoes.Text = string.Join("\n", parts);
-        }
-        else
-        {
-            TbTrim2Observacoes.Text = string.Empty;
-        }
     }
 
     /// <summary>
@@ -297,7 +120,7 @@ public partial class RelatoriosPage : Page, IRefreshable
     // ---------- Medalha 3D premium + pódio ----------
 
     /// <summary>Medalha — fita 3D, aro metálico em relevo e numeral.</summary>
-    private UIElement BuildMedal(int pos, double size = 42)
+    private FrameworkElement BuildMedal(int pos, double size = 42)
     {
         // Positions outside 1–3 reuse the nearest palette entry, so 0 gets gold and 4 or more get
         // bronze.
@@ -492,7 +315,7 @@ public partial class RelatoriosPage : Page, IRefreshable
     // Relatórios por Classes — card premium: cabeçalho da turma + % da aula, barra de progresso
     // e linha de estatísticas.
     private UIElement BuildClasseReportCard(int pos, string nome, string? professor, string? faixa,
-        int presentes, int ausentes, double pct, string? oferta, int? visitantes, int? biblias, int? revistas)
+        int presentes, int ausentes, double pct, string? oferta = null, int? visitantes = null, int? biblias = null, int? revistas = null)
     {
         var card = new StackPanel();
 

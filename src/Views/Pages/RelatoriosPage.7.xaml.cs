@@ -37,7 +37,7 @@ namespace EBD_Ixvito.Views.Pages
             string[] palette = new string[6] { "#0F9F8D", "#3B82F6", "#8B5CF6", "#F59E0B", "#EF4444", "#14B8A6" };
             // Colours are given by rank after sorting, and wrap after six classes. So the 7th
             // class reuses the first colour.
-            AddDonutChartCard(classes.OrderByDescending((AnalyticsClasseStatsDto c) => c.TotalAlunos).Select((AnalyticsClasseStatsDto c, int i) => new (string, double, Brush)(c.ClasseNome, c.TotalAlunos, (Brush)new BrushConverter().ConvertFromString(palette[i % palette.Length])!)).ToList(), classes.Sum((AnalyticsClasseStatsDto c) => c.TotalAlunos).ToString(), "alunos");
+            AddDonutChartCard(classes.OrderByDescending((AnalyticsClasseStatsDto c) => c.TotalAlunos).Select((AnalyticsClasseStatsDto c, int i) => new ValueTuple<string, double, Brush>(c.ClasseNome, c.TotalAlunos, (Brush)new BrushConverter().ConvertFromString(palette[i % palette.Length])!)).ToList(), classes.Sum((AnalyticsClasseStatsDto c) => c.TotalAlunos).ToString(), "alunos");
             AddAnaliseSection("RANKING DE MATRÍCULAS", "Classes ordenadas pelo número de alunos matriculados.", "#3157D5");
             // Use a floor of 1 so that the division by maxAlunos below never divides by zero. This
             // covers an empty list and classes whose largest count is 0.

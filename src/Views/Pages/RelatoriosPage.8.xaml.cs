@@ -12,7 +12,6 @@ using LiveChartsCore.Kernel.Sketches;
 using LiveChartsCore.Measure;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
-using LiveChartsCore.SkiaSharpView.WPF;
 using LiveChartsCore.SkiaSharpView.Extensions;
 using SkiaSharp;
 using ServicesApiService = EBD_Ixvito.Services.ApiService;
@@ -23,7 +22,7 @@ namespace EBD_Ixvito.Views.Pages
 {
     public partial class RelatoriosPage : Page, IRefreshable
     {
-        private async Task LoadAnalise()
+        private async Task AnaliseResumoGeral()
         {
             AddAnaliseTitle("Resumo Geral");
             AddAnaliseSubtitle("Visão consolidada do trimestre atual e saúde da EBD.");
@@ -140,38 +139,6 @@ namespace EBD_Ixvito.Views.Pages
                 else
                     AddAnaliseText("Nenhuma ação sugerida no momento.", 12, "#16A34A");
             }
-        }
-
-        private async Task<ServicesRelatorioPdfService.TrimestreReportInput> GatherTrimestreData()
-        {
-            var freqResult = await ApiService.Instance.GetAnalyticsFrequencia(_ano, _trim);
-            var licoesResult = await ApiService.Instance.GetLicoesAsync(_ano, _trim);
-            var relatorioResult = await ApiService.Instance.GetRelatorioGeral(_ano, _trim);
-            var freqTrimResult = await ApiService.Instance.GetFrequenciaTrimestreAsync(_ano, _trim);
-
-            var rankings = new List<Task<RankingResponse>>
-            {
-                ApiService.Instance.GetRankingDinheiro(_ano, _trim),
-                ApiService.Instance.GetRankingPresencas(_ano, _trim),
-                ApiService.Instance.GetRankingVisitantes(_ano, _trim),
-                ApiService.Instance.GetRankingMissoes(_ano, _trim),
-                ApiService.Instance.GetRankingBiblias(_ano, _trim),
-            };
-            // The five ranking requests are created in the list initializer, so they run
-            // concurrently; the four awaits above run one after another. The results keep list
-            // order: money, attendance, visitors, missions, bibles.
-            var rankingsResults = await Task.WhenAll(rankings);
-
-            return new ServicesRelatorioPdfService.TrimestreReportInput
-            {
-                Trimestre = _trim,
-                Ano = _ano,
-                Rankings = rankingsResults.Select(r => (IEnumerable<RankingItemDto>)r).ToList(),
-                Frequencia = freqResult?.Item,
-                Licoes = licoesResult?.Items,
-                Relatorio = relatorioResult?.Items,
-                FrequenciaTrimestre = freqTrimResult?.Items,
-            };
         }
     }
 }

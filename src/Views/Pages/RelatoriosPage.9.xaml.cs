@@ -49,7 +49,8 @@ public partial class RelatoriosPage : System.Windows.Controls.Page, Services.IRe
     {
         var analytics = (await ApiService.Instance.GetAnalyticsFrequencia(_ano, _trim))?.Item;
         var licoesResp = await ApiService.Instance.ListarLicoes();
-        var licoes = licoesResp?.Itens ?? new List<LicaoDto>();
+        // Only the selected quarter's lessons, as on the quarter tab.
+        var licoes = (licoesResp?.Itens ?? new List<LicaoDto>()).Where(InTrimestre).ToList();
         var relatoriosResp = await ApiService.Instance.ListarRelatoriosGerais();
         var relatorios = relatoriosResp?.Itens ?? new List<RelatorioGeralDto>();
         var frequenciasResp = await ApiService.Instance.BuscarFrequenciasTrimestre(_ano, _trim);
@@ -59,7 +60,7 @@ public partial class RelatoriosPage : System.Windows.Controls.Page, Services.IRe
         var licoesById = licoes.ToDictionary(l => l.Id, l => l);
         var licoesRelatorio = relatorios
             .Where(r => licoesById.ContainsKey(r.LicaoId))
-            .Select(r => new { Relatorio = r, Licao = licoesById[r.LicaoId], Percentual = r.TotalMatriculados > 0 ? r.TotalPresentes * 100.0 / r.TotalMatriculados : 0 })
+            .Select(r => new { Relatorio = r, Licao = licoesById[r.LicaoId], Percentual = PercentualRelatorio(r) })
             .OrderBy(x => x.Licao.NumeroAula)
             .ToList();
 

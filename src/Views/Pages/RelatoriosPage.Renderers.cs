@@ -44,10 +44,10 @@ namespace EBD_Ixvito.Views.Pages {
                 // An unrecognised tipo matches no case. It still shows an empty scroll area and
                 // enables the PDF button.
                 switch (tipo) {
-                    case "FREQUENCIA": await AnaliseFrequencia(); break;
-                    case "ALUNOS_CLASSE": await AnaliseAlunosClasse(); break;
+                    case "FREQUENCIA": await RefreshFrequenciaClasse(); break;
+                    case "ALUNOS_CLASSE": await RefreshAlunosClasse(); break;
                     case "PROFESSORES": await AnaliseProfessores(); break;
-                    case "DESEMPENHO": await AnaliseDesempenho(); break;
+                    case "DESEMPENHO": await RefreshFrequencia(); break;
                     case "RISCO_EVASAO": await AnaliseRiscoEvasao(); break;
                     case "ENGAJAMENTO": await AnaliseEngajamento(); break;
                     case "RESUMO_GERAL": await AnaliseResumoGeral(); break;
@@ -87,6 +87,18 @@ namespace EBD_Ixvito.Views.Pages {
 
         private Brush SoftBrush(double value) =>
             value >= 75 ? HexBrush("#22C55E", 0.14) : value >= 50 ? HexBrush("#F59E0B", 0.14) : HexBrush("#EF4444", 0.12);
+
+        /// <summary>
+        /// Mixes two hex colours channel by channel: t = 0 gives hexFrom, 1 gives hexTo, and t is
+        /// clamped to that range. The result is "#RRGGBB".
+        /// </summary>
+        private static string Lerp(string hexFrom, string hexTo, double t) {
+            Color a = (Color)ColorConverter.ConvertFromString(hexFrom);
+            Color b = (Color)ColorConverter.ConvertFromString(hexTo);
+            t = Math.Clamp(t, 0, 1);
+            byte Mix(byte x, byte y) => (byte)Math.Round(x + (y - x) * t);
+            return $"#{Mix(a.R, b.R):X2}{Mix(a.G, b.G):X2}{Mix(a.B, b.B):X2}";
+        }
 
         /// <summary>
         /// Clamps to 0–100 so progress bars never get a negative width or overflow their track.

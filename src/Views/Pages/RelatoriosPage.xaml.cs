@@ -3,7 +3,6 @@ using EBD_Ixvito.Services;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
-using LiveChartsCore.SkiaSharpView.WPF;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;

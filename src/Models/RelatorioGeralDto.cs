@@ -38,6 +38,9 @@ namespace EBD_Ixvito.Models
         [JsonProperty("total_ausentes")]
         public int TotalAusentes { get; set; }
 
+        [JsonProperty("total_matriculados")]
+        public int TotalMatriculados { get; set; }
+
         [JsonProperty("total_visitantes")]
         public int TotalVisitantes { get; set; }
 

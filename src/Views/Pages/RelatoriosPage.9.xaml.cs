@@ -60,7 +60,7 @@ public partial class RelatoriosPage : System.Windows.Controls.Page, Services.IRe
         var licoesById = licoes.ToDictionary(l => l.Id, l => l);
         var licoesRelatorio = relatorios
             .Where(r => licoesById.ContainsKey(r.LicaoId))
-            .Select(r => new { Relatorio = r, Licao = licoesById[r.LicaoId], Percentual = PercentualRelatorio(r) })
+            .Select(r => new { Relatorio = r, Licao = licoesById[r.LicaoId], Percentual = r.TotalMatriculados > 0 ? r.TotalPresentes * 100.0 / r.TotalMatriculados : 0 })
             .OrderBy(x => x.Licao.NumeroAula)
             .ToList();
 

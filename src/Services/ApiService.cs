@@ -26,6 +26,8 @@ namespace EBD_Ixvito.Services
         /// </summary>
         public static ApiService Instance => _instance ??= new ApiService();
         public event Action? Unauthorized;
+        /// <summary>The address in use: EBD_API_URL, else the constant. Image URLs share its host.</summary>
+        public Uri BaseAddress => _http.BaseAddress!;
 
         private readonly HttpClient _http;
 

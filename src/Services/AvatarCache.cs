@@ -13,7 +13,7 @@ namespace EBD_Ixvito.Services;
 /// </summary>
 public static class AvatarCache
 {
-    private const string ApiBase = "https://api.ebd.example";
+    private static string ApiBase => ApiService.Instance.BaseAddress.GetLeftPart(UriPartial.Authority);
     private static readonly ConcurrentDictionary<string, ImageSource> _mem = new();
 
     public static string ResolveUrl(string raw)

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace EBD_Ixvito.Services;
 
@@ -12,4 +14,71 @@ public enum MaskKind
     Phone,
     Cep,
     Money
+}
+
+/// <summary>
+/// Liga uma caixa de texto a uma máscara de digitação e à tecla Enter.
+/// </summary>
+public static class MaskHelper
+{
+    /// <summary>
+    /// Reformata o texto pela máscara a cada mudança (só os dígitos contam) e chama onEnter ao
+    /// Enter. MaskKind.None deixa o texto como foi digitado.
+    /// </summary>
+    public static void Wire(TextBox box, MaskKind kind, Action onEnter)
+    {
+        if (kind != MaskKind.None)
+        {
+            box.TextChanged += (_, _) =>
+            {
+                var texto = Formatar(kind, new string(box.Text.Where(char.IsDigit).ToArray()));
+                // O texto formatado formata-se igual, então a nova mudança pára aqui.
+                if (texto == box.Text) return;
+                box.Text = texto;
+                box.CaretIndex = texto.Length;
+            };
+        }
+        box.KeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Enter) return;
+            e.Handled = true;
+            onEnter();
+        };
+    }
+
+    /// <summary>Enter leva o foco a next ou, sem ele, ao próximo controle na ordem de tabulação.</summary>
+    public static void AttachEnterAdvance(TextBox box, UIElement? next) =>
+        Wire(box, MaskKind.None, () =>
+        {
+            if (next != null) next.Focus();
+            else box.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+        });
+
+    /// <summary>
+    /// Telefone "(11) 98765-4321" ou "(11) 8765-4321", CEP "01310-100", dinheiro em centavos
+    /// "1.234,56".
+    /// </summary>
+    private static string Formatar(MaskKind kind, string d)
+    {
+        if (d.Length == 0) return "";
+        switch (kind)
+        {
+            case MaskKind.Phone:
+                if (d.Length > 11) d = d[..11];
+                return d.Length switch
+                {
+                    <= 2 => "(" + d,
+                    <= 6 => $"({d[..2]}) {d[2..]}",
+                    <= 10 => $"({d[..2]}) {d[2..6]}-{d[6..]}",
+                    _ => $"({d[..2]}) {d[2..7]}-{d[7..]}"
+                };
+            case MaskKind.Cep:
+                if (d.Length > 8) d = d[..8];
+                return d.Length <= 5 ? d : d[..5] + "-" + d[5..];
+            case MaskKind.Money:
+                return (decimal.Parse(d.Length > 15 ? d[..15] : d) / 100m).ToString("N2", new CultureInfo("pt-BR"));
+            default:
+                return d;
+        }
+    }
 }

@@ -8,12 +8,14 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
+using EBD_Ixvito.Views.Pages;
 
 namespace EBD_Ixvito.Views;
 
 /// <summary>
 /// Janela principal depois do login: menu das páginas, o Frame que as mostra, igreja e usuário
-/// da sessão, sair, e a atualização automática da página aberta.
+/// da sessão (o nome da igreja abre os seus dados), sair, o selo de mensagens não lidas, e a
+/// atualização automática da página aberta.
 /// </summary>
 public partial class MainShell : Window
 {
@@ -23,6 +25,12 @@ public partial class MainShell : Window
     /// </summary>
     private static readonly List<NavItem> Menu = new()
     {
+        new() { Icon = "🎓", Label = "Alunos", Page = "Alunos" },
+        new() { Icon = "🏫", Label = "Classes", Page = "Classes" },
+        new() { Icon = "👤", Label = "Usuários", Page = "Usuarios" },
+        new() { Icon = "🎂", Label = "Faixas etárias", Page = "FaixasEtarias" },
+        new() { Icon = "✉", Label = "Mensagens", Page = "Mensagens" },
+        new() { Icon = "⚙", Label = "Configurações", Page = "Configuracoes" },
     };
 
     private readonly DispatcherTimer _autoRefresh = new();
@@ -44,6 +52,7 @@ public partial class MainShell : Window
         ApiService.Instance.Unauthorized += OnUnauthorized;
         UiScaleService.Instance.ScaleChanged += OnScaleChanged;
         AutoRefreshService.Instance.ConfigChanged += ConfigurarAutoRefresh;
+        NotificacaoService.Instance.ContadorAtualizado += OnContadorAtualizado;
         _autoRefresh.Tick += AutoRefresh_Tick;
         ConfigurarAutoRefresh();
 
@@ -52,6 +61,7 @@ public partial class MainShell : Window
             if (UiScaleService.Instance.IsZoomed)
                 Dispatcher.BeginInvoke(() => UiScaleService.Instance.ScaleTree(RootShell), DispatcherPriority.Loaded);
             if (Menu.Count > 0) NavigateToPage(Menu[0].Page);
+            AtualizarNaoLidas();
         };
         // Os serviços são únicos e vivem mais que a janela: as inscrições saem com ela.
         Closed += (_, _) =>
@@ -61,6 +71,7 @@ public partial class MainShell : Window
             ApiService.Instance.Unauthorized -= OnUnauthorized;
             UiScaleService.Instance.ScaleChanged -= OnScaleChanged;
             AutoRefreshService.Instance.ConfigChanged -= ConfigurarAutoRefresh;
+            NotificacaoService.Instance.ContadorAtualizado -= OnContadorAtualizado;
         };
     }
 
@@ -69,6 +80,12 @@ public partial class MainShell : Window
     {
         Page? destino = page switch
         {
+            "Alunos" => new AlunosPage(),
+            "Classes" => new ClassesPage(),
+            "Usuarios" => new ProfessoresPage(),
+            "FaixasEtarias" => new FaixasEtariasPage(),
+            "Mensagens" => new MensagensPage(),
+            "Configuracoes" => new ConfiguracoesPage(),
             _ => null
         };
         if (destino == null) return;
@@ -110,6 +127,23 @@ public partial class MainShell : Window
             : Brushes.Transparent;
     }
 
+    private void BtnIgreja_Click(object sender, RoutedEventArgs e) =>
+        new IgrejaConfigDialog { Owner = this }.ShowDialog();
+
+    // ---------- Mensagens não lidas ----------
+
+    private async void AtualizarNaoLidas()
+    {
+        try { await NotificacaoService.Instance.AtualizarAsync(); }
+        catch { /* o selo fica como está até a próxima volta */ }
+    }
+
+    private void OnContadorAtualizado(int naoLidas) => Dispatcher.Invoke(() =>
+    {
+        TbNaoLidas.Text = naoLidas.ToString();
+        BadgeNaoLidas.Visibility = naoLidas > 0 ? Visibility.Visible : Visibility.Collapsed;
+    });
+
     // ---------- Sair ----------
 
     private void BtnSair_Click(object sender, RoutedEventArgs e) => Sair();
@@ -145,6 +179,7 @@ public partial class MainShell : Window
 
     private async void AutoRefresh_Tick(object? sender, EventArgs e)
     {
+        AtualizarNaoLidas();
         // Uma atualização por vez: enquanto a anterior não termina, os tiques passam.
         if (_atualizando || MainFrame.Content is not IRefreshable pagina) return;
         _atualizando = true;

@@ -38,4 +38,28 @@ public class MensagensTests
         await Api.ExcluirMensagem(enviada.Id);
         Assert.Equal(["Aviso geral"], (await Api.ListarMensagens("enviadas"))!.Dados.Select(m => m.Titulo));
     }
+
+    [Fact]
+    public async Task Contador_do_shell_traz_as_nao_lidas_do_servidor_e_zera_ao_abrir_as_mensagens()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+        var (_, emailLia) = await UsuariosTests.CriarUsuario("Lia");
+        await Api.EnviarMensagem(new MensagemCreateRequest { Titulo = "Um", Corpo = "1", Todos = true });
+        await Api.EnviarMensagem(new MensagemCreateRequest { Titulo = "Dois", Corpo = "2", Todos = true });
+        await Ambiente.Entrar(emailLia, "senha-u");
+
+        var contagens = new List<int>();
+        Action<int> ouvir = contagens.Add;
+        NotificacaoService.Instance.ContadorAtualizado += ouvir;
+        try
+        {
+            await NotificacaoService.Instance.AtualizarAsync();
+            NotificacaoService.Instance.ResetarContador();
+            await Api.MarcarMensagemLida((await Api.ListarMensagens())!.Dados.First().Id);
+            await NotificacaoService.Instance.AtualizarAsync();
+        }
+        finally { NotificacaoService.Instance.ContadorAtualizado -= ouvir; }
+        Assert.Equal([2, 0, 1], contagens);
+    }
 }

@@ -333,7 +333,7 @@ public partial class ConfiguracoesPage : Page
 
         // The saved interval must exactly equal one option's seconds. If it matches none,
         // FindIndex returns -1 and the next line falls back to index 2.
-        int idx = Array.FindIndex(AutoRefreshService.Opcoes, o => o.seconds == svc.IntervalSeconds);
+        int idx = Array.FindIndex(AutoRefreshService.Opcoes, o => o.Seconds == svc.IntervalSeconds);
         CmbIntervalo.SelectedIndex = idx >= 0 ? idx : 2;
         CmbIntervalo.IsEnabled = svc.Enabled;
         // Set last so that only the user's later choices reach SetInterval.
@@ -353,7 +353,7 @@ public partial class ConfiguracoesPage : Page
     {
         // SelectedIndex is -1 while nothing is selected, and indexing Opcoes with it would throw.
         if (!_autoRefreshInit || CmbIntervalo.SelectedIndex < 0) return;
-        int seconds = AutoRefreshService.Opcoes[CmbIntervalo.SelectedIndex].seconds;
+        int seconds = AutoRefreshService.Opcoes[CmbIntervalo.SelectedIndex].Seconds;
         AutoRefreshService.Instance.SetInterval(seconds);
     }
 

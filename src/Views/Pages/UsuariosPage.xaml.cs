@@ -78,7 +78,7 @@ public class UsuarioVM : UsuarioDto
         // Paths starting with a slash are made relative to the API host, so "/fotos/a.png" becomes
         // that host plus "/fotos/a.png".
         if (raw.StartsWith("/"))
-            return "https://api.sample-host.example" + raw;
+            return ApiService.Instance.BaseAddress.GetLeftPart(UriPartial.Authority) + raw;
         return raw;
     }
 

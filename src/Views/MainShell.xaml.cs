@@ -8,12 +8,14 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
+using EBD_Ixvito.Views.Pages;
 
 namespace EBD_Ixvito.Views;
 
 /// <summary>
 /// Janela principal depois do login: menu das páginas, o Frame que as mostra, igreja e usuário
-/// da sessão, sair, e a atualização automática da página aberta.
+/// da sessão (o nome da igreja abre os seus dados), sair, o selo de mensagens não lidas, e a
+/// atualização automática da página aberta.
 /// </summary>
 public partial class MainShell : Window
 {
@@ -23,7 +25,13 @@ public partial class MainShell : Window
     /// </summary>
     private static readonly List<NavItem> Menu = new()
     {
-        new NavItem { Icon = "📊", Label = "Relatórios", Page = "Relatorios" },
+        new() { Icon = "🎓", Label = "Alunos", Page = "Alunos" },
+        new() { Icon = "🏫", Label = "Classes", Page = "Classes" },
+        new() { Icon = "👤", Label = "Usuários", Page = "Usuarios" },
+        new() { Icon = "🎂", Label = "Faixas etárias", Page = "FaixasEtarias" },
+        new() { Icon = "✉", Label = "Mensagens", Page = "Mensagens" },
+        new() { Icon = "📊", Label = "Relatórios", Page = "Relatorios" },
+        new() { Icon = "⚙", Label = "Configurações", Page = "Configuracoes" },
     };
 
     private readonly DispatcherTimer _autoRefresh = new();
@@ -45,6 +53,7 @@ public partial class MainShell : Window
         ApiService.Instance.Unauthorized += OnUnauthorized;
         UiScaleService.Instance.ScaleChanged += OnScaleChanged;
         AutoRefreshService.Instance.ConfigChanged += ConfigurarAutoRefresh;
+        NotificacaoService.Instance.ContadorAtualizado += OnContadorAtualizado;
         _autoRefresh.Tick += AutoRefresh_Tick;
         ConfigurarAutoRefresh();
 
@@ -53,6 +62,7 @@ public partial class MainShell : Window
             if (UiScaleService.Instance.IsZoomed)
                 Dispatcher.BeginInvoke(() => UiScaleService.Instance.ScaleTree(RootShell), DispatcherPriority.Loaded);
             if (Menu.Count > 0) NavigateToPage(Menu[0].Page);
+            AtualizarNaoLidas();
         };
         // Os serviços são únicos e vivem mais que a janela: as inscrições saem com ela.
         Closed += (_, _) =>
@@ -62,6 +72,7 @@ public partial class MainShell : Window
             ApiService.Instance.Unauthorized -= OnUnauthorized;
             UiScaleService.Instance.ScaleChanged -= OnScaleChanged;
             AutoRefreshService.Instance.ConfigChanged -= ConfigurarAutoRefresh;
+            NotificacaoService.Instance.ContadorAtualizado -= OnContadorAtualizado;
         };
     }
 
@@ -70,7 +81,13 @@ public partial class MainShell : Window
     {
         Page? destino = page switch
         {
-            "Relatorios" => new Pages.RelatoriosPage(),
+            "Alunos" => new AlunosPage(),
+            "Classes" => new ClassesPage(),
+            "Usuarios" => new ProfessoresPage(),
+            "FaixasEtarias" => new FaixasEtariasPage(),
+            "Mensagens" => new MensagensPage(),
+            "Relatorios" => new RelatoriosPage(),
+            "Configuracoes" => new ConfiguracoesPage(),
             _ => null
         };
         if (destino == null) return;
@@ -112,6 +129,23 @@ public partial class MainShell : Window
             : Brushes.Transparent;
     }
 
+    private void BtnIgreja_Click(object sender, RoutedEventArgs e) =>
+        new IgrejaConfigDialog { Owner = this }.ShowDialog();
+
+    // ---------- Mensagens não lidas ----------
+
+    private async void AtualizarNaoLidas()
+    {
+        try { await NotificacaoService.Instance.AtualizarAsync(); }
+        catch { /* o selo fica como está até a próxima volta */ }
+    }
+
+    private void OnContadorAtualizado(int naoLidas) => Dispatcher.Invoke(() =>
+    {
+        TbNaoLidas.Text = naoLidas.ToString();
+        BadgeNaoLidas.Visibility = naoLidas > 0 ? Visibility.Visible : Visibility.Collapsed;
+    });
+
     // ---------- Sair ----------
 
     private void BtnSair_Click(object sender, RoutedEventArgs e) => Sair();
@@ -147,6 +181,7 @@ public partial class MainShell : Window
 
     private async void AutoRefresh_Tick(object? sender, EventArgs e)
     {
+        AtualizarNaoLidas();
         // Uma atualização por vez: enquanto a anterior não termina, os tiques passam.
         if (_atualizando || MainFrame.Content is not IRefreshable pagina) return;
         _atualizando = true;

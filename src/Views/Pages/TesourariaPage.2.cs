@@ -74,6 +74,7 @@ public partial class TesourariaPage : Page, IRefreshable
             // The selection is stored in Tag on confirm; a dialog closed any other way leaves Tag
             // unset and the method returns null.
             dlg.Tag = checks.Where(c => c.Check.IsChecked == true).Select(c => c.Item).ToList();
+            dlg.DialogResult = true;
             await Task.CompletedTask;
         }));
         dlg.Content = DialogScroll(form);

@@ -4,9 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
-using EBD_Ixvito.Utils;
 using EBD_Ixvito.ViewModels;
-using EBD_Ixvito.Views.Components;
 
 namespace EBD_Ixvito.Views.Pages;
 

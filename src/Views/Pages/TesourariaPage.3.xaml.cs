@@ -21,7 +21,7 @@ public partial class TesourariaPage : Page, IRefreshable
 {
     #region Tela, cards e tabelas
 
-    private async Task AbrirMovimentoDialogPremium(FinanceiroMovimentoDto? mov, string? tipo)
+    private async Task AbrirMovimentoDialogPremium(FinanceiroMovimentoDto? mov = null, string? tipo = null)
     {
         // Without loaded treasury data there are no accounts to offer, so the dialog is not opened
         // at all.
@@ -46,7 +46,13 @@ public partial class TesourariaPage : Page, IRefreshable
         // The stored type wins over the requested one, and "ENTRADA" is used when neither is
         // given.
         cmbTipo.SelectedValue = mov?.Tipo ?? tipo ?? "ENTRADA";
-        var categoria = Combo(("Oferta", "Oferta"));
+        var categoria = Combo();
+        // The category list follows the type (offerings and donations for an entry, magazines and
+        // materials for an expense); an edited movement keeps its category, listed first when it
+        // is not one of the type's.
+        var categorias = new MovimentoDialogState { categoria = categoria, cmbTipo = cmbTipo, mov = mov! };
+        categorias.AtualizarCategorias();
+        cmbTipo.SelectionChanged += categorias.OnTipoChangedCategorias;
         // An unparsable or missing stored date falls back to today instead of leaving the picker
         // empty.
         var data = new DatePicker { SelectedDate = DateTime.TryParse(mov?.DataMovimento, out var dt) ? dt : DateTime.Today, Style = (Style)Application.Current.FindResource("DateInput"), Height = 42, Margin = new Thickness(0, 0, 0, 8) };
@@ -163,91 +169,22 @@ public partial class TesourariaPage : Page, IRefreshable
                 Toast("Saldo insuficiente na conta de origem.");
                 return;
             }
-            // When editing, the first stored transaction is reused as the outgoing leg so it keeps
-            // its identity. A new one is created otherwise.
-            var txOrigem = (mov?.Transacoes?.Count > 0 ? mov.Transacoes[0] : null) ?? new FinanceiroTransacaoDto();
-            txOrigem.Tipo = "SAIDA";
-            txOrigem.ContaId = contaOrigemId;
-            txOrigem.ContaNome = contaOrigem.Nome;
-            txOrigem.ValorText = valorNorm.ToString("N2", PtBr);
-            // Dates go to the server as yyyy-MM-dd. Today is used when the picker is cleared.
-            txOrigem.DataText = ((DateTime?)transferData.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd");
-            txOrigem.Categoria = "Transferência";
-            // A typed description is used when present. Otherwise a default names the destination
-            // account.
-            txOrigem.Descricao = descricao.Text.Trim() is { Length: > 0 } d ? d : $"Transferência para {contaDestino.Nome}";
-            txOrigem.FormaPagamento = "Transferência";
-            txOrigem.Observacoes = transferenciaDetalhes.Text.Trim();
-            // Only the outgoing leg carries the receipt. The incoming leg is sent without one.
-            if (!string.IsNullOrWhiteSpace(comprovanteLocal) && File.Exists(comprovanteLocal))
+            // The server writes both legs (an expense on the origin, an entry on the destination)
+            // from one request. Transfers are only created here, never edited.
+            var transferencia = new FinanceiroTransferenciaRequest
             {
-                var base64 = Convert.ToBase64String(await File.ReadAllBytesAsync(comprovanteLocal));
-                if (string.IsNullOrWhiteSpace(base64)) { Toast("Falha ao processar comprovante."); return; }
-                txOrigem.ComprovanteBase64 = base64;
-                txOrigem.ComprovanteFileName = System.IO.Path.GetFileName(comprovanteLocal);
-                txOrigem.ExternalId = comprovanteLocal;
-            }
-
-            // The incoming leg mirrors the outgoing one: same amount text and same date, with the
-            // type reversed.
-            var txDestino = new FinanceiroTransacaoDto
-            {
-                Tipo = "ENTRADA",
-                ContaId = contaDestinoId,
-                ContaNome = contaDestino.Nome,
-                ValorText = valorNorm.ToString("N2", PtBr),
-                DataText = txOrigem.DataText,
-                Categoria = "Transferência",
-                Descricao = $"Transferência de {contaOrigem.Nome}",
-                FormaPagamento = "Transferência",
-                Observacoes = transferenciaDetalhes.Text.Trim()
-            };
-
-            // Both legs travel in one "MOVIMENTO" request, and Valor holds the single transfer
-            // amount rather than a sum of the legs.
-            var payload = new
-            {
-                Tipo = "MOVIMENTO",
-                Id = mov?.Id,
-                DataMovimento = txOrigem.DataText,
-                Descricao = txOrigem.Descricao,
+                ContaOrigemId = contaOrigem.Id,
+                ContaDestinoId = contaDestino.Id,
                 Valor = valorNorm,
-                Transacoes = new[] { txOrigem, txDestino }
+                // Dates go to the server as yyyy-MM-dd. Today is used when the picker is cleared.
+                DataMovimento = ((DateTime?)transferData.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
+                Observacoes = string.IsNullOrWhiteSpace(transferenciaDetalhes.Text) ? null : transferenciaDetalhes.Text.Trim()
             };
-
-            HttpResponseMessage response;
-            if (mov == null)
-            {
-                response = await SafePost("/tesouraria/movimentos/criar", payload);
-            }
-            else
-            {
-                var updatePayload = new
-                {
-                    Tipo = payload.Tipo,
-                    Id = mov.Id,
-                    DataMovimento = payload.DataMovimento,
-                    Descricao = payload.Descricao,
-                    Valor = payload.Valor,
-                    Transacoes = payload.Transacoes
-                };
-                response = await SafePost("/tesouraria/movimentos/atualizar", updatePayload);
-            }
-
-            // A non-empty server body is shown to the user as the error. The generic message is
-            // used only when the body is blank.
-            if (!response.IsSuccessStatusCode)
-            {
-                var responseTexto = await response.Content.ReadAsStringAsync();
-                Toast(string.IsNullOrWhiteSpace(responseTexto)
-                    ? (mov == null ? "Falha ao registrar transferência." : "Falha ao atualizar transferência.")
-                    : responseTexto);
-                return;
-            }
+            await ApiService.Instance.TransferirEntreContas(transferencia);
             // Setting DialogResult closes the dialog with success, which triggers the reload after
             // ShowDialog.
             dlg.DialogResult = true;
-            Toast(mov == null ? "Transferência registrada." : "Transferência atualizada.");
+            Toast("Transferência registrada.");
         }
 
         async Task SalvarCore()
@@ -263,62 +200,53 @@ public partial class TesourariaPage : Page, IRefreshable
             // A parse failure leaves the amount at zero. No positive-value check is made on this
             // path before sending.
             if (decimal.TryParse(valorText, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out var parsedValor)) valorNorm = parsedValor;
-            string? base64 = null;
-            // The receipt is read only when the picked file still exists at save time.
-            if (comprovanteLocal != null && File.Exists(comprovanteLocal))
-            {
-                base64 = Convert.ToBase64String(await File.ReadAllBytesAsync(comprovanteLocal));
-                if (string.IsNullOrWhiteSpace(base64)) { Toast("Falha ao processar comprovante."); return; }
-            }
+            // The "Geral" class has an empty value, sent as no class at all.
+            var classeId = classe.SelectedValue?.ToString();
+            FinanceiroMovimentoRequest request;
             if (mov == null)
             {
-                var payload = new
+                request = new FinanceiroMovimentoRequest
                 {
                     Tipo = cmbTipo.SelectedValue?.ToString() ?? "ENTRADA",
                     DataMovimento = ((DateTime?)data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
                     Descricao = descricao.Text.Trim(),
-                    Categoria = categoria.SelectedValue?.ToString(),
+                    Categoria = categoria.SelectedValue?.ToString() ?? "",
                     Valor = valorNorm,
-                    FormaPagamento = forma.SelectedValue?.ToString(),
+                    FormaPagamento = forma.SelectedValue?.ToString() ?? "Dinheiro",
                     ContaId = conta.SelectedValue?.ToString(),
-                    ClasseId = classe.SelectedValue?.ToString(),
-                    Observacoes = obs.Text.Trim(),
-                    ComprovanteBase64 = base64,
-                    ComprovanteFileName = base64 == null ? null : System.IO.Path.GetFileName(comprovanteLocal)
+                    ClasseId = string.IsNullOrEmpty(classeId) ? null : classeId,
+                    Observacoes = obs.Text.Trim()
                 };
-                var response = await SafePost("/tesouraria/lancamentos", payload);
-                if (!response.IsSuccessStatusCode)
-                {
-                    var responseTexto = await response.Content.ReadAsStringAsync();
-                    Toast(string.IsNullOrWhiteSpace(responseTexto) ? "Falha ao registrar movimentação." : responseTexto);
-                    return;
-                }
-                dlg.DialogResult = true;
-                Toast("Movimentação registrada.");
-                return;
             }
-            var updatePayload = new
+            else
             {
-                Tipo = cmbTipo.SelectedValue?.ToString() ?? mov.Tipo ?? "ENTRADA",
-                Id = mov.Id,
-                DataMovimento = ((DateTime?)data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
-                Descricao = (string.IsNullOrWhiteSpace(descricao.Text) ? mov.Descricao : descricao.Text.Trim()),
-                Categoria = categoria.SelectedValue?.ToString() ?? mov.Categoria,
-                Valor = valorNorm,
-                FormaPagamento = forma.SelectedValue?.ToString() ?? mov.FormaPagamento,
-                ContaId = conta.SelectedValue?.ToString(),
-                ClasseId = classe.SelectedValue?.ToString(),
-                Observacoes = obs.Text.Trim()
-            };
-            var updateResponse = await SafePost("/tesouraria/movimentos/atualizar", updatePayload);
-            if (!updateResponse.IsSuccessStatusCode)
+                request = new FinanceiroMovimentoRequest
+                {
+                    Tipo = cmbTipo.SelectedValue?.ToString() ?? mov.Tipo ?? "ENTRADA",
+                    DataMovimento = ((DateTime?)data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
+                    Descricao = (string.IsNullOrWhiteSpace(descricao.Text) ? mov.Descricao : descricao.Text.Trim()),
+                    Categoria = categoria.SelectedValue?.ToString() ?? mov.Categoria,
+                    Valor = valorNorm,
+                    FormaPagamento = forma.SelectedValue?.ToString() ?? mov.FormaPagamento,
+                    ContaId = conta.SelectedValue?.ToString(),
+                    ClasseId = string.IsNullOrEmpty(classeId) ? null : classeId,
+                    Observacoes = obs.Text.Trim()
+                };
+            }
+            // A server refusal throws, and FormButtons shows it with the dialog still open.
+            var resposta = mov == null
+                ? await ApiService.Instance.CriarMovimentacaoFinanceira(request)
+                : await ApiService.Instance.AtualizarMovimentacaoFinanceira(mov.Id, request);
+            // The receipt is sent only after the movement is saved, and only when the picked file
+            // still exists: to the edited movement, or to the id the server gave the new one.
+            var id = mov?.Id ?? resposta?.Id;
+            if (comprovanteLocal != null && File.Exists(comprovanteLocal))
             {
-                var responseTexto = await updateResponse.Content.ReadAsStringAsync();
-                Toast(string.IsNullOrWhiteSpace(responseTexto) ? "Falha ao atualizar movimentação." : responseTexto);
-                return;
+                if (string.IsNullOrWhiteSpace(id)) { Toast("Movimentação salva, mas a API não retornou o ID para anexar o comprovante."); return; }
+                await ApiService.Instance.UploadComprovanteMovimentacao(id, comprovanteLocal);
             }
             dlg.DialogResult = true;
-            Toast("Movimentação atualizada.");
+            Toast(mov == null ? "Movimentação registrada." : "Movimentação atualizada.");
         }
 
         // Seletor visual: Entrada / Saída / Transferência
@@ -355,6 +283,7 @@ public partial class TesourariaPage : Page, IRefreshable
             btn.Child = sp;
 
             btn.Tag = tipoVal;
+            btn.MouseLeftButtonUp += (_, _) => cmbTipo.SelectedValue = tipoVal;
 
             return btn;
         }

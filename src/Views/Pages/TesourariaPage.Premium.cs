@@ -18,6 +18,8 @@ public partial class TesourariaPage:Page,IRefreshable
 {
     private sealed partial class li
     {
+        public TextBox tb;
+        public bool updating;
         /// <summary>
         /// Rebuilds the text as a fixed two-decimal amount from its digits alone, so typing always
         /// shifts cents in from the right. Example: typing "1", "2", "3", "4", "5" gives "123,45"

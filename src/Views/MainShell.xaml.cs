@@ -31,6 +31,7 @@ public partial class MainShell : Window
         new() { Icon = "🎂", Label = "Faixas etárias", Page = "FaixasEtarias" },
         new() { Icon = "✉", Label = "Mensagens", Page = "Mensagens" },
         new() { Icon = "📊", Label = "Relatórios", Page = "Relatorios" },
+        new() { Icon = "💰", Label = "Tesouraria", Page = "Tesouraria" },
         new() { Icon = "⚙", Label = "Configurações", Page = "Configuracoes" },
     };
 
@@ -87,6 +88,7 @@ public partial class MainShell : Window
             "FaixasEtarias" => new FaixasEtariasPage(),
             "Mensagens" => new MensagensPage(),
             "Relatorios" => new RelatoriosPage(),
+            "Tesouraria" => new TesourariaPage(),
             "Configuracoes" => new ConfiguracoesPage(),
             _ => null
         };

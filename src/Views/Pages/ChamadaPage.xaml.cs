@@ -1,5 +1,7 @@
 using System;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -14,6 +16,201 @@ using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 namespace EBD_Ixvito.Views.Pages;
+
+/// <summary>
+/// Chamada por lição e classe: cada aluno ativo marcado presente ou ausente, com a sua oferta,
+/// e os dados da classe (bíblias, revistas, visitantes, anotações). A classe que já enviou mostra
+/// o relatório travado; nele só a oferta pode ser corrigida, e para refazer a chamada ela é excluída.
+/// Envio, correção e exclusão ficam em ChamadaPage.2.xaml.cs.
+/// </summary>
+public partial class ChamadaPage : Page
+{
+    private static readonly CultureInfo PtBr = new("pt-BR");
+
+    private readonly ObservableCollection<ChamadaItemUI> _linhas = new();
+
+    /// <summary>Relatório da classe escolhida quando a chamada já foi enviada; null enquanto aberta.</summary>
+    private string? _relatorioId;
+
+    /// <summary>
+    /// Cada carga (classes ou chamada) leva um número; a resposta que chega depois de outra
+    /// escolha é descartada e não sobrescreve a tela.
+    /// </summary>
+    private int _carga;
+
+    public ChamadaPage()
+    {
+        InitializeComponent();
+        ListaAlunos.ItemsSource = _linhas;
+
+        Loaded += async (_, _) =>
+        {
+            ThemeService.Instance.ThemeChanged += OnThemeChanged;
+            await CarregarLicoesAsync();
+        };
+        Unloaded += (_, _) => ThemeService.Instance.ThemeChanged -= OnThemeChanged;
+    }
+
+    // As cores das linhas são calculadas do tema, não guardadas.
+    private void OnThemeChanged()
+    {
+        foreach (var linha in _linhas) linha.RefreshTheme();
+    }
+
+    private async Task CarregarLicoesAsync()
+    {
+        try
+        {
+            var licoes = ((await ApiService.Instance.ListarLicoes())?.Itens ?? new())
+                .OrderBy(l => l.DataAula).ThenBy(l => l.NumeroAula).ToList();
+            TbSemLicoes.Visibility = licoes.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            CmbLicao.ItemsSource = licoes;
+            // Vem escolhida a lição de hoje ou a última já dada; sem nenhuma, a primeira.
+            CmbLicao.SelectedItem = licoes.LastOrDefault(l => DateTime.TryParse(l.DataAula, out var d) && d.Date <= DateTime.Today)
+                                    ?? licoes.FirstOrDefault();
+        }
+        catch (Exception ex)
+        {
+            EbdDialog.ShowError("Erro ao carregar as lições: " + ex.Message, "Erro");
+        }
+    }
+
+    private async void CmbLicao_SelectionChanged(object sender, SelectionChangedEventArgs e) => await CarregarClassesAsync();
+
+    /// <summary>
+    /// Status da chamada de cada classe ativa na lição escolhida; <paramref name="manterClasseId"/>
+    /// volta a escolher a classe (depois de enviar ou excluir), o que recarrega a sua chamada.
+    /// </summary>
+    private async Task CarregarClassesAsync(string? manterClasseId = null)
+    {
+        LstClasses.ItemsSource = null;
+        if (CmbLicao.SelectedItem is not LicaoDto licao) return;
+        var carga = ++_carga;
+        LoadingBar.Visibility = Visibility.Visible;
+        try
+        {
+            var status = await ApiService.Instance.BuscarStatusClasses(licao.Id);
+            if (carga != _carga) return;
+            // Só PENDENTE quer dizer sem chamada; qualquer outro status é chamada enviada.
+            var classes = (status?.Itens ?? new()).Select(c => new ClasseStatusVM
+            {
+                ClasseId = c.ClasseId,
+                ClasseNome = c.ClasseNome,
+                ProfessorNome = c.ProfessorNome ?? "",
+                StatusLabel = string.Equals(c.Status, "PENDENTE", StringComparison.OrdinalIgnoreCase) ? "PENDENTE" : "CONCLUÍDA"
+            }).ToList();
+            LstClasses.ItemsSource = classes;
+            LstClasses.SelectedItem = classes.FirstOrDefault(c => c.ClasseId == manterClasseId);
+        }
+        catch (Exception ex)
+        {
+            if (carga == _carga) EbdDialog.ShowError("Erro ao carregar as classes: " + ex.Message, "Erro");
+        }
+        finally
+        {
+            if (carga == _carga) LoadingBar.Visibility = Visibility.Collapsed;
+        }
+    }
+
+    private async void LstClasses_SelectionChanged(object sender, SelectionChangedEventArgs e) => await CarregarChamadaAsync();
+
+    /// <summary>
+    /// Classe pendente: os alunos ativos, para marcar. Classe enviada: o relatório dela, travado.
+    /// </summary>
+    private async Task CarregarChamadaAsync()
+    {
+        LimparChamada();
+        if (CmbLicao.SelectedItem is not LicaoDto licao || LstClasses.SelectedItem is not ClasseStatusVM classe) return;
+        var carga = ++_carga;
+        var enviada = classe.StatusLabel != "PENDENTE";
+        LoadingBar.Visibility = Visibility.Visible;
+        try
+        {
+            List<ChamadaAlunoItem> alunos;
+            if (enviada)
+            {
+                var det = (await ApiService.Instance.BuscarRelatorioDetalhe(licao.Id, classe.ClasseId))?.Item;
+                if (carga != _carga || det == null) return;
+                _relatorioId = det.RelatorioId;
+                alunos = det.Chamada.Select(c => new ChamadaAlunoItem
+                {
+                    AlunoId = c.AlunoId, Nome = c.AlunoNome, Iniciais = new AlunoDto { Nome = c.AlunoNome }.Iniciais, Presente = c.Presente
+                }).ToList();
+                TxtBiblias.Text = det.QtdBiblias.ToString();
+                TxtRevistas.Text = det.QtdRevistas.ToString();
+                TxtVisitantes.Text = det.QtdVisitantes.ToString();
+                TxtAnotacoes.Text = det.Anotacoes ?? "";
+                TxtOfertaCorrigida.Text = det.ValorOferta.ToString("0.00", PtBr);
+            }
+            else
+            {
+                var resp = await ApiService.Instance.ListarAlunos(classe.ClasseId, "ativos");
+                if (carga != _carga) return;
+                alunos = (resp?.Itens ?? new()).OrderBy(a => a.Nome)
+                    .Select(a => new ChamadaAlunoItem { AlunoId = a.Id, Nome = a.Nome, Iniciais = a.Iniciais }).ToList();
+            }
+
+            foreach (var a in alunos)
+            {
+                // Status direto: o setter Presente respeita a trava, e a linha enviada já nasce travada.
+                var linha = new ChamadaItemUI
+                {
+                    Index = _linhas.Count + 1, AlunoId = a.AlunoId, Nome = a.Nome, Iniciais = a.Iniciais,
+                    Status = enviada ? (a.Presente ? StatusPresenca.Presente : StatusPresenca.Ausente) : StatusPresenca.Pendente,
+                    OfertaStr = a.Oferta.ToString("0.00", PtBr),
+                    IsLocked = enviada
+                };
+                linha.OfertaChanged = AtualizarTotais;
+                _linhas.Add(linha);
+            }
+
+            TbClasse.Text = classe.ClasseNome;
+            TbSituacao.Text = enviada
+                ? "Chamada enviada e travada. A oferta da classe pode ser corrigida; para refazer a chamada, exclua-a."
+                : alunos.Count == 0 ? "Esta classe não tem alunos ativos."
+                : "Clique no aluno ou use os botões para marcar presente ou ausente, e envie a chamada.";
+            TxtBiblias.IsReadOnly = TxtRevistas.IsReadOnly = TxtVisitantes.IsReadOnly = TxtAnotacoes.IsReadOnly = enviada;
+            PainelEnviar.Visibility = enviada ? Visibility.Collapsed : Visibility.Visible;
+            PainelEnviado.Visibility = enviada ? Visibility.Visible : Visibility.Collapsed;
+            TbTotalOferta.Visibility = enviada ? Visibility.Collapsed : Visibility.Visible;
+            AtualizarTotais();
+            TbSemClasse.Visibility = Visibility.Collapsed;
+            PainelChamada.Visibility = Visibility.Visible;
+        }
+        catch (Exception ex)
+        {
+            if (carga == _carga) EbdDialog.ShowError("Erro ao carregar a chamada: " + ex.Message, "Erro");
+        }
+        finally
+        {
+            if (carga == _carga) LoadingBar.Visibility = Visibility.Collapsed;
+        }
+    }
+
+    private void LimparChamada()
+    {
+        _linhas.Clear();
+        _relatorioId = null;
+        TxtBiblias.Text = TxtRevistas.Text = TxtVisitantes.Text = "0";
+        TxtAnotacoes.Text = TxtOfertaCorrigida.Text = "";
+        PainelChamada.Visibility = Visibility.Collapsed;
+        TbSemClasse.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>Só a oferta de quem está presente entra no total da classe.</summary>
+    private decimal TotalOferta() => _linhas.Where(l => l.Presente).Sum(l => l.Oferta);
+
+    // Chamado por cada linha quando o status ou a oferta muda.
+    private void AtualizarTotais()
+    {
+        TbPresentes.Text = $"{_linhas.Count(l => l.Status == StatusPresenca.Presente)} presentes";
+        TbAusentes.Text = $"{_linhas.Count(l => l.Status == StatusPresenca.Ausente)} ausentes";
+        var pendentes = _linhas.Count(l => l.Status == StatusPresenca.Pendente);
+        TbPendentes.Text = pendentes > 0 ? $"{pendentes} sem marcação" : "";
+        TbTotalOferta.Text = "Oferta: " + TotalOferta().ToString("C", PtBr);
+    }
+}
+
 
 // ─────────────────────────────────────────────────────────────────────────────
 //  ChamadaItemUI  –  linha de aluno com colorimetria reativa

@@ -25,6 +25,7 @@ public partial class MainShell : Window
     private static readonly List<NavItem> Menu = new()
     {
         new() { Icon = "✔", Label = "Chamada", Page = "Chamada" },
+        new() { Icon = "📖", Label = "Lições", Page = "Licoes" },
     };
 
     private readonly DispatcherTimer _autoRefresh = new();
@@ -72,6 +73,7 @@ public partial class MainShell : Window
         Page? destino = page switch
         {
             "Chamada" => new ChamadaPage(),
+            "Licoes" => new LicoesPage(),
             _ => null
         };
         if (destino == null) return;

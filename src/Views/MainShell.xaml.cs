@@ -25,6 +25,8 @@ public partial class MainShell : Window
     /// </summary>
     private static readonly List<NavItem> Menu = new()
     {
+        new() { Icon = "✔", Label = "Chamada", Page = "Chamada" },
+        new() { Icon = "📖", Label = "Lições", Page = "Licoes" },
         new() { Icon = "🎓", Label = "Alunos", Page = "Alunos" },
         new() { Icon = "🏫", Label = "Classes", Page = "Classes" },
         new() { Icon = "👤", Label = "Usuários", Page = "Usuarios" },
@@ -82,6 +84,8 @@ public partial class MainShell : Window
     {
         Page? destino = page switch
         {
+            "Chamada" => new ChamadaPage(),
+            "Licoes" => new LicoesPage(),
             "Alunos" => new AlunosPage(),
             "Classes" => new ClassesPage(),
             "Usuarios" => new ProfessoresPage(),

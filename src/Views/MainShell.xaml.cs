@@ -8,6 +8,7 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
+using EBD_Ixvito.Views.Pages;
 
 namespace EBD_Ixvito.Views;
 
@@ -23,6 +24,7 @@ public partial class MainShell : Window
     /// </summary>
     private static readonly List<NavItem> Menu = new()
     {
+        new NavItem { Icon = "🎓", Label = "Certificados", Page = "Certificados" },
     };
 
     private readonly DispatcherTimer _autoRefresh = new();
@@ -69,6 +71,7 @@ public partial class MainShell : Window
     {
         Page? destino = page switch
         {
+            "Certificados" => new CertificadosPage(),
             _ => null
         };
         if (destino == null) return;

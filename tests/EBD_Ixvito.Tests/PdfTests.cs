@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using EBD_Ixvito.Data;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
 using Xunit;
@@ -339,5 +340,38 @@ public class PdfTests
         Assert.DoesNotContain("Caixa Geral", texto);
         Assert.Contains("Conferido com os comprovantes.", texto);
         Assert.Contains("Nenhuma movimentação financeira registrada no período.", texto);
+    }
+
+    [Fact]
+    public void Certificados_saem_um_por_pagina_com_cada_variavel_trocada()
+    {
+        var modelo = CertificateService.ListTemplates().First(t => t.Name == "Modelo de conclusao");
+        modelo.Elements.Add(new CertificateElement { Text = "Entregue em {{ Data_Entrega }} por {{igreja_nome}}", X = 300, Y = 980, Width = 1000, Height = 40, FontSize = 22 });
+        var destinatarios = new[]
+        {
+            new CertificateRecipient { Nome = "Ana Lima", Classe = "Jovens" },
+            new CertificateRecipient { Nome = "Bruno Dias", Classe = "Adultos" },
+            new CertificateRecipient { Nome = "Carla Reis", Classe = "Jovens" }
+        };
+        // As the page builds them: the fields, the church, and the custom field under its token.
+        var variaveis = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["{{data_entrega}}"] = "30/03/2025", ["{{periodo}}"] = "1º Trimestre de 2025",
+            ["{{assinatura_1}}"] = "Pr. João Alves", ["{{assinatura_2}}"] = "Maria Souza", ["{{igreja_nome}}"] = "Igreja Central"
+        };
+        var pdf = Arquivo("Certificados.pdf");
+
+        CertificadoPdfService.Gerar(pdf, modelo, destinatarios, variaveis);
+
+        var paginas = Paginas(pdf).Select(p => Regex.Replace(p, @"\s+", " ")).ToArray();
+        Assert.Equal(3, paginas.Length);
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.Contains($"{destinatarios[i].Nome} concluiu a Escola Bíblica Dominical na classe {destinatarios[i].Classe}, no período 1º Trimestre de 2025.", paginas[i]);
+            Assert.Contains("Pr. João Alves", paginas[i]);
+            Assert.Contains("Maria Souza", paginas[i]);
+            Assert.Contains("Entregue em 30/03/2025 por Igreja Central", paginas[i]);
+            Assert.DoesNotContain("{{", paginas[i]);
+        }
     }
 }

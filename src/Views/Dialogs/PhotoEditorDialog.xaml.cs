@@ -33,7 +33,7 @@ public partial class PhotoEditorDialog : Window
         Loaded += (_, _) => Services.UiScaleService.Instance.ApplyDialog(this);
     }
 
-    private static BitmapSource LoadBitmap(string path)
+    internal static BitmapSource LoadBitmap(string path)
     {
         var bitmap = new BitmapImage();
         bitmap.BeginInit();

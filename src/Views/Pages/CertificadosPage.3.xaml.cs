@@ -74,7 +74,7 @@ namespace EBD_Ixvito.Views.Pages
             {
                 // If the image cannot be loaded, the swatch keeps its previous brush but still
                 // reads as an image.
-                try { SwatchBgColor.Background = new ImageBrush(LoadBitmap(_currentTemplate.BackgroundImage!)) { Stretch = Stretch.UniformToFill }; TbBgColorLabel.Text = "Imagem"; }
+                try { SwatchBgColor.Background = new ImageBrush(Dialogs.PhotoEditorDialog.LoadBitmap(_currentTemplate.BackgroundImage!)) { Stretch = Stretch.UniformToFill }; TbBgColorLabel.Text = "Imagem"; }
                 catch { TbBgColorLabel.Text = "Imagem"; }
                 BtnBgImage.IsChecked = true; BtnBgSolid.IsChecked = false; BtnBgGradient.IsChecked = false;
             }

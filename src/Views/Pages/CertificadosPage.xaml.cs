@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -17,6 +20,92 @@ namespace EBD_Ixvito.Views.Pages;
 
 public partial class CertificadosPage : Page
 {
+    private CertificateTemplate? _currentTemplate;
+    private CertificateElement? _selectedElement;
+    private List<CertificateElement> _selectedElements = new();
+    private readonly Stack<string> _undoStack = new();
+    private readonly Stack<string> _redoStack = new();
+    private string? _stableJson;
+    private bool _editPending;
+    private DispatcherTimer? _editTimer;
+    private string? _pendingDragSnapshot;
+    private string? _pendingResizeSnapshot;
+    private bool _updatingProps;
+    private double _zoom = 0.6;
+    private const double MinZoom = 0.2;
+    private const int MaxHistory = 50;
+    private IgrejaDto? _igreja;
+    private List<AlunoDto> _alunos = new();
+    private List<ClasseDto> _classes = new();
+    private readonly Dictionary<string, TextBox> _customVariableInputs = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ObservableCollection<string> _recipientPreview = new();
+    private static readonly Regex VariableRegex = CertificateService.VariableRegex;
+
+    public CertificadosPage()
+    {
+        InitializeComponent();
+        ListDestinatarios.ItemsSource = _recipientPreview;
+        SetCombo(PropAlign, ("Esquerda", "Left"), ("Centro", "Center"), ("Direita", "Right"));
+        LoadTemplates(null);
+        Loaded += async (_, _) => await CarregarDadosAsync();
+    }
+
+    /// <summary>
+    /// Classes e alunos (ativos) para os destinatários, e a igreja da sessão para as variáveis
+    /// {{igreja_*}}. As três consultas correm juntas.
+    /// </summary>
+    private async Task CarregarDadosAsync()
+    {
+        try
+        {
+            var igrejaId = SessionService.Instance.Usuario?.IgrejaId;
+            var tarefaClasses = ApiService.Instance.ListarClasses();
+            var tarefaAlunos = ApiService.Instance.ListarAlunos();
+            var tarefaIgreja = string.IsNullOrWhiteSpace(igrejaId) ? Task.FromResult<IgrejaResponse?>(null) : ApiService.Instance.ObterIgreja(igrejaId);
+            await Task.WhenAll(tarefaClasses, tarefaAlunos, tarefaIgreja);
+            _classes = tarefaClasses.Result?.Itens ?? new();
+            _alunos = tarefaAlunos.Result?.Itens ?? new();
+            _igreja = tarefaIgreja.Result?.Dados;
+            // The empty first entry means "none chosen": ComboValue gives "" for it.
+            SetCombo(CmbClasseDestino, new[] { ("Selecione a classe", "") }.Concat(_classes.OrderBy(c => c.Nome).Select(c => (c.Nome, c.Id))).ToArray());
+            SetCombo(CmbAlunoDestino, new[] { ("Selecione o aluno", "") }.Concat(_alunos.Select(a => (a.Nome, a.Id))).ToArray());
+            UpdateRecipientsPreview();
+        }
+        catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Certificados"); }
+    }
+
+    /// <summary>
+    /// Lists the templates of ModelsDir and selects the one at selectPath, if any.
+    /// </summary>
+    private void LoadTemplates(string? selectPath)
+    {
+        var modelos = CertificateService.ListTemplates()
+            .Select(t => new CertificateTemplateInfo(t.Name, t.Description, t.FilePath!, File.GetLastWriteTime(t.FilePath!), CertificateService.ThumbnailPath(t.FilePath!)))
+            .ToList();
+        ListModelos.ItemsSource = modelos;
+        ListModelos.SelectedItem = modelos.FirstOrDefault(m => m.Path == selectPath);
+    }
+
+    private void ModeloItem_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement item && item.DataContext is CertificateTemplateInfo info)
+            item.ContextMenu = BuildModeloContextMenu(info);
+    }
+
+    /// <summary>
+    /// Picking a template loads it for generation and shows the fields its tokens need. The
+    /// template already loaded from that file is kept, so a list reload after saving leaves the
+    /// designer's copy alone.
+    /// </summary>
+    private void ListModelos_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (ListModelos.SelectedItem is not CertificateTemplateInfo info || info.Path == _currentTemplate?.FilePath) return;
+        _currentTemplate = CertificateService.LoadTemplate(info.Path);
+        TbModeloSelecionado.Text = $"Modelo: {info.Name}";
+        ConfigureRequiredVariableFields();
+        UpdateRecipientsPreview();
+    }
+
     private ContextMenu BuildModeloContextMenu(CertificateTemplateInfo info)
     {
         var menu = new ContextMenu { MinWidth = 190 };
@@ -143,6 +232,38 @@ public partial class CertificadosPage : Page
     }
 
     private void BtnVoltar_Click(object sender, RoutedEventArgs e) => ShowHome();
+
+    private void ShowHome()
+    {
+        DesignerPanel.Visibility = Visibility.Collapsed;
+        HomePanel.Visibility = Visibility.Visible;
+        // The template may have gained or lost tokens in the designer.
+        ConfigureRequiredVariableFields();
+        UpdateRecipientsPreview();
+    }
+
+    private void ShowDesigner()
+    {
+        HomePanel.Visibility = Visibility.Collapsed;
+        DesignerPanel.Visibility = Visibility.Visible;
+        InitUndoTracking();
+        RenderDesigner();
+        UpdateLayersPanel();
+        UpdateBackgroundSwatch();
+    }
+
+    private void BtnSalvarModelo_Click(object sender, RoutedEventArgs e)
+    {
+        if (_currentTemplate == null) return;
+        try
+        {
+            var path = _currentTemplate.FilePath ?? Path.Combine(CertificateService.ModelsDir, SafeName(_currentTemplate.Name) + ".ebdcert.json");
+            CertificateService.SaveTemplate(_currentTemplate, path);
+            LoadTemplates(path);
+            EbdDialog.ShowSuccess("Modelo salvo.", "Certificados");
+        }
+        catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Certificados"); }
+    }
 
     private void Destino_Changed(object sender, RoutedEventArgs e)
     {
@@ -461,5 +582,42 @@ public partial class CertificadosPage : Page
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// One PDF with a page per recipient, every token replaced, opened once written.
+    /// </summary>
+    private void BtnGerarCertificados_Click(object sender, RoutedEventArgs e)
+    {
+        if (_currentTemplate == null && !LoadSelectedTemplate()) return;
+        if (!ValidateGenerationInputs(out var customVariables)) return;
+        var recipients = BuildRecipients();
+        if (recipients.Count == 0)
+        {
+            EbdDialog.ShowWarning("Nenhum destinatário para gerar.", "Certificados");
+            return;
+        }
+
+        var dialog = new SaveFileDialog { Filter = "PDF (*.pdf)|*.pdf", FileName = $"Certificados - {SafeName(_currentTemplate!.Name)}.pdf" };
+        if (dialog.ShowDialog() != true) return;
+
+        // The recipient's own tokens ({{nome_aluno}}, {{classe}}, {{professor}}) are added per page.
+        var variables = new Dictionary<string, string>(customVariables, StringComparer.OrdinalIgnoreCase)
+        {
+            ["{{periodo}}"] = TxtPeriodo.Text.Trim(),
+            ["{{assinatura_1}}"] = TxtAssinatura1.Text.Trim(),
+            ["{{assinatura_2}}"] = TxtAssinatura2.Text.Trim(),
+            ["{{igreja_nome}}"] = _igreja?.Nome ?? "",
+            ["{{igreja_endereco}}"] = string.Join(", ", new[] { _igreja?.Endereco, _igreja?.Numero, _igreja?.Complemento, _igreja?.Bairro, _igreja?.Cidade, _igreja?.Estado }
+                .Where(p => !string.IsNullOrWhiteSpace(p))),
+            ["{{igreja_telefone}}"] = _igreja?.Telefone ?? "",
+            ["{{igreja_email}}"] = _igreja?.Email ?? ""
+        };
+        try
+        {
+            CertificadoPdfService.Gerar(dialog.FileName, _currentTemplate, recipients, variables);
+            Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
+        }
+        catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Certificados"); }
     }
 }

@@ -34,6 +34,7 @@ public partial class MainShell : Window
         new() { Icon = "✉", Label = "Mensagens", Page = "Mensagens" },
         new() { Icon = "📊", Label = "Relatórios", Page = "Relatorios" },
         new() { Icon = "💰", Label = "Tesouraria", Page = "Tesouraria" },
+        new() { Icon = "📜", Label = "Certificados", Page = "Certificados" },
         new() { Icon = "⚙", Label = "Configurações", Page = "Configuracoes" },
     };
 
@@ -93,6 +94,7 @@ public partial class MainShell : Window
             "Mensagens" => new MensagensPage(),
             "Relatorios" => new RelatoriosPage(),
             "Tesouraria" => new TesourariaPage(),
+            "Certificados" => new CertificadosPage(),
             "Configuracoes" => new ConfiguracoesPage(),
             _ => null
         };

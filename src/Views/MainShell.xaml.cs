@@ -25,6 +25,7 @@ public partial class MainShell : Window
     /// </summary>
     private static readonly List<NavItem> Menu = new()
     {
+        new() { Icon = "🏠", Label = "Dashboard", Page = "Dashboard" },
         new() { Icon = "🎓", Label = "Alunos", Page = "Alunos" },
         new() { Icon = "🏫", Label = "Classes", Page = "Classes" },
         new() { Icon = "👤", Label = "Usuários", Page = "Usuarios" },
@@ -82,6 +83,7 @@ public partial class MainShell : Window
     {
         Page? destino = page switch
         {
+            "Dashboard" => new DashboardPage(),
             "Alunos" => new AlunosPage(),
             "Classes" => new ClassesPage(),
             "Usuarios" => new ProfessoresPage(),

@@ -113,6 +113,26 @@ public class CadastrosTests
         Assert.Equal(["CRIAR", "CRIAR", "EDITAR", "EXCLUIR", "EDITAR"], (await Api.ListarHistorico(entidade: "alunos", ordem: "asc"))!.Dados!.Historico.Select(h => h.Acao));
     }
 
+    /// <summary>The dashboard's birthday tile takes the students with AniversarioHoje or
+    /// AniversarioNaSemana: today and the next seven days, never next year's.</summary>
+    [Fact]
+    public async Task Aniversariantes_da_semana_sao_os_de_hoje_ate_sete_dias_a_frente()
+    {
+        var (email, senha) = Ambiente.NovaIgreja();
+        await Ambiente.Entrar(email, senha);
+        var classe = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "A", FaixaEtariaId = (await Faixas()).First().Id }))!.Id!;
+        var hoje = DateTime.Today;
+        foreach (var dias in new[] { -1, 0, 3, 7, 8 })
+            await Api.CriarAluno(new AlunoCreateRequest { Nome = $"{dias}", ClasseId = classe, DataNascimento = hoje.AddDays(dias).AddYears(-12).ToString("yyyy-MM-dd") });
+
+        var alunos = (await Api.ListarAlunos())!.Itens.ToDictionary(a => a.Nome);
+        Assert.Equal([false, true, false, false, false], new[] { "-1", "0", "3", "7", "8" }.Select(n => alunos[n].AniversarioHoje));
+        Assert.False(alunos["-1"].AniversarioNaSemana);
+        Assert.False(alunos["8"].AniversarioNaSemana);
+        foreach (var dias in new[] { 3, 7 })
+            Assert.Equal(hoje.AddDays(dias).Year == hoje.Year, alunos[$"{dias}"].AniversarioNaSemana);
+    }
+
     [Fact]
     public async Task Foto_do_aluno_enviada_pela_rota_e_pela_rota_reserva_e_servida_e_removida()
     {

@@ -25,6 +25,7 @@ public partial class MainShell : Window
     /// </summary>
     private static readonly List<NavItem> Menu = new()
     {
+        new() { Icon = "🏠", Label = "Dashboard", Page = "Dashboard" },
         new() { Icon = "✔", Label = "Chamada", Page = "Chamada" },
         new() { Icon = "📖", Label = "Lições", Page = "Licoes" },
         new() { Icon = "🎓", Label = "Alunos", Page = "Alunos" },
@@ -85,6 +86,7 @@ public partial class MainShell : Window
     {
         Page? destino = page switch
         {
+            "Dashboard" => new DashboardPage(),
             "Chamada" => new ChamadaPage(),
             "Licoes" => new LicoesPage(),
             "Alunos" => new AlunosPage(),

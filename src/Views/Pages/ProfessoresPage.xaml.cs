@@ -663,8 +663,14 @@ namespace EBD_Ixvito.Views.Pages
                 // user, only the pending local file is dropped.
                 if (_selecionado != null && EbdDialog.Confirm("Remover a foto deste usuário?", "Remover foto", "Remover", "Cancelar"))
                 {
-                    if (_selecionado.Id == SessionService.Instance.Usuario?.Id)
+                    if (SessionService.Instance.Usuario is { } eu && _selecionado.Id == eu.Id)
+                    {
                         await ApiService.Instance.RemoverMinhaFoto();
+                        // The session's photo would fill the gap in the reloaded list, and the shell
+                        // shows it: it is cleared as the server's is.
+                        eu.FotoPerfil = eu.FotoPerfilUrl = null;
+                        SessionService.Instance.SalvarUsuario(eu);
+                    }
                     else
                         await ApiService.Instance.RemoverFotoUsuario(_selecionado.Id);
                     // This clears the cached URL on the selected item, so the form does not show

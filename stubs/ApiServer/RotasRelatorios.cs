@@ -54,6 +54,7 @@ public static class RotasRelatorios
             ["usuario_id"] = p.UsuarioId, ["criado_em"] = Loja.Agora()
         };
         Loja.Tabela("relatorios").Add(r);
+        RotasHistorico.Registrar(p, "chamadas", "CRIAR", $"Chamada da classe {c["nome"]} enviada.");
         return Ok(new { status = "sucesso", relatorio_id = (string)r["id"]!, licao_id = licaoId, mensagem = "Chamada enviada." });
     }
 

@@ -44,7 +44,10 @@ namespace EBD_Ixvito.Views.Pages
             int maxAlunos = Math.Max(1, classes.Select((AnalyticsClasseStatsDto c) => c.TotalAlunos).DefaultIfEmpty(1).Max());
             // The colour fraction is TotalAlunos / maxAlunos, which runs from 0 to 1. For example,
             // with a largest class of 40, a class of 10 gets 0.25 of the way from blue to green.
-            AddHorizontalBarChart(classes.OrderByDescending((AnalyticsClasseStatsDto c) => c.TotalAlunos).Select((AnalyticsClasseStatsDto c, int i) => new ValueTuple<string, double, Brush>(c.ClasseNome, c.TotalAlunos, (Brush)new BrushConverter().ConvertFromString(Lerp("#3157D5", "#16A34A", (double)c.TotalAlunos / (double)maxAlunos))!)).ToList(), 210.0);
+            // The chart reads its values as percentages (0–100), so each bar is the class's share of
+            // all enrolled students rather than the raw count.
+            int totalAlunos = Math.Max(1, classes.Sum((AnalyticsClasseStatsDto c) => c.TotalAlunos));
+            AddHorizontalBarChart(classes.OrderByDescending((AnalyticsClasseStatsDto c) => c.TotalAlunos).Select((AnalyticsClasseStatsDto c, int i) => new ValueTuple<string, double, Brush>(c.ClasseNome, c.TotalAlunos * 100.0 / totalAlunos, (Brush)new BrushConverter().ConvertFromString(Lerp("#3157D5", "#16A34A", (double)c.TotalAlunos / (double)maxAlunos))!)).ToList(), 210.0);
             // Classes without a frequency are skipped here. If none has one, the card is not shown
             // at all.
             AnalyticsClasseStatsDto? analyticsClasseStatsDto = classes.Where((AnalyticsClasseStatsDto c) => c.FrequenciaMedia.HasValue).OrderBy((AnalyticsClasseStatsDto c) => c.FrequenciaMedia).FirstOrDefault();

@@ -117,7 +117,10 @@ public partial class MainShell : Window
     {
         // O menu é a navegação: sem histórico, as páginas deixadas não ficam na memória.
         while (MainFrame.CanGoBack) MainFrame.RemoveBackEntry();
-        if (UiScaleService.Instance.IsZoomed && e.Content is DependencyObject pagina)
+        // O Frame não deixa a página herdar a fonte da janela: a escala entra pela raiz da página.
+        if (e.Content is not FrameworkElement pagina) return;
+        UiScaleService.Instance.ApplyRoot(pagina);
+        if (UiScaleService.Instance.IsZoomed)
             Dispatcher.BeginInvoke(() => UiScaleService.Instance.ScaleTree(pagina), DispatcherPriority.Loaded);
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Windows.Threading;
@@ -117,8 +118,11 @@ public partial class MainShell : Window
     {
         // O menu é a navegação: sem histórico, as páginas deixadas não ficam na memória.
         while (MainFrame.CanGoBack) MainFrame.RemoveBackEntry();
-        // O Frame não deixa a página herdar a fonte da janela: a escala entra pela raiz da página.
+        // O Frame não deixa a página herdar fonte e cor de texto da janela: entram pela raiz da
+        // página, como a escala.
         if (e.Content is not FrameworkElement pagina) return;
+        pagina.SetResourceReference(TextElement.ForegroundProperty, "TextBrush");
+        pagina.SetResourceReference(TextElement.FontFamilyProperty, "AppFontFamily");
         UiScaleService.Instance.ApplyRoot(pagina);
         if (UiScaleService.Instance.IsZoomed)
             Dispatcher.BeginInvoke(() => UiScaleService.Instance.ScaleTree(pagina), DispatcherPriority.Loaded);

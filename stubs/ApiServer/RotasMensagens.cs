@@ -62,7 +62,7 @@ public static class RotasMensagens
         if (string.IsNullOrWhiteSpace(p.Texto("titulo")) || string.IsNullOrWhiteSpace(p.Texto("corpo")))
             return Erro(400, "Informe o título e a mensagem.");
         var escolhidos = (p.Corpo["destinatarios"] as JsonArray ?? []).Select(d => d?.ToString()).ToHashSet();
-        var todos = p.Corpo["todos"] is JsonValue v && v.TryGetValue(out bool t) && t;
+        var todos = Campos.Bool(p.Corpo["todos"]);
         var destinatarios = Loja.Tabela("usuarios")
             .Where(u => (string?)u["igreja_id"] == p.IgrejaId && u["deletado_em"] == null && (string?)u["id"] != p.UsuarioId
                 && (todos || escolhidos.Contains((string?)u["id"])))

@@ -47,7 +47,7 @@ public sealed class Pedido
     public int? QInt(string chave) => int.TryParse(Q(chave), out var n) ? n : null;
 
     /// <summary>A body field as text, null when absent.</summary>
-    public string? Texto(string campo) => Corpo[campo] is JsonValue v ? v.ToString() : null;
+    public string? Texto(string campo) => Campos.Txt(Corpo[campo]);
 
     /// <summary>Absolute address of a stored file, on the address the client used.</summary>
     public string? Url(string? caminho) => string.IsNullOrEmpty(caminho) ? null : BaseUrl + caminho;

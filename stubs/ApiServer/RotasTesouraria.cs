@@ -99,7 +99,8 @@ public static class RotasTesouraria
         var doPeriodo = movs.Where(m => Dia(m) >= inicio && Dia(m) <= fim).OrderBy(Dia).ToList();
         var operacionais = doPeriodo.Where(m => !Transferencia(m)).ToList();
         var (entradas, saidas) = (Soma(operacionais, "ENTRADA"), Soma(operacionais, "SAIDA"));
-        var saldoFinal = contas.Sum(c => Saldo(c, movs, fim));
+        var saldos = contas.ToDictionary(c => c, c => Saldo(c, movs, fim));
+        var saldoFinal = saldos.Values.Sum();
         return Ok(new
         {
             status = "sucesso",
@@ -116,7 +117,7 @@ public static class RotasTesouraria
                 contas = contas.OrderByDescending(c => Campos.Bool(c["padrao"])).ThenBy(c => (string?)c["nome"]).Select(c =>
                 {
                     var visto = (JsonObject)c.DeepClone();
-                    visto["saldo_atual"] = Saldo(c, movs, fim);
+                    visto["saldo_atual"] = saldos[c];
                     return visto;
                 }).ToList(),
                 movimentacoes = doPeriodo.Select(m => Visto(p, m)).ToList(),

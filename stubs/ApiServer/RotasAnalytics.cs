@@ -165,9 +165,10 @@ public static class RotasAnalytics
         });
     }
 
-    /// <summary>Per class, the students who missed half or more of the roll calls they took part in.</summary>
-    [Rota("GET", "analytics/alunos-faltosos")]
-    static Resposta AlunosFaltosos(Pedido p)
+    /// <summary>Per active class, its students as <paramref name="aluno"/> reads them from their
+    /// rows of the quarter, kept and ordered by <paramref name="escolha"/>; classes left without
+    /// students are left out.</summary>
+    static Resposta PorClasse<T>(Pedido p, Func<JsonObject, JsonObject, List<Linha>, T> aluno, Func<IEnumerable<T>, IEnumerable<T>> escolha)
     {
         var t = DoPedido(p);
         return Ok(new
@@ -176,86 +177,61 @@ public static class RotasAnalytics
             dados = RotasClasses.Ativas(p.IgrejaId).Select(c => new
             {
                 classe_id = (string?)c["id"], classe_nome = (string?)c["nome"],
-                alunos = RotasAlunos.Ativos(c).Select(a =>
-                {
-                    var linhas = t.DoAluno(a);
-                    var faltas = linhas.Count(x => !x.Presente);
-                    return new
-                    {
-                        id = (string?)a["id"], nome = (string?)a["nome"], total_chamadas = linhas.Count,
-                        total_presencas = linhas.Count - faltas, total_faltas = faltas, pct_faltas = Campos.Pct(faltas, linhas.Count)
-                    };
-                }).Where(a => a.total_chamadas > 0 && a.pct_faltas >= 50).OrderByDescending(a => a.pct_faltas).ToList()
+                alunos = escolha(RotasAlunos.Ativos(c).Select(a => aluno(c, a, t.DoAluno(a)))).ToList()
             }).Where(c => c.alunos.Count > 0).ToList()
         });
     }
 
+    /// <summary>Per class, the students who missed half or more of the roll calls they took part in.</summary>
+    [Rota("GET", "analytics/alunos-faltosos")]
+    static Resposta AlunosFaltosos(Pedido p) => PorClasse(p, (c, a, linhas) =>
+    {
+        var faltas = linhas.Count(x => !x.Presente);
+        return new
+        {
+            id = (string?)a["id"], nome = (string?)a["nome"], total_chamadas = linhas.Count,
+            total_presencas = linhas.Count - faltas, total_faltas = faltas, pct_faltas = Campos.Pct(faltas, linhas.Count)
+        };
+    }, alunos => alunos.Where(a => a.total_chamadas > 0 && a.pct_faltas >= 50).OrderByDescending(a => a.pct_faltas));
+
     /// <summary>Per class, the students with 2 (MEDIO) or 3 and more (ALTO) absences in a row.</summary>
     [Rota("GET", "analytics/risco-evasao")]
-    static Resposta RiscoEvasao(Pedido p)
+    static Resposta RiscoEvasao(Pedido p) => PorClasse(p, (c, a, linhas) =>
     {
-        var t = DoPedido(p);
-        return Ok(new
+        var seguidas = FaltasConsecutivas(linhas);
+        return new
         {
-            status = "sucesso",
-            dados = RotasClasses.Ativas(p.IgrejaId).Select(c => new
-            {
-                classe_id = (string?)c["id"], classe_nome = (string?)c["nome"],
-                alunos = RotasAlunos.Ativos(c).Select(a =>
-                {
-                    var linhas = t.DoAluno(a);
-                    var seguidas = FaltasConsecutivas(linhas);
-                    return new
-                    {
-                        id = (string?)a["id"], nome = (string?)a["nome"], classe_id = (string?)c["id"], classe_nome = (string?)c["nome"],
-                        telefone = (string?)a["telefone"], faltas_consecutivas = seguidas,
-                        pct_frequencia = Trimestre.Freq(linhas) ?? 0, nivel_risco = seguidas >= 3 ? "ALTO" : "MEDIO"
-                    };
-                }).Where(a => a.faltas_consecutivas >= 2).OrderByDescending(a => a.faltas_consecutivas).ToList()
-            }).Where(c => c.alunos.Count > 0).ToList()
-        });
-    }
+            id = (string?)a["id"], nome = (string?)a["nome"], classe_id = (string?)c["id"], classe_nome = (string?)c["nome"],
+            telefone = (string?)a["telefone"], faltas_consecutivas = seguidas,
+            pct_frequencia = Trimestre.Freq(linhas) ?? 0, nivel_risco = seguidas >= 3 ? "ALTO" : "MEDIO"
+        };
+    }, alunos => alunos.Where(a => a.faltas_consecutivas >= 2).OrderByDescending(a => a.faltas_consecutivas));
 
     /// <summary>Score = frequência × 0,7 + constância × 0,3; constância = share of consecutive
     /// roll calls in which the student was present in both (one roll call: present or not).</summary>
     [Rota("GET", "analytics/engagement")]
-    static Resposta Engajamento(Pedido p)
+    static Resposta Engajamento(Pedido p) => PorClasse(p, (c, a, linhas) =>
     {
-        var t = DoPedido(p);
-        return Ok(new
-        {
-            status = "sucesso",
-            dados = RotasClasses.Ativas(p.IgrejaId).Select(c => new
-            {
-                classe_id = (string?)c["id"], classe_nome = (string?)c["nome"],
-                alunos = RotasAlunos.Ativos(c).Select(a =>
-                {
-                    var linhas = t.DoAluno(a);
-                    var frequencia = Trimestre.Freq(linhas) ?? 0;
-                    var constancia = linhas.Count < 2 ? frequencia
-                        : Campos.Pct(linhas.Zip(linhas.Skip(1)).Count(x => x.First.Presente && x.Second.Presente), linhas.Count - 1);
-                    return new
-                    {
-                        id = (string?)a["id"], nome = (string?)a["nome"], score = frequencia * 0.7 + constancia * 0.3, frequencia, constancia
-                    };
-                }).OrderByDescending(a => a.score).ToList()
-            }).Where(c => c.alunos.Count > 0).ToList()
-        });
-    }
+        var frequencia = Trimestre.Freq(linhas) ?? 0;
+        var constancia = linhas.Count < 2 ? frequencia
+            : Campos.Pct(linhas.Zip(linhas.Skip(1)).Count(x => x.First.Presente && x.Second.Presente), linhas.Count - 1);
+        return new { id = (string?)a["id"], nome = (string?)a["nome"], score = frequencia * 0.7 + constancia * 0.3, frequencia, constancia };
+    }, alunos => alunos.OrderByDescending(a => a.score));
 
     [Rota("GET", "analytics/resumo")]
     static Resposta Resumo(Pedido p)
     {
         var t = Atual(p);
         var media = t.Media();
-        var freqs = RotasClasses.Ativas(p.IgrejaId).Select(t.DaClasse).OfType<double>().ToList();
+        var classes = RotasClasses.Ativas(p.IgrejaId);
+        var freqs = classes.Select(t.DaClasse).OfType<double>().ToList();
         var mediaClasses = freqs.Count > 0 ? freqs.Average() : 0;
         return Ok(new
         {
             status = "sucesso",
             dados = new
             {
-                total_alunos = Alunos(p.IgrejaId).Count, total_classes = RotasClasses.Ativas(p.IgrejaId).Count,
+                total_alunos = Alunos(p.IgrejaId).Count, total_classes = classes.Count,
                 total_professores = Professores(p.IgrejaId).Count, total_licoes_trimestre = t.Licoes.Count,
                 media_frequencia = media ?? 0, total_ofertas = t.Ofertas(),
                 crescimento_vs_trim_anterior = Crescimento(media, t.Anterior(p.IgrejaId).Media()),
@@ -273,9 +249,9 @@ public static class RotasAnalytics
         var t = Atual(p);
         var media = t.Media();
         var anterior = t.Anterior(p.IgrejaId).Media();
-        var alunos = Alunos(p.IgrejaId);
+        var doAluno = Alunos(p.IgrejaId).Select(t.DoAluno).ToList();
         var freq = media ?? 0;
-        var retencao = Campos.Pct(alunos.Count(a => t.DoAluno(a).Any(x => x.Presente)), alunos.Count);
+        var retencao = Campos.Pct(doAluno.Count(l => l.Any(x => x.Presente)), doAluno.Count);
         var momentum = media == null || anterior == null ? 50 : Math.Clamp(50 + media.Value - anterior.Value, 0, 100);
         var score = freq * 0.5 + retencao * 0.3 + momentum * 0.2;
 
@@ -284,9 +260,9 @@ public static class RotasAnalytics
         var mediaClasses = classes.Count > 0 ? classes.Average(c => c.Freq!.Value) : 0;
         foreach (var c in classes.Where(c => c.Freq < mediaClasses))
             acoes.Add($"Acompanhar a classe {c.Nome}: frequência de {c.Freq:F0}% abaixo da média das classes ({mediaClasses:F0}%).");
-        if (alunos.Count(a => FaltasConsecutivas(t.DoAluno(a)) >= 2) is > 0 and var emRisco)
+        if (doAluno.Count(l => FaltasConsecutivas(l) >= 2) is > 0 and var emRisco)
             acoes.Add($"Entrar em contato com {emRisco} aluno(s) com faltas consecutivas.");
-        if (alunos.Count(a => !t.DoAluno(a).Any(x => x.Presente)) is > 0 and var ausentes)
+        if (doAluno.Count(l => !l.Any(x => x.Presente)) is > 0 and var ausentes)
             acoes.Add($"{ausentes} aluno(s) matriculado(s) ainda sem presença neste trimestre.");
 
         return Ok(new

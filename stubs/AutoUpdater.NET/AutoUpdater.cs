@@ -1,9 +1,10 @@
 // Stand-in for the AutoUpdater.NET package (namespace AutoUpdaterDotNET), which no registry here
 // serves: only the members src/Services/UpdateService.cs uses. Start downloads the XML feed at the
 // URL (<item><version/><url/><changelog/></item>), compares its version with the running
-// program's and raises CheckForUpdateEvent; ShowUpdateForm offers the download. The reminder,
-// skip and elevation settings are kept as set, but this form only asks "download now or later"
-// and stores no reminder.
+// program's and raises CheckForUpdateEvent before it returns (the program checks synchronously
+// and handles the event itself); ShowUpdateForm offers the download. The reminder, skip,
+// elevation, error-report and Synchronous settings are kept as set, but this form only asks
+// "download now or later" and stores no reminder.
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -38,25 +39,16 @@ public static class AutoUpdater
     public static bool RunUpdateAsAdmin { get; set; } = true;
     public static bool ReportErrors { get; set; }
     public static string AppTitle { get; set; } = Assembly.GetEntryAssembly()?.GetName().Name ?? "";
-    /// <summary>true: Start returns only after the event was raised, on the caller's thread.</summary>
     public static bool Synchronous { get; set; }
 
     public static event CheckForUpdateEventHandler? CheckForUpdateEvent;
 
     public static void Start(string appCast)
     {
-        var contexto = SynchronizationContext.Current;
-        // The download runs on the thread pool, so a synchronous wait on the UI thread cannot
-        // deadlock on its own continuation.
-        var verificacao = Task.Run(() => Verificar(appCast));
-        if (Synchronous)
-            Avisar(verificacao.GetAwaiter().GetResult());
-        else
-            verificacao.ContinueWith(t =>
-            {
-                if (contexto != null) contexto.Post(_ => Avisar(t.Result), null);
-                else Avisar(t.Result);
-            });
+        // The download runs on the thread pool, so the wait on the UI thread cannot deadlock on
+        // its own continuation.
+        var args = Task.Run(() => Verificar(appCast)).GetAwaiter().GetResult();
+        CheckForUpdateEvent?.Invoke(args);
     }
 
     private static async Task<UpdateInfoEventArgs> Verificar(string appCast)
@@ -81,18 +73,6 @@ public static class AutoUpdater
         }
         return args;
     }
-
-    private static void Avisar(UpdateInfoEventArgs args)
-    {
-        if (CheckForUpdateEvent != null)
-            CheckForUpdateEvent(args);
-        else if (args.IsUpdateAvailable)
-            ShowUpdateForm(args);
-        else if (args.Error != null && ReportErrors)
-            MostrarErro(args.Error);
-    }
-
-    private static void MostrarErro(Exception erro) => System.Windows.MessageBox.Show(erro.Message, AppTitle);
 
     /// <summary>Shows the offered and installed versions and, on "Sim", opens the download.</summary>
     public static void ShowUpdateForm(UpdateInfoEventArgs args)

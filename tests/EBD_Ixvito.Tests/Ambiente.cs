@@ -45,6 +45,14 @@ public static class Ambiente
         return r.Usuario!;
     }
 
+    /// <summary>Creates a user as ProfessoresPage does and answers his id and e-mail.</summary>
+    public static async Task<(string Id, string Email)> CriarUsuario(string nome)
+    {
+        var email = $"{nome.ToLowerInvariant()}-{Guid.NewGuid():N}@teste.local";
+        var r = await Services.ApiService.Instance.CriarUsuario(new Models.UsuarioCreateRequest { Nome = nome, Email = email, Senha = "senha-u", Perfil = "PROFESSOR" });
+        return (r!.Id!, email);
+    }
+
     /// <summary>Runs the call and answers the code that the server printed meanwhile instead of
     /// e-mailing it.</summary>
     public static async Task<string> CodigoImpresso(Func<Task> chamada)

@@ -1,6 +1,4 @@
 using System.Reflection;
-using System.Text.Json.Nodes;
-using ApiServer;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
 using Xunit;
@@ -10,18 +8,6 @@ namespace EBD_Ixvito.Tests;
 public class CadastrosTests
 {
     private static ApiService Api => ApiService.Instance;
-
-    /// <summary>A teacher of the church, put in the store as the users' routes would.</summary>
-    internal static string NovoProfessor(string igrejaId, string nome)
-    {
-        var id = Loja.NovoId();
-        lock (Loja.Trava)
-            Loja.Tabela("usuarios").Add(new JsonObject
-            {
-                ["id"] = id, ["nome"] = nome, ["email"] = $"{id}@teste.local", ["perfil"] = "PROFESSOR", ["igreja_id"] = igrejaId
-            });
-        return id;
-    }
 
     private static async Task<List<FaixaEtariaDto>> Faixas() => (await Api.ListarFaixasEtarias())!.Itens;
 
@@ -67,9 +53,9 @@ public class CadastrosTests
     public async Task Classe_criada_traz_faixa_e_professor_editada_perde_o_professor_e_desativada_sai_da_lista()
     {
         var (email, senha) = Ambiente.NovaIgreja();
-        var admin = await Ambiente.Entrar(email, senha);
+        await Ambiente.Entrar(email, senha);
         var jovens = (await Faixas()).Single(f => f.Nome == "Jovens");
-        var professor = NovoProfessor(admin.IgrejaId, "Paulo");
+        var (professor, _) = await Ambiente.CriarUsuario("Paulo");
 
         var id = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "Jovens A", FaixaEtariaId = jovens.Id, ProfessorId = professor }))!.Id!;
         var classe = (await Api.ListarClasses())!.Itens.Single();

@@ -13,7 +13,7 @@ public class HistoricoTests
     {
         var (email, senha) = Ambiente.NovaIgreja();
         var admin = await Ambiente.Entrar(email, senha);
-        var (id, emailU) = await UsuariosTests.CriarUsuario("Marta");
+        var (id, emailU) = await Ambiente.CriarUsuario("Marta");
         await Api.AtualizarUsuario(id, new UsuarioUpdateRequest { Nome = "Marta Lima", Email = emailU, Perfil = "PROFESSOR" });
         await Api.ExcluirUsuario(id);
         var hoje = DateTime.Today;

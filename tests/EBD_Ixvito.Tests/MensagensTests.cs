@@ -13,8 +13,8 @@ public class MensagensTests
     {
         var (email, senha) = Ambiente.NovaIgreja();
         await Ambiente.Entrar(email, senha);
-        var (liaId, emailLia) = await UsuariosTests.CriarUsuario("Lia");
-        var (_, emailRui) = await UsuariosTests.CriarUsuario("Rui");
+        var (liaId, emailLia) = await Ambiente.CriarUsuario("Lia");
+        var (_, emailRui) = await Ambiente.CriarUsuario("Rui");
         await Api.EnviarMensagem(new MensagemCreateRequest { Titulo = "Reunião", Corpo = "Sábado às 9h", Destinatarios = [liaId] });
         await Api.EnviarMensagem(new MensagemCreateRequest { Titulo = "Aviso geral", Corpo = "Para todos", Todos = true });
 
@@ -44,7 +44,7 @@ public class MensagensTests
     {
         var (email, senha) = Ambiente.NovaIgreja();
         await Ambiente.Entrar(email, senha);
-        var (_, emailLia) = await UsuariosTests.CriarUsuario("Lia");
+        var (_, emailLia) = await Ambiente.CriarUsuario("Lia");
         await Api.EnviarMensagem(new MensagemCreateRequest { Titulo = "Um", Corpo = "1", Todos = true });
         await Api.EnviarMensagem(new MensagemCreateRequest { Titulo = "Dois", Corpo = "2", Todos = true });
         await Ambiente.Entrar(emailLia, "senha-u");

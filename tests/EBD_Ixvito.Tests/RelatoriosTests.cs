@@ -16,9 +16,9 @@ public class RelatoriosTests
         public static async Task<Cenario> Montar()
         {
             var (email, senha) = Ambiente.NovaIgreja();
-            var admin = await Ambiente.Entrar(email, senha);
+            await Ambiente.Entrar(email, senha);
             var faixas = (await Api.ListarFaixasEtarias())!.Itens;
-            var professor = CadastrosTests.NovoProfessor(admin.IgrejaId, "Paulo");
+            var (professor, _) = await Ambiente.CriarUsuario("Paulo");
             var a = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "Adultos A", FaixaEtariaId = faixas.Single(f => f.Nome == "Adultos").Id, ProfessorId = professor }))!.Id!;
             var b = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "Jovens B", FaixaEtariaId = faixas.Single(f => f.Nome == "Jovens").Id }))!.Id!;
             var alunos = new List<string>();

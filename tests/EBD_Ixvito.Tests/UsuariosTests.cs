@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using ApiServer;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
@@ -10,14 +9,6 @@ public class UsuariosTests
 {
     private static ApiService Api => ApiService.Instance;
 
-    /// <summary>Creates a user as ProfessoresPage does and answers his id and e-mail.</summary>
-    internal static async Task<(string Id, string Email)> CriarUsuario(string nome, string perfil = "PROFESSOR")
-    {
-        var email = $"{nome.ToLowerInvariant()}-{Guid.NewGuid():N}@teste.local";
-        var r = await Api.CriarUsuario(new UsuarioCreateRequest { Nome = nome, Email = email, Senha = "senha-u", Perfil = perfil });
-        return (r!.Id!, email);
-    }
-
     private static async Task<UsuarioDto?> Listado(string id, string status = "todos") =>
         (await Api.ListarUsuarios(status))!.Itens.SingleOrDefault(u => u.Id == id);
 
@@ -26,7 +17,7 @@ public class UsuariosTests
     {
         var (email, senha) = Ambiente.NovaIgreja();
         await Ambiente.Entrar(email, senha);
-        var (id, emailU) = await CriarUsuario("Paulo");
+        var (id, emailU) = await Ambiente.CriarUsuario("Paulo");
 
         await Api.AtualizarUsuario(id, new UsuarioUpdateRequest { Nome = "Paulo Silva", Email = emailU, Perfil = "SECRETARIO" });
         var editado = await Listado(id, "ativos");
@@ -46,11 +37,9 @@ public class UsuariosTests
     public async Task Professor_ligado_a_uma_classe_mostra_a_classe_ate_ser_desligado()
     {
         var (email, senha) = Ambiente.NovaIgreja();
-        var admin = await Ambiente.Entrar(email, senha);
-        var classe = new JsonObject { ["id"] = Loja.NovoId(), ["nome"] = "Jovens", ["igreja_id"] = admin.IgrejaId };
-        lock (Loja.Trava) Loja.Tabela("classes").Add(classe);
-        var classeId = (string)classe["id"]!;
-        var (id, emailU) = await CriarUsuario("Marcos");
+        await Ambiente.Entrar(email, senha);
+        var classeId = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "Jovens" }))!.Id!;
+        var (id, emailU) = await Ambiente.CriarUsuario("Marcos");
 
         await Api.AtualizarClassesDoUsuario(id, new UsuarioClassesUpdateRequest { ClassesIds = [classeId] });
         await Api.AtualizarUsuario(id, new UsuarioUpdateRequest { Nome = "Marcos", Email = emailU, Perfil = "PROFESSOR" });
@@ -69,7 +58,7 @@ public class UsuariosTests
     {
         var (email, senha) = Ambiente.NovaIgreja();
         await Ambiente.Entrar(email, senha);
-        var (id, _) = await CriarUsuario("Rita");
+        var (id, _) = await Ambiente.CriarUsuario("Rita");
         var foto = Path.Combine(Ambiente.Pasta, "rita.jpg");
         File.WriteAllBytes(foto, [0xFF, 0xD8, 0xFF, 9]);
 
@@ -86,7 +75,7 @@ public class UsuariosTests
     {
         var (email, senha) = Ambiente.NovaIgreja();
         await Ambiente.Entrar(email, senha);
-        var (id, _) = await CriarUsuario("Lucas");
+        var (id, _) = await Ambiente.CriarUsuario("Lucas");
 
         var criar = await Assert.ThrowsAsync<ApiException>(() => Api.CriarUsuario(new UsuarioCreateRequest
             { Nome = "Outro", Email = email.ToUpperInvariant(), Senha = "x" }));
@@ -101,7 +90,7 @@ public class UsuariosTests
     {
         var (emailB, senhaB) = Ambiente.NovaIgreja();
         var adminB = await Ambiente.Entrar(emailB, senhaB);
-        var (idB, emailU) = await CriarUsuario("Bia");
+        var (idB, emailU) = await Ambiente.CriarUsuario("Bia");
         var (email, senha) = Ambiente.NovaIgreja();
         await Ambiente.Entrar(email, senha);
 

@@ -135,8 +135,9 @@ public class RelatoriosTests
         var c = await Cenario.Montar();
         var licao = await NovaLicao(2);
 
-        Assert.Equal(["PENDENTE", "PENDENTE"], (await Api.BuscarStatusClasses(licao))!.Itens.Select(s => s.Status));
-        Assert.All((await Api.BuscarStatusClasses(licao))!.Itens, s => Assert.Null(s.RelatorioId));
+        var status = (await Api.BuscarStatusClasses(licao))!.Itens;
+        Assert.Equal(["PENDENTE", "PENDENTE"], status.Select(s => s.Status));
+        Assert.All(status, s => Assert.Null(s.RelatorioId));
         Assert.Equal("PENDENTE", (await Api.ListarLicoesStatus())!.Itens.Single(s => s.LicaoId == licao).Status);
         Assert.Empty((await Api.ObterRanking(licao))!.RankingGlobal);
 

@@ -16,9 +16,9 @@ public class RelatoriosTests
         public static async Task<Cenario> Montar()
         {
             var (email, senha) = Ambiente.NovaIgreja();
-            var admin = await Ambiente.Entrar(email, senha);
+            await Ambiente.Entrar(email, senha);
             var faixas = (await Api.ListarFaixasEtarias())!.Itens;
-            var professor = CadastrosTests.NovoProfessor(admin.IgrejaId, "Paulo");
+            var (professor, _) = await Ambiente.CriarUsuario("Paulo");
             var a = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "Adultos A", FaixaEtariaId = faixas.Single(f => f.Nome == "Adultos").Id, ProfessorId = professor }))!.Id!;
             var b = (await Api.CriarClasse(new ClasseCreateRequest { Nome = "Jovens B", FaixaEtariaId = faixas.Single(f => f.Nome == "Jovens").Id }))!.Id!;
             var alunos = new List<string>();
@@ -135,8 +135,9 @@ public class RelatoriosTests
         var c = await Cenario.Montar();
         var licao = await NovaLicao(2);
 
-        Assert.Equal(["PENDENTE", "PENDENTE"], (await Api.BuscarStatusClasses(licao))!.Itens.Select(s => s.Status));
-        Assert.All((await Api.BuscarStatusClasses(licao))!.Itens, s => Assert.Null(s.RelatorioId));
+        var status = (await Api.BuscarStatusClasses(licao))!.Itens;
+        Assert.Equal(["PENDENTE", "PENDENTE"], status.Select(s => s.Status));
+        Assert.All(status, s => Assert.Null(s.RelatorioId));
         Assert.Equal("PENDENTE", (await Api.ListarLicoesStatus())!.Itens.Single(s => s.LicaoId == licao).Status);
         Assert.Empty((await Api.ObterRanking(licao))!.RankingGlobal);
 

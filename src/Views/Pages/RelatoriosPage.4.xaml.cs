@@ -90,13 +90,6 @@ public partial class RelatoriosPage : Page, IRefreshable
             shell.NavigateToPage(page);
     }
 
-    /// <summary>
-    /// Returns 0 when nobody was counted, which avoids dividing by zero. For example, 18 present
-    /// and 6 absent give 18 * 100 / 24 = 75.
-    /// </summary>
-    private static double PercentualRelatorio(RelatorioGeralDto r) =>
-        (r.TotalPresentes + r.TotalAusentes) <= 0 ? 0d : r.TotalPresentes * 100.0 / (r.TotalPresentes + r.TotalAusentes);
-
     private void ApplyResumoPresenca(
         int presentes,
         int ausentes,

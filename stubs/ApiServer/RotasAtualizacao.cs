@@ -7,8 +7,8 @@ namespace ApiServer;
 public static class RotasAtualizacao
 {
     /// <summary>The version on offer: the one the program in this repository builds as, so the
-    /// client finds itself up to date. A test's own call may publish another.</summary>
-    public static string VersaoPublicada { get; set; } = "1.0.0.0";
+    /// client finds itself up to date.</summary>
+    const string VersaoPublicada = "1.0.0.0";
 
     [Rota("GET", "update", Publica = true)]
     static Resposta Feed(Pedido p) => new(200, new XElement("item",

@@ -6,13 +6,13 @@ namespace EBD_Ixvito.Services;
 /// <summary>
 /// Contador de mensagens não lidas do usuário logado, lido de <c>mensagens/nao-lidas</c>.
 /// O shell pede a contagem ao abrir e a cada atualização automática e mostra o selo; a página de
-/// Mensagens zera o contador ao abrir e ao ler uma mensagem.
+/// Mensagens relê a contagem ao abrir e ao ler uma mensagem.
 /// </summary>
 public sealed class NotificacaoService
 {
     public static NotificacaoService Instance { get; } = new();
 
-    /// <summary>Levantado com o número de não lidas sempre que ele é lido ou zerado.</summary>
+    /// <summary>Levantado com o número de não lidas sempre que ele é lido.</summary>
     public event Action<int>? ContadorAtualizado;
 
     private NotificacaoService() { }
@@ -24,5 +24,5 @@ public sealed class NotificacaoService
         ContadorAtualizado?.Invoke(resumo?.Dados?.NaoLidas ?? 0);
     }
 
-    public void ResetarContador() => ContadorAtualizado?.Invoke(0);
+    public Task ResetarContador() => AtualizarAsync();
 }

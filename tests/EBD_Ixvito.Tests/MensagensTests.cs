@@ -40,7 +40,7 @@ public class MensagensTests
     }
 
     [Fact]
-    public async Task Contador_do_shell_traz_as_nao_lidas_do_servidor_e_zera_ao_abrir_as_mensagens()
+    public async Task Contador_do_shell_traz_as_nao_lidas_do_servidor_e_a_rele_ao_ler_uma_mensagem()
     {
         var (email, senha) = Ambiente.NovaIgreja();
         await Ambiente.Entrar(email, senha);
@@ -55,11 +55,10 @@ public class MensagensTests
         try
         {
             await NotificacaoService.Instance.AtualizarAsync();
-            NotificacaoService.Instance.ResetarContador();
             await Api.MarcarMensagemLida((await Api.ListarMensagens())!.Dados.First().Id);
-            await NotificacaoService.Instance.AtualizarAsync();
+            await NotificacaoService.Instance.ResetarContador();
         }
         finally { NotificacaoService.Instance.ContadorAtualizado -= ouvir; }
-        Assert.Equal([2, 0, 1], contagens);
+        Assert.Equal([2, 1], contagens);
     }
 }

@@ -81,11 +81,15 @@ namespace EBD_Ixvito.Views.Pages
                 _sincronizandoFiltro = false;
 
                 // ComboBox do form: lista simples de classes
-                CmbClasse.ItemsSource = _classes;
+                // The open form keeps its class. The list is swapped with the handler off, so the
+                // swap doesn't clear Responsáveis.
+                var classeDoForm = (CmbClasse.SelectedItem as ClasseDto)?.Id;
                 // Removing the handler before adding it keeps it attached exactly once, however
                 // many times Carregar runs. The XAML already attaches it, and this pair doesn't
                 // stack a second subscription on top.
                 CmbClasse.SelectionChanged -= CmbClasse_SelectionChanged;
+                CmbClasse.ItemsSource = _classes;
+                CmbClasse.SelectedItem = _classes.FirstOrDefault(c => c.Id == classeDoForm);
                 CmbClasse.SelectionChanged += CmbClasse_SelectionChanged;
 
                 // Chips de classe (filtro por classe)
@@ -102,10 +106,8 @@ namespace EBD_Ixvito.Views.Pages
                 }));
                 ChipsClasses.ItemsSource = _chips;
 
-                // A reload always drops the class filter back to "all", matching the chips and
-                // combo reset above. The search text is kept and applied again.
-                _filtroClasseId = ""; // nenhum filtro por padrão
-                AplicarFiltro(resetPage: true);
+                // A reload keeps the class filter and the search text, and applies both again.
+                SelecionarClasseFiltro(_filtroClasseId, selecionarNoForm: false);
             }
             catch (System.Exception ex) { EbdDialog.ShowError(ex.Message, "Erro"); }
             finally { LoadingBar.Visibility = Visibility.Collapsed; }
@@ -449,10 +451,7 @@ namespace EBD_Ixvito.Views.Pages
                     await ApiService.Instance.RemoverFotoAluno(_alunoSelecionado.Id);
                     _alunoSelecionado.FotoPerfilUrl = null;
                 }
-                // If the user cancels the confirmation, the avatar still shows initials until the
-                // form is reopened.
-                AtualizarAvatar(_alunoSelecionado?.Nome ?? TxtNome.Text, null);
-                BtnRemoverFoto.Visibility = Visibility.Collapsed;
+                AtualizarAvatar(_alunoSelecionado?.Nome ?? TxtNome.Text, _alunoSelecionado?.FotoPerfilUrl);
             }
             catch (System.Exception ex) { EbdDialog.ShowError(ex.Message, "Erro ao remover foto"); }
         }

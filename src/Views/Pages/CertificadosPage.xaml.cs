@@ -210,12 +210,7 @@ public partial class CertificadosPage : Page
             return;
         }
 
-        var copy = _currentTemplate!.Clone();
-        copy.Id = Guid.NewGuid().ToString("N");
-        copy.Name += " - copia";
-        var path = Path.Combine(CertificateService.ModelsDir, SafeName(copy.Name) + ".ebdcert.json");
-        CertificateService.SaveTemplate(copy, path);
-        LoadTemplates(path);
+        DuplicarModelo((CertificateTemplateInfo)ListModelos.SelectedItem);
     }
 
     private bool LoadSelectedTemplate()

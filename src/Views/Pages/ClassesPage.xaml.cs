@@ -57,8 +57,13 @@ public partial class ClassesPage : Page, IRefreshable
                 .Where(u => u.Perfil == "PROFESSOR" && u.Ativo)
                 .OrderBy(u => u.Nome)
                 .ToList() ?? new();
-            CmbFaixa.ItemsSource  = _faixas.Where(f => f.Ativo).OrderBy(f => f.OrdemExibicao).ToList();
+            // The open form keeps its age group and teacher across the new lists.
+            var faixaId = CmbFaixa.SelectedValue;
+            var professorId = (CmbProfessor.SelectedItem as UsuarioDto)?.Id;
+            CmbFaixa.ItemsSource  = _faixas.Where(f => f.Ativo && !f.Oculta).OrderBy(f => f.OrdemExibicao).ToList();
             CmbProfessor.ItemsSource = _professores;
+            CmbFaixa.SelectedValue = faixaId;
+            CmbProfessor.SelectedItem = _professores.FirstOrDefault(p => p.Id == professorId);
             // Any reload returns to page 1, because the old page number may not exist in the new
             // list.
             AplicarFiltro(resetPage: true);
@@ -273,7 +278,7 @@ public partial class ClassesPage : Page, IRefreshable
 
         AddHeader(menu, "Faixa etária");
         AddFilterItem(menu, "Todas as faixas", () => _filtroFaixaId = "");
-        foreach (var faixa in _faixas.Where(f => f.Ativo).OrderBy(f => f.OrdemExibicao))
+        foreach (var faixa in _faixas.Where(f => f.Ativo && !f.Oculta).OrderBy(f => f.OrdemExibicao))
         {
             // Copied into a local so each menu item's lambda keeps its own age-group id.
             var id = faixa.Id;

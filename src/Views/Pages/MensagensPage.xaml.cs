@@ -31,7 +31,7 @@ public partial class MensagensPage : Page, IRefreshable
         Loaded += async (_, _) =>
         {
             await CarregarAsync();
-            // The counter is reset only after the list has finished loading.
+            // The counter is re-read only after the list has finished loading.
             NotificacaoService.Instance.ResetarContador();
         };
 
@@ -50,7 +50,7 @@ public partial class MensagensPage : Page, IRefreshable
         Dispatcher.Invoke(() =>
         {
             TbResumoRecebidas.Text = count > 0
-                ? $"{count} mensagem{(count != 1 ? "s" : "")} não lida{(count != 1 ? "s" : "")}"
+                ? $"{count} mensage{(count != 1 ? "ns" : "m")} não lida{(count != 1 ? "s" : "")}"
                 : "Nenhuma mensagem não lida";
         });
     }
@@ -102,16 +102,13 @@ public partial class MensagensPage : Page, IRefreshable
                 ? _todas.Count(m => !m.Lida)
                 : (int)(NotificacaoService.Instance != null ? 0 : 0);
 
-            // On the sent tab, the received summary is replaced with a fixed zero text until the
-            // counter event updates it.
-            TbResumoRecebidas.Text = _caixaAtual == "recebidas"
-                ? (naoLidas > 0 ? $"{naoLidas} mensagem{(naoLidas != 1 ? "s" : "")} não lida{(naoLidas != 1 ? "s" : "")}" : "Nenhuma mensagem não lida")
-                : "0 mensagens não lidas";
+            if (_caixaAtual == "recebidas")
+                TbResumoRecebidas.Text = naoLidas > 0 ? $"{naoLidas} mensage{(naoLidas != 1 ? "ns" : "m")} não lida{(naoLidas != 1 ? "s" : "")}" : "Nenhuma mensagem não lida";
 
             // The sent summary is only updated while the sent tab is active, so it keeps its last
             // value otherwise.
             if (_caixaAtual == "enviadas")
-                TbResumoEnviadas.Text = $"{_todas.Count} mensagem{(_todas.Count != 1 ? "s" : "")} enviada{(_todas.Count != 1 ? "s" : "")}";
+                TbResumoEnviadas.Text = $"{_todas.Count} mensage{(_todas.Count != 1 ? "ns" : "m")} enviada{(_todas.Count != 1 ? "s" : "")}";
 
             // Mostra botão compor conforme perfil
             var perfil = SessionService.Instance.Usuario?.Perfil;

@@ -110,8 +110,10 @@ namespace EBD_Ixvito.Views.Pages
                 new() { Id = "", Nome = "— Nenhuma —" }
             };
             itens.AddRange(_classes);
+            // The open form keeps its class across the new list.
+            var classeId = (CmbClasse.SelectedItem as ClasseDto)?.Id;
             CmbClasse.ItemsSource = itens;
-            CmbClasse.SelectedIndex = 0;
+            CmbClasse.SelectedItem = itens.FirstOrDefault(c => c.Id == classeId) ?? itens[0];
         }
 
         /// <summary>
@@ -677,7 +679,7 @@ namespace EBD_Ixvito.Views.Pages
                     // the old photo before the reload.
                     _selecionado.FotoPerfilUrl = null;
                 }
-                CarregarAvatar(_selecionado?.Nome ?? TxtNome.Text, null);
+                CarregarAvatar(_selecionado?.Nome ?? TxtNome.Text, _selecionado?.FotoPerfilUrl);
                 await Carregar();
             }
             catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Erro"); }

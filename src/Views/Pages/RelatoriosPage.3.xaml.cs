@@ -398,7 +398,7 @@ namespace EBD_Ixvito.Views.Pages
                 }
                 case "ALUNOS_CLASSE":
                 {
-                    var cls = (await ApiService.Instance.GetAnalyticsClasses())?.Itens
+                    var cls = (await ApiService.Instance.GetAnalyticsClasses(_ano, _trim))?.Itens
                               ?? new List<AnalyticsClasseStatsDto>();
                     var avulsos = (await ApiService.Instance.GetAnalyticsAlunosFaltosos(_ano, _trim))?.Itens
                                   ?? new List<AnalyticsAlunosFaltososDto>();

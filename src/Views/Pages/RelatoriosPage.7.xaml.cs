@@ -16,9 +16,7 @@ namespace EBD_Ixvito.Views.Pages
         {
             AddAnaliseTitle("Alunos por Classe");
             AddAnaliseSubtitle($"Distribuição, matrículas e alertas - {_trim}º Trimestre de {_ano}");
-            // The class stats request takes no year or quarter. Only the absentee list below is
-            // filtered by _ano and _trim.
-            ListaResponse<AnalyticsClasseStatsDto>? classesResponse = await ApiService.Instance.GetAnalyticsClasses();
+            ListaResponse<AnalyticsClasseStatsDto>? classesResponse = await ApiService.Instance.GetAnalyticsClasses(_ano, _trim);
             ListaResponse<AnalyticsAlunosFaltososDto>? faltososResponse = await ApiService.Instance.GetAnalyticsAlunosFaltosos(_ano, _trim);
             // A failed or null response becomes an empty list, so the cards below still render
             // with zero totals.

@@ -190,10 +190,10 @@ public partial class RelatoriosPage : Page, IRefreshable
         if (animate) AnimateIn(MainTab);
         switch (MainTab.SelectedIndex)
         {
-            // Fire-and-forget; each loader handles its own errors. The analysis tab is not
-            // reloaded here, so a quarter change does not refresh it.
+            // Fire-and-forget; each loader handles its own errors.
             case 0: _ = LoadAsync(); break;
             case 1: _ = LoadT2Data(); break;
+            case 2: if (_analiseAtiva is not null) _ = CarregarAnalise(_analiseAtiva); break;
             default: break;
         }
     }

@@ -89,9 +89,7 @@ namespace EBD_Ixvito.Views.Pages
             {
                 AnalisePanel.Children.Add(BuildClassProgressCard(item2.ClasseNome, $"{item2.TotalPresentes} presenças em {item2.TotalRegistros} registros", item2.MediaPercentual, $"{item2.MediaPercentual:F0}%", MetricBrush(item2.MediaPercentual)));
             }
-            // This list uses a fixed 75% cut-off, not the computed media, even though its section
-            // is titled "below average". It is ordered from worst to best.
-            List<FrequenciaPorClasseDto> abaixo = classesFreq.Where((FrequenciaPorClasseDto c) => c.MediaPercentual < 75.0).OrderBy((FrequenciaPorClasseDto c) => c.MediaPercentual).ToList();
+            List<FrequenciaPorClasseDto> abaixo = classesFreq.Where((FrequenciaPorClasseDto c) => c.MediaPercentual < media).OrderBy((FrequenciaPorClasseDto c) => c.MediaPercentual).ToList();
             if (abaixo.Any())
             {
                 AddAnaliseSection("CLASSES ABAIXO DA MÉDIA", "Priorize acompanhamento pastoral e revisão da dinâmica.", "#F59E0B");

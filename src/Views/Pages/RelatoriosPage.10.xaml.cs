@@ -39,7 +39,24 @@ namespace EBD_Ixvito.Views.Pages
                                 .Select(l => MapLicao(l, statuses, relGerais))
                                 .Where(l => l.Status != "PENDENTE")
                                 .ToList();
+                // Se já existe uma selecionada (user navegou), mantém. Senão, a primeira.
+                var selecionadaAtual = LstLicoes.SelectedItem as LicaoStatusVM;
                 LstLicoes.ItemsSource = _licoes;
+
+                // Seleciona e envia pro detalhe a lição correspondente.
+                var selecionada = selecionadaAtual is null
+                    ? null
+                    : _licoes.FirstOrDefault(v => v.Id == selecionadaAtual.Id);
+                var toSelect = selecionada ?? _licoes.FirstOrDefault();
+                // The items were just built, so a lesson here always changes the selection and
+                // LstLicoes_SelectionChanged shows it with CarregarDetalhe.
+                LstLicoes.SelectedItem = toSelect;
+                if (toSelect is null)
+                {
+                    _selecionada = null;
+                    TbDetailEmpty.Visibility = System.Windows.Visibility.Visible;
+                    ScrollDetail.Visibility = System.Windows.Visibility.Collapsed;
+                }
 
                 var analyticsResp = analyticsTask.Result?.Item;
                 // When the analytics call fails, the previous totals stay on screen.

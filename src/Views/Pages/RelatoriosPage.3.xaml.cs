@@ -192,11 +192,9 @@ namespace EBD_Ixvito.Views.Pages
             {
                 await ApiService.Instance.CriarRelatorioGeral(new RelatorioGeralRequest { LicaoId = _selecionada.Id, Status = "FECHADO" });
                 EbdDialog.ShowSuccess("Relatório fechado com sucesso.", "Sucesso");
-                // The first tab is reloaded and the lesson reselected, so the list and the buttons
-                // reflect the new FECHADO status.
-                var id = _selecionada.Id;
+                // The first tab is reloaded so the list and the buttons reflect the new FECHADO
+                // status.
                 await LoadAsync();
-                LstLicoes.SelectedItem = _licoes.FirstOrDefault(l => l.Id == id);
             }
             catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Erro"); }
         }
@@ -210,11 +208,9 @@ namespace EBD_Ixvito.Views.Pages
                 // Reopening goes through the same endpoint as closing, only with status ABERTO.
                 await ApiService.Instance.CriarRelatorioGeral(new RelatorioGeralRequest { LicaoId = _selecionada.Id, Status = "ABERTO" });
                 EbdDialog.ShowSuccess("Relatório reaberto com sucesso.", "Sucesso");
-                // The list is refreshed and the lesson reselected after the status change, so
-                // Fechar and Reabrir swap visibility.
-                var id = _selecionada.Id;
+                // The list is refreshed after the status change so Fechar and Reabrir swap
+                // visibility.
                 await LoadAsync();
-                LstLicoes.SelectedItem = _licoes.FirstOrDefault(l => l.Id == id);
             }
             catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Erro"); }
         }

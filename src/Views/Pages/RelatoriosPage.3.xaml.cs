@@ -73,6 +73,9 @@ namespace EBD_Ixvito.Views.Pages
                 var tesTask = ApiService.Instance.ObterTesouraria(vm.Id)
                     .ContinueWith(t => t.IsFaulted ? null : t.Result);
                 await Task.WhenAll(rankTask, tesTask);
+                // The selected lesson may have changed while the requests were in flight; a stale
+                // load stops here so its cards are not added to the newer lesson's.
+                if (_selecionada != vm) return;
 
                 // These are cached in _detRanking and _detTesouraria below, so they always hold
                 // the data of the last lesson whose summary loaded.

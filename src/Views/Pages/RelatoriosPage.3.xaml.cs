@@ -73,6 +73,9 @@ namespace EBD_Ixvito.Views.Pages
                 var tesTask = ApiService.Instance.ObterTesouraria(vm.Id)
                     .ContinueWith(t => t.IsFaulted ? null : t.Result);
                 await Task.WhenAll(rankTask, tesTask);
+                // The selected lesson may have changed while the requests were in flight; a stale
+                // load stops here so its cards are not added to the newer lesson's.
+                if (_selecionada != vm) return;
 
                 // These are cached in _detRanking and _detTesouraria below, so they always hold
                 // the data of the last lesson whose summary loaded.
@@ -192,11 +195,9 @@ namespace EBD_Ixvito.Views.Pages
             {
                 await ApiService.Instance.CriarRelatorioGeral(new RelatorioGeralRequest { LicaoId = _selecionada.Id, Status = "FECHADO" });
                 EbdDialog.ShowSuccess("Relatório fechado com sucesso.", "Sucesso");
-                // The first tab is reloaded and the lesson reselected, so the list and the buttons
-                // reflect the new FECHADO status.
-                var id = _selecionada.Id;
+                // The first tab is reloaded so the list and the buttons reflect the new FECHADO
+                // status.
                 await LoadAsync();
-                LstLicoes.SelectedItem = _licoes.FirstOrDefault(l => l.Id == id);
             }
             catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Erro"); }
         }
@@ -210,11 +211,9 @@ namespace EBD_Ixvito.Views.Pages
                 // Reopening goes through the same endpoint as closing, only with status ABERTO.
                 await ApiService.Instance.CriarRelatorioGeral(new RelatorioGeralRequest { LicaoId = _selecionada.Id, Status = "ABERTO" });
                 EbdDialog.ShowSuccess("Relatório reaberto com sucesso.", "Sucesso");
-                // The list is refreshed and the lesson reselected after the status change, so
-                // Fechar and Reabrir swap visibility.
-                var id = _selecionada.Id;
+                // The list is refreshed after the status change so Fechar and Reabrir swap
+                // visibility.
                 await LoadAsync();
-                LstLicoes.SelectedItem = _licoes.FirstOrDefault(l => l.Id == id);
             }
             catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Erro"); }
         }
@@ -398,7 +397,7 @@ namespace EBD_Ixvito.Views.Pages
                 }
                 case "ALUNOS_CLASSE":
                 {
-                    var cls = (await ApiService.Instance.GetAnalyticsClasses())?.Itens
+                    var cls = (await ApiService.Instance.GetAnalyticsClasses(_ano, _trim))?.Itens
                               ?? new List<AnalyticsClasseStatsDto>();
                     var avulsos = (await ApiService.Instance.GetAnalyticsAlunosFaltosos(_ano, _trim))?.Itens
                                   ?? new List<AnalyticsAlunosFaltososDto>();

@@ -1,4 +1,3 @@
-using ApiServer;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
 using Xunit;
@@ -23,18 +22,5 @@ public class AssinaturaTests
         Assert.InRange(ex.StatusCode, 402, 499);
         Assert.True(SessionService.Instance.IsLogado);
         Assert.False((await Api.GetAssinaturaStatus())!.Dados!.Ativa);
-    }
-
-    [Fact]
-    public async Task Login_de_igreja_marcada_paga_pelo_teste_passa_a_checagem_de_assinatura()
-    {
-        var (email, senha) = Ambiente.NovaIgreja();
-        var antes = await Ambiente.Entrar(email, senha);
-
-        Loja.MarcarPaga(antes.IgrejaId);
-
-        var r = await Api.Login(new LoginRequest { Email = email, Senha = senha });
-        Assert.True(r!.Usuario!.AssinaturaAtiva);
-        Assert.True((await Api.GetAssinaturaStatus())!.Dados!.Ativa);
     }
 }

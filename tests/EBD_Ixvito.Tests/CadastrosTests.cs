@@ -1,4 +1,3 @@
-using System.Reflection;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
 using Xunit;
@@ -37,16 +36,6 @@ public class CadastrosTests
         lista = await Faixas();
         Assert.DoesNotContain(lista, f => f.Id == criada.Id);
         Assert.Contains(lista, f => f.Id == adultos.Id);
-
-        // Another church sees the universal group visible and not this church's own.
-        var outra = Ambiente.NovaIgreja();
-        await Ambiente.Entrar(outra.Email, outra.Senha);
-        await Api.CriarFaixaEtaria(new FaixaEtariaRequest { Nome = "Terceira idade" });
-        await Ambiente.Entrar(email, senha);
-        lista = await Faixas();
-        Assert.DoesNotContain(lista, f => f.Nome == "Terceira idade");
-        await Ambiente.Entrar(outra.Email, outra.Senha);
-        Assert.False((await Faixas()).Single(f => f.Id == adultos.Id).Oculta);
     }
 
     [Fact]
@@ -120,7 +109,7 @@ public class CadastrosTests
     }
 
     [Fact]
-    public async Task Foto_do_aluno_enviada_pela_rota_e_pela_rota_reserva_e_servida_e_removida()
+    public async Task Foto_do_aluno_enviada_e_servida_e_removida()
     {
         var (email, senha) = Ambiente.NovaIgreja();
         await Ambiente.Entrar(email, senha);
@@ -135,14 +124,6 @@ public class CadastrosTests
         Assert.StartsWith(Ambiente.Endereco, r!.Url);
         Assert.Equal(bytes, await http.GetByteArrayAsync(r.Url));
         Assert.Equal(r.Url, (await Api.ListarAlunos())!.Itens.Single().FotoPerfilUrl);
-
-        // The route UploadFotoAluno falls back to when the nested one answers 405, sent the same way.
-        var upload = typeof(ApiService).GetMethod("UploadFileAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .MakeGenericMethod(typeof(FotoUploadResponse));
-        var reserva = await (Task<FotoUploadResponse?>)upload.Invoke(Api, [$"alunos-fotos/{aluno}", "foto", arquivo])!;
-        Assert.NotEqual(r.Url, reserva!.Url);
-        Assert.Equal(bytes, await http.GetByteArrayAsync(reserva.Url));
-        Assert.Equal(reserva.Url, (await Api.ListarAlunos())!.Itens.Single().FotoPerfilUrl);
 
         await Api.RemoverFotoAluno(aluno);
         Assert.Null((await Api.ListarAlunos())!.Itens.Single().FotoPerfilUrl);

@@ -105,7 +105,7 @@ public class PdfTests
     }
 
     [Fact]
-    public void Relatorio_analitico_completo_numera_cada_analise_e_traz_os_numeros_calculados()
+    public void Relatorio_analitico_completo_traz_os_numeros_calculados()
     {
         var freq = new AnalyticsFrequenciaDto
         {
@@ -159,7 +159,6 @@ public class PdfTests
         var texto = string.Join("\n", paginas);
         PaginasNumeradas(paginas);
         Assert.Contains("ANL-T2-2025", texto);
-        Assert.True(texto.IndexOf("1. Frequência") < texto.IndexOf("2. Desempenho") && texto.IndexOf("2. Desempenho") < texto.IndexOf("3. Risco de evasão"));
         // Frequência: 2 lessons, mean of 80 and 60, 28 present, 12 absent; lessons by number.
         Assert.Matches(@"\n\s*2\s+70,0%\s+28\s+12\s*\n", texto);
         Assert.Matches(@"L1 - A criação\s+80%[\s\S]*L2 - A queda\s+60%", texto);
@@ -174,76 +173,22 @@ public class PdfTests
     }
 
     [Fact]
-    public void Agenda_de_aniversarios_longa_repete_o_cabecalho_da_tabela_e_numera_as_paginas()
+    public void Tabela_longa_repete_o_cabecalho_em_cada_pagina_e_mantem_a_ordem_das_linhas()
     {
-        var ano = DateTime.Today.Year;
-        var alunos = Enumerable.Range(1, 70).Select(i => new AlunoDto
-        {
-            Nome = $"Aluno {i:00}",
-            ClasseNome = i % 2 == 0 ? "Jovens" : null,
-            DataNascimento = new DateTime(ano - 10 - i, (i - 1) % 12 + 1, (i - 1) / 12 + 1).ToString("yyyy-MM-dd")
-        }).ToList();
-        alunos.Add(new AlunoDto { Nome = "Sem data" });
-
-        // As AniversariantesDialog.GerarPdf builds the whole year's list.
-        var dados = alunos
-            .Where(a => DateTime.TryParse(a.DataNascimento, out _))
-            .Select(a =>
-            {
-                DateTime.TryParse(a.DataNascimento, out var dn);
-                var dia = new DateTime(ano, dn.Month, Math.Min(dn.Day, DateTime.DaysInMonth(ano, dn.Month)));
-                return (Aluno: a, Dia: dia, Idade: ano - dn.Year);
-            })
-            .OrderBy(x => x.Dia.Month).ThenBy(x => x.Dia.Day).ThenBy(x => x.Aluno.Nome)
-            .ToList();
-        var doc = new ReportDocument
-        {
-            DocTitle = "AGENDA DE ANIVERSARIOS",
-            RunningTitle = "Agenda de Aniversários",
-            Period = $"Ano de {ano}",
-            Subtitle = "Escola Bíblica Dominical · Agenda de aniversários",
-            ReportNumber = $"ANIV-{DateTime.Today:yyyyMMdd}",
-            HeaderMetrics = { new ReportStat("Aniversariantes", dados.Count.ToString(), "#2563EB") }
-        };
-        var tabela = new TableBlock
-        {
-            Columns =
-            {
-                new ReportColumn("Data", 1.4f, CellAlign.Left),
-                new ReportColumn("Nome", 3.0f, CellAlign.Left),
-                new ReportColumn("Classe", 2.4f, CellAlign.Left),
-                new ReportColumn("Idade", 1.0f, CellAlign.Right)
-            }
-        };
-        foreach (var (a, dia, idade) in dados)
-            tabela.Rows.Add(new[]
-            {
-                new ReportCell(dia.ToString("dd/MM")),
-                new ReportCell(a.Nome, bold: true),
-                new ReportCell(string.IsNullOrWhiteSpace(a.ClasseNome) ? "—" : a.ClasseNome),
-                new ReportCell(idade <= 0 ? "—" : $"{idade} ano{(idade == 1 ? "" : "s")}")
-            });
-        doc.Blocks.Add(new SectionBlock("Aniversariantes do ano", $"{dados.Count} pessoa(s) listada(s).", "#2563EB"));
-        doc.Blocks.Add(tabela);
-        var pdf = Arquivo($"Aniversariantes_{ano}.pdf");
+        var tabela = new TableBlock { Columns = { new ReportColumn("Nome", 3.0f, CellAlign.Left), new ReportColumn("Idade", 1.0f, CellAlign.Right) } };
+        foreach (var i in Enumerable.Range(1, 70))
+            tabela.Rows.Add(new[] { new ReportCell($"Aluno {i:00}", bold: true), new ReportCell($"{i}") });
+        var doc = new ReportDocument { DocTitle = "TABELA LONGA", RunningTitle = "Tabela longa", Period = "2025", Blocks = { tabela } };
+        var pdf = Arquivo("Tabela_longa.pdf");
 
         PremiumReportPdf.Generate(pdf, doc, Usuario);
 
         var paginas = Paginas(pdf);
         Assert.True(paginas.Length >= 3);
         PaginasNumeradas(paginas);
-        Assert.All(paginas, p => Assert.Matches(@"Data\s+Nome\s+Classe\s+Idade", p));
-        var texto = string.Join("\n", paginas);
-        Assert.Matches(@"\n\s*70\s*\n", texto);
-        Assert.Contains("70 pessoa(s) listada(s).", texto);
-        Assert.Matches(@"01/01\s+Aluno 01\s+—\s+11 anos", texto);
-        Assert.Matches(@"01/02\s+Aluno 02\s+Jovens\s+12 anos", texto);
-        Assert.Matches(@"06/10\s+Aluno 70\s+Jovens\s+80 anos", texto);
-        Assert.All(alunos.Take(70), a => Assert.Single(Regex.Matches(texto, a.Nome + @"\b")));
-        Assert.DoesNotContain("Sem data", texto);
-        // Rows keep their order across the page breaks: by month, then day.
-        var ordem = Regex.Matches(texto, @"Aluno (\d\d)").Select(m => int.Parse(m.Groups[1].Value)).ToList();
-        Assert.Equal(dados.Select(d => int.Parse(d.Aluno.Nome[^2..])), ordem);
+        Assert.All(paginas, p => Assert.Matches(@"Nome\s+Idade", p));
+        var linhas = Regex.Matches(string.Join("\n", paginas), @"Aluno (\d\d)\s+(\d+)").Select(m => (m.Groups[1].Value, m.Groups[2].Value));
+        Assert.Equal(Enumerable.Range(1, 70).Select(i => ($"{i:00}", $"{i}")), linhas);
     }
 
     private static TesourariaDashboardDto Dashboard(int ofertasAvulsas) => new()

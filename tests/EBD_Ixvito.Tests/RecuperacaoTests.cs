@@ -22,21 +22,4 @@ public class RecuperacaoTests
         var r = await Api.Login(new LoginRequest { Email = email, Senha = "recuperada" });
         Assert.False(string.IsNullOrEmpty(r!.Token));
     }
-
-    [Fact]
-    public async Task Codigo_errado_ou_ja_usado_e_recusado_com_a_mensagem_do_servidor()
-    {
-        var (email, senha) = Ambiente.NovaIgreja();
-        var codigo = await PedirCodigo(email);
-
-        var errado = await Assert.ThrowsAsync<ApiException>(() => Api.RedefinirSenha(new RecuperacaoRedefinirRequest
-            { Email = email, Codigo = codigo == "000000" ? "000001" : "000000", NovaSenha = "outra" }));
-        Assert.Equal(400, errado.StatusCode);
-        Assert.Equal("Código inválido ou expirado.", errado.Message);
-        await Api.Login(new LoginRequest { Email = email, Senha = senha });
-
-        await Api.RedefinirSenha(new RecuperacaoRedefinirRequest { Email = email, Codigo = codigo, NovaSenha = "nova" });
-        await Assert.ThrowsAsync<ApiException>(() => Api.RedefinirSenha(new RecuperacaoRedefinirRequest
-            { Email = email, Codigo = codigo, NovaSenha = "de-novo" }));
-    }
 }

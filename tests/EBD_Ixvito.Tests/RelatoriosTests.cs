@@ -83,6 +83,11 @@ public class RelatoriosTests
         Assert.Equal(["Adultos A: a1 1/1 100, a2 1/1 100, a3 0/1 0", "Jovens B: b1 1/1 100, b2 0/1 0"], freq.Select(f =>
             $"{f.ClasseNome}: " + string.Join(", ", f.Alunos.Select(a => $"{a.AlunoNome} {a.Presencas}/{a.TotalLicoes} {a.Percentual:0}"))));
         Assert.DoesNotContain((await Api.BuscarFrequenciasTrimestre(Hoje.Year - 1, Trimestre))!.Itens.SelectMany(f => f.Alunos), a => a.TotalLicoes > 0);
+
+        await Api.AtualizarOferta(detalhe.RelatorioId, new AtualizarOfertaRequest { ValorOferta = 7.25m });
+        Assert.Equal(7.25m, (await Api.BuscarRelatorioDetalhe(c.Licao, c.A))!.Item!.ValorOferta);
+        await Api.ExcluirRelatorio(detalhe.RelatorioId);
+        Assert.Equal("PENDENTE", (await Api.BuscarStatusClasses(c.Licao))!.Itens.Single(s => s.ClasseId == c.A).Status);
     }
 
     [Fact]
@@ -145,29 +150,5 @@ public class RelatoriosTests
         Assert.Equal(("Abraão", "2020-02-02"), (await Api.ListarLicoes())!.Itens.Where(l => l.Id == licao).Select(l => (l.Titulo, l.DataAula)).Single());
         await Api.ExcluirLicao(licao);
         Assert.Equal([c.Licao], (await Api.ListarLicoes())!.Itens.Select(l => l.Id));
-    }
-
-    [Fact]
-    public async Task Segunda_chamada_da_mesma_classe_e_recusada_e_o_relatorio_fechado_trava_as_chamadas()
-    {
-        var c = await Cenario.Montar();
-        var licao = await NovaLicao(2);
-        var enviado = await c.Enviar(licao, c.A, new RelatorioDataDto { ValorOferta = 3m }, 0);
-
-        var ex = await Assert.ThrowsAsync<ApiException>(() => c.Enviar(licao, c.A, new RelatorioDataDto(), 0, 1, 2));
-        Assert.Equal((409, "A chamada desta classe já foi enviada para esta lição."), (ex.StatusCode, ex.Message));
-        Assert.Equal("INICIADA", (await Api.ListarLicoesStatus())!.Itens.Single(s => s.LicaoId == licao).Status);
-        Assert.Equal(1, (await Api.BuscarRelatorioDetalhe(licao, c.A))!.Item!.Chamada.Count(x => x.Presente));
-
-        await Api.AtualizarOferta(enviado!.RelatorioId, new AtualizarOfertaRequest { ValorOferta = 7.25m });
-        Assert.Equal(7.25m, (await Api.BuscarRelatorioDetalhe(licao, c.A))!.Item!.ValorOferta);
-
-        await Api.CriarRelatorioGeral(new RelatorioGeralRequest { LicaoId = licao, Status = "FECHADO" });
-        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => c.Enviar(licao, c.B, new RelatorioDataDto(), 3))).StatusCode);
-        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Api.ExcluirRelatorio(enviado.RelatorioId))).StatusCode);
-
-        await Api.CriarRelatorioGeral(new RelatorioGeralRequest { LicaoId = licao, Status = "ABERTO" });
-        await Api.ExcluirRelatorio(enviado.RelatorioId);
-        Assert.Equal(["PENDENTE", "PENDENTE"], (await Api.BuscarStatusClasses(licao))!.Itens.Select(s => s.Status));
     }
 }

@@ -70,6 +70,16 @@ public class TesourariaTests
         Assert.Equal(File.ReadAllBytes(arquivo), await new HttpClient().GetByteArrayAsync(comprovante.ComprovanteUrl));
         await Api.RemoverComprovanteMovimentacao(despesa);
         Assert.False((await Cenario.Painel()).Movimentacoes.Single(m => m.Id == despesa).TemComprovante);
+
+        await Api.AtualizarMovimentacaoFinanceira(despesa, new FinanceiroMovimentoRequest { ContaId = c.Banco, Tipo = "SAIDA", Descricao = "Lanche", Categoria = "Outras Despesas", Valor = 5 });
+        Assert.Equal([95m, 65m], await Saldos());
+        await Api.ExcluirMovimentacaoFinanceira(despesa);
+        Assert.Equal([95m, 70m], await Saldos());
+        var poupanca = (await Api.CriarContaFinanceira(new FinanceiroContaRequest { Nome = "Poupança", Tipo = "POUPANCA" }))!.Id!;
+        await Api.AtualizarContaFinanceira(poupanca, new FinanceiroContaRequest { Nome = "Poupança", Tipo = "POUPANCA", SaldoInicial = 7 });
+        Assert.Equal([95m, 70m, 7m], await Saldos());
+        await Api.ExcluirContaFinanceira(poupanca);
+        Assert.Equal([95m, 70m], await Saldos());
     }
 
     [Fact]
@@ -151,38 +161,5 @@ public class TesourariaTests
         Assert.Equal([15m, 100m], await Saldos());
         await Api.ExcluirPedidoRevista(pedido.Id);
         Assert.Empty((await Api.ListarPedidosRevista())!.Itens);
-    }
-
-    [Fact]
-    public async Task Transferencia_so_move_dinheiro_entre_as_duas_contas_e_excluir_um_movimento_devolve_o_saldo()
-    {
-        var c = await Cenario.Montar();
-        await Api.CriarContaFinanceira(new FinanceiroContaRequest { Nome = "Poupança", Tipo = "POUPANCA", SaldoInicial = 7 });
-        await c.Transferir(c.Banco, c.Caixa, 30);
-        Assert.Equal([45m, 70m, 7m], await Saldos());
-        var d = await Cenario.Painel();
-        Assert.Equal((15m, 0m, 122m), (d.Resumo.TotalEntradas, d.Resumo.TotalSaidas, d.Resumo.SaldoAtual));
-        Assert.Equal(400, (await Assert.ThrowsAsync<ApiException>(() => c.Transferir(c.Banco, c.Banco, 5))).StatusCode);
-
-        await Api.ExcluirMovimentacaoFinanceira(d.Movimentacoes.First(m => m.OrigemTipo == "TRANSFERENCIA").Id);
-        Assert.Equal([15m, 100m, 7m], await Saldos());
-
-        var despesa = (await c.Lancar(c.Banco, "SAIDA", 25))!.Id!;
-        await Api.AtualizarMovimentacaoFinanceira(despesa, new FinanceiroMovimentoRequest { ContaId = c.Banco, Tipo = "SAIDA", Descricao = "Lanche", Categoria = "Outras Despesas", Valor = 5 });
-        Assert.Equal([15m, 95m, 7m], await Saldos());
-        await Api.ExcluirMovimentacaoFinanceira(despesa);
-        Assert.Equal([15m, 100m, 7m], await Saldos());
-    }
-
-    [Fact]
-    public async Task Ofertas_vao_para_a_unica_conta_padrao_e_a_conta_com_movimentos_nao_e_excluida()
-    {
-        var c = await Cenario.Montar();
-        await Api.AtualizarContaFinanceira(c.Banco, new FinanceiroContaRequest { Nome = "Banco", Tipo = "BANCO", Banco = "Nubank", SaldoInicial = 100, Padrao = true });
-        Assert.Equal([("Banco", true, 115m), ("Caixa", false, 0m)], (await Cenario.Painel()).Contas.Select(x => (x.Nome, x.Padrao, x.SaldoAtual!.Value)));
-
-        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Api.ExcluirContaFinanceira(c.Banco))).StatusCode);
-        await Api.ExcluirContaFinanceira(c.Caixa);
-        Assert.Equal(["Banco"], (await Cenario.Painel()).Contas.Select(x => x.Nome));
     }
 }

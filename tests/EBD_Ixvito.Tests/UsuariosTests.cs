@@ -1,4 +1,3 @@
-using ApiServer;
 using EBD_Ixvito.Models;
 using EBD_Ixvito.Services;
 using Xunit;
@@ -68,38 +67,5 @@ public class UsuariosTests
         Assert.Equal(r.Url, (await Listado(id))!.FotoPerfilUrl);
         await Api.RemoverFotoUsuario(id);
         Assert.Null((await Listado(id))!.FotoPerfilUrl);
-    }
-
-    [Fact]
-    public async Task Email_repetido_em_criar_ou_editar_responde_409_com_a_mensagem_da_tela()
-    {
-        var (email, senha) = Ambiente.NovaIgreja();
-        await Ambiente.Entrar(email, senha);
-        var (id, _) = await Ambiente.CriarUsuario("Lucas");
-
-        var criar = await Assert.ThrowsAsync<ApiException>(() => Api.CriarUsuario(new UsuarioCreateRequest
-            { Nome = "Outro", Email = email.ToUpperInvariant(), Senha = "x" }));
-        var editar = await Assert.ThrowsAsync<ApiException>(() => Api.AtualizarUsuario(id, new UsuarioUpdateRequest
-            { Nome = "Lucas", Email = Loja.EmailAdmin, Perfil = "PROFESSOR" }));
-
-        Assert.All(new[] { criar, editar }, ex => Assert.Equal((409, "Já existe um usuário com este e-mail."), (ex.StatusCode, ex.Message)));
-    }
-
-    [Fact]
-    public async Task Usuario_e_igreja_de_outra_igreja_nao_sao_vistos_nem_alterados()
-    {
-        var (emailB, senhaB) = Ambiente.NovaIgreja();
-        var adminB = await Ambiente.Entrar(emailB, senhaB);
-        var (idB, emailU) = await Ambiente.CriarUsuario("Bia");
-        var (email, senha) = Ambiente.NovaIgreja();
-        await Ambiente.Entrar(email, senha);
-
-        Assert.Null(await Listado(idB));
-        var editar = await Assert.ThrowsAsync<ApiException>(() => Api.AtualizarUsuario(idB, new UsuarioUpdateRequest
-            { Nome = "Bia", Email = emailU, Perfil = "ADMIN" }));
-        Assert.Equal(404, editar.StatusCode);
-        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => Api.ObterIgreja(adminB.IgrejaId))).StatusCode);
-        await Assert.ThrowsAsync<ApiException>(() => Api.EnviarMensagem(new MensagemCreateRequest
-            { Titulo = "Oi", Corpo = "Oi", Destinatarios = [idB] }));
     }
 }

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using EBD_Ixvito.Views;
 
 namespace EBD_Ixvito.Services;
 
@@ -64,17 +65,9 @@ public static class MaskHelper
         switch (kind)
         {
             case MaskKind.Phone:
-                if (d.Length > 11) d = d[..11];
-                return d.Length switch
-                {
-                    <= 2 => "(" + d,
-                    <= 6 => $"({d[..2]}) {d[2..]}",
-                    <= 10 => $"({d[..2]}) {d[2..6]}-{d[6..]}",
-                    _ => $"({d[..2]}) {d[2..7]}-{d[7..]}"
-                };
+                return IgrejaConfigDialog.FormatarTelefone(d);
             case MaskKind.Cep:
-                if (d.Length > 8) d = d[..8];
-                return d.Length <= 5 ? d : d[..5] + "-" + d[5..];
+                return IgrejaConfigDialog.FormatarCep(d);
             case MaskKind.Money:
                 return (decimal.Parse(d.Length > 15 ? d[..15] : d) / 100m).ToString("N2", new CultureInfo("pt-BR"));
             default:

@@ -198,7 +198,7 @@ namespace EBD_Ixvito.Views
         /// CEP mask with at most 8 digits. A hyphen appears only after the fifth digit, so
         /// "01310100" becomes "01310-100".
         /// </summary>
-        private static string FormatarCep(string digitos)
+        internal static string FormatarCep(string digitos)
         {
             if (digitos.Length == 0) return "";
             if (digitos.Length > 8) digitos = digitos[..8];
@@ -211,7 +211,7 @@ namespace EBD_Ixvito.Views
         /// and eleven split 5-4. For example, "11987654321" becomes "(11) 98765-4321" and
         /// "1187654321" becomes "(11) 8765-4321".
         /// </summary>
-        private static string FormatarTelefone(string digitos)
+        internal static string FormatarTelefone(string digitos)
         {
             if (digitos.Length == 0) return "";
             if (digitos.Length > 11) digitos = digitos[..11];

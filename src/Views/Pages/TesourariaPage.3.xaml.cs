@@ -202,10 +202,10 @@ public partial class TesourariaPage : Page, IRefreshable
             if (decimal.TryParse(valorText, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out var parsedValor)) valorNorm = parsedValor;
             // The "Geral" class has an empty value, sent as no class at all.
             var classeId = classe.SelectedValue?.ToString();
-            FinanceiroMovimentoRequest request;
+            // A server refusal throws, and FormButtons shows it with the dialog still open.
             if (mov == null)
             {
-                request = new FinanceiroMovimentoRequest
+                var request = new FinanceiroMovimentoRequest
                 {
                     Tipo = cmbTipo.SelectedValue?.ToString() ?? "ENTRADA",
                     DataMovimento = ((DateTime?)data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
@@ -217,36 +217,36 @@ public partial class TesourariaPage : Page, IRefreshable
                     ClasseId = string.IsNullOrEmpty(classeId) ? null : classeId,
                     Observacoes = obs.Text.Trim()
                 };
+                await ConcluirMovimentoAsync((await ApiService.Instance.CriarMovimentacaoFinanceira(request))?.Id, "Movimentação registrada.");
+                return;
             }
-            else
+            var updateRequest = new FinanceiroMovimentoRequest
             {
-                request = new FinanceiroMovimentoRequest
-                {
-                    Tipo = cmbTipo.SelectedValue?.ToString() ?? mov.Tipo ?? "ENTRADA",
-                    DataMovimento = ((DateTime?)data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
-                    Descricao = (string.IsNullOrWhiteSpace(descricao.Text) ? mov.Descricao : descricao.Text.Trim()),
-                    Categoria = categoria.SelectedValue?.ToString() ?? mov.Categoria,
-                    Valor = valorNorm,
-                    FormaPagamento = forma.SelectedValue?.ToString() ?? mov.FormaPagamento,
-                    ContaId = conta.SelectedValue?.ToString(),
-                    ClasseId = string.IsNullOrEmpty(classeId) ? null : classeId,
-                    Observacoes = obs.Text.Trim()
-                };
-            }
-            // A server refusal throws, and FormButtons shows it with the dialog still open.
-            var resposta = mov == null
-                ? await ApiService.Instance.CriarMovimentacaoFinanceira(request)
-                : await ApiService.Instance.AtualizarMovimentacaoFinanceira(mov.Id, request);
-            // The receipt is sent only after the movement is saved, and only when the picked file
-            // still exists: to the edited movement, or to the id the server gave the new one.
-            var id = mov?.Id ?? resposta?.Id;
+                Tipo = cmbTipo.SelectedValue?.ToString() ?? mov.Tipo ?? "ENTRADA",
+                DataMovimento = ((DateTime?)data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
+                Descricao = (string.IsNullOrWhiteSpace(descricao.Text) ? mov.Descricao : descricao.Text.Trim()),
+                Categoria = categoria.SelectedValue?.ToString() ?? mov.Categoria,
+                Valor = valorNorm,
+                FormaPagamento = forma.SelectedValue?.ToString() ?? mov.FormaPagamento,
+                ContaId = conta.SelectedValue?.ToString(),
+                ClasseId = string.IsNullOrEmpty(classeId) ? null : classeId,
+                Observacoes = obs.Text.Trim()
+            };
+            await ApiService.Instance.AtualizarMovimentacaoFinanceira(mov.Id, updateRequest);
+            await ConcluirMovimentoAsync(mov.Id, "Movimentação atualizada.");
+        }
+
+        // The receipt is sent only after the movement is saved, and only when the picked file
+        // still exists: to the edited movement, or to the id the server gave the new one.
+        async Task ConcluirMovimentoAsync(string? id, string mensagem)
+        {
             if (comprovanteLocal != null && File.Exists(comprovanteLocal))
             {
                 if (string.IsNullOrWhiteSpace(id)) { Toast("Movimentação salva, mas a API não retornou o ID para anexar o comprovante."); return; }
                 await ApiService.Instance.UploadComprovanteMovimentacao(id, comprovanteLocal);
             }
             dlg.DialogResult = true;
-            Toast(mov == null ? "Movimentação registrada." : "Movimentação atualizada.");
+            Toast(mensagem);
         }
 
         // Seletor visual: Entrada / Saída / Transferência

@@ -8,8 +8,8 @@ using Newtonsoft.Json;
 namespace EBD_Ixvito.Services
 {
     /// <summary>
-    /// "Salvar login": contas (e-mail e senha) guardadas para entrar com um clique. Fica em
-    /// %LocalAppData%\EBD Ixvito\login.dat, criptografado com DPAPI como a sessão.
+    /// "Salvar login": accounts (e-mail and password) kept to sign in with one click. Stored in
+    /// %LocalAppData%\EBD Ixvito\login.dat, encrypted with DPAPI like the session.
     /// </summary>
     public sealed class LoginPrefsService
     {
@@ -35,7 +35,7 @@ namespace EBD_Ixvito.Services
                 if (!File.Exists(PrefFile)) return;
                 var data = File.ReadAllBytes(PrefFile);
                 try { data = ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser); }
-                catch { /* Arquivo sem criptografia: lido como texto puro. */ }
+                catch { /* Unencrypted file: read as plain text. */ }
                 _prefs = JsonConvert.DeserializeObject<Prefs>(Encoding.UTF8.GetString(data)) ?? new Prefs();
             }
             catch { _prefs = new Prefs(); }
@@ -68,12 +68,12 @@ namespace EBD_Ixvito.Services
             {
                 Directory.CreateDirectory(PrefDirectory);
                 var data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(_prefs));
-                // Sem DPAPI (fora do Windows) grava o JSON puro, como a sessão.
+                // Without DPAPI (outside Windows) the plain JSON is written, as for the session.
                 try { data = ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser); }
                 catch { }
                 File.WriteAllBytes(PrefFile, data);
             }
-            catch { /* persistência é best-effort */ }
+            catch { /* Saving is best-effort. */ }
         }
 
         public sealed class SavedAccount

@@ -580,7 +580,7 @@ namespace EBD_Ixvito.Models
             {
                 if (string.IsNullOrEmpty(DataNascimento)) return false;
                 if (!DateTime.TryParse(DataNascimento, out var dt)) return false;
-                var now = DateTime.Now;
+                var now = DateTime.Today;
                 // Clamps the day to the month's length in the current year, so a 29 February birth
                 // date becomes 28 February in non-leap years instead of making the DateTime
                 // constructor throw.
@@ -589,9 +589,8 @@ namespace EBD_Ixvito.Models
                 // negative, so a birthday in the first days of January is not flagged during the
                 // last week of December; the check never looks into next year.
                 var niver = new DateTime(now.Year, dt.Month, dia);
-                // diff includes the time of day because now carries the current clock time while
-                // niver is midnight; a birthday today yields a small negative value and is
-                // excluded, while one exactly seven days ahead at midnight is still counted.
+                // Both dates are midnights, so a birthday today gives 0 and one seven days ahead
+                // gives 7; both are counted.
                 var diff = (niver - now).TotalDays;
                 return diff >= 0 && diff <= 7;
             }

@@ -77,9 +77,12 @@ namespace EBD_Ixvito.Views
                 }
                 Preencher(igreja);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 TxtNome.Text = _user.IgrejaNome ?? "";
+                // Saving the half-filled form would blank the fields that failed to load.
+                BtnSalvar.IsEnabled = false;
+                EbdDialog.ShowError(ex.Message, "Configurações");
             }
             finally
             {

@@ -35,11 +35,19 @@ public partial class CadastroIgrejaDialog : Window
             var owner = Owner ?? Application.Current?.MainWindow;
             if (owner != null)
             {
-                // These handlers are never removed. They keep the overlay covering the owner while
-                // it moves, resizes or changes state.
-                owner.SizeChanged    += (_, _) => SyncToOwner();
-                owner.StateChanged   += (_, _) => SyncToOwner();
-                owner.LocationChanged += (_, _) => SyncToOwner();
+                // These handlers keep the overlay covering the owner while it moves, resizes or
+                // changes state. They are removed when the dialog closes.
+                SizeChangedEventHandler aoRedimensionar = (_, _) => SyncToOwner();
+                EventHandler aoMover = (_, _) => SyncToOwner();
+                owner.SizeChanged    += aoRedimensionar;
+                owner.StateChanged   += aoMover;
+                owner.LocationChanged += aoMover;
+                Closed += (_, _) =>
+                {
+                    owner.SizeChanged    -= aoRedimensionar;
+                    owner.StateChanged   -= aoMover;
+                    owner.LocationChanged -= aoMover;
+                };
             }
             SyncToOwner();
             ApplyAccentClip();

@@ -263,8 +263,9 @@ namespace EBD_Ixvito.Views.Pages
             CmbSexo.SelectedIndex = aluno.Sexo == "F" ? 1 : 0;
             CmbClasse.SelectedItem = _classes.FirstOrDefault(c => c.Id == aluno.ClasseId);
             AtualizarResponsaveisVisibilidade();
-            // Escolaridade is matched by the item's display text; none selects the blank item. A
-            // value with no matching text leaves the previous selection in place.
+            // Escolaridade is matched by the item's display text; none, or a value with no
+            // matching text, selects the blank item instead of keeping the previous student's.
+            CmbEscolaridade.SelectedIndex = 0;
             foreach (ComboBoxItem it in CmbEscolaridade.Items)
                 if (it.Content?.ToString() == (aluno.Escolaridade ?? "")) { CmbEscolaridade.SelectedItem = it; break; }
             BtnExcluirDetalhe.Visibility = _podeAlterarStatusAluno ? Visibility.Visible : Visibility.Collapsed;

@@ -388,10 +388,11 @@ public class ChamadaItemUI : INotifyPropertyChanged
         get
         {
             // Accepts either a comma or a dot as the decimal separator, then parses invariantly.
-            // For example, "12,50" becomes "12.50", which is 12.50. Text that does not parse gives
-            // 0, so the totals never see an error. NumberStyles.Any also allows thousands
-            // grouping, but a comma has already been turned into a dot by this point.
-            var s = _ofertaStr.Replace(",", ".").Trim();
+            // With a comma, dots are thousands separators, as the pt-BR text the page writes:
+            // "1.234,50" becomes "1234.50" and "12,50" becomes "12.50". Without one, "12.50" is
+            // 12.50. Text that does not parse gives 0, so the totals never see an error.
+            var s = _ofertaStr.Trim();
+            s = s.Contains(',') ? s.Replace(".", "").Replace(",", ".") : s;
             return decimal.TryParse(s, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0m;
         }

@@ -237,6 +237,7 @@ public partial class ClassesPage : Page, IRefreshable
 
     private void Limpar()
     {
+        _selecionada = null;
         TbFormTitle.Text       = "Nova Classe";
         TxtNome.Text           = "";
         TxtDescricao.Text      = "";

@@ -411,6 +411,13 @@ namespace EBD_Ixvito.Views.Pages
                     EbdDialog.ShowWarning("Reative o usuário antes de salvar alterações.", "Atenção");
                     return;
                 }
+                // The logged-in user cannot deactivate themselves here either, as in
+                // DesativarUsuarioAsync.
+                if (_selecionado != null && _selecionado.Ativo && !ativo && _selecionado.Id == SessionService.Instance.Usuario?.Id)
+                {
+                    EbdDialog.ShowWarning("Você não pode desativar o próprio usuário logado.", "Atenção");
+                    return;
+                }
                 // Reactivation runs before the update, so the update is sent for an account that
                 // is already active again.
                 if (_selecionado != null && !_selecionado.Ativo && ativo)
@@ -573,6 +580,7 @@ namespace EBD_Ixvito.Views.Pages
 
         private void Limpar()
         {
+            _selecionado = null;
             TbFormTitle.Text = "Novo Usuário";
             TbFormSubtitle.Text = "Preencha as informações do usuário.";
             BtnAvatarText.Content = "Adicionar foto";

@@ -562,7 +562,7 @@ public static class TesourariaPdfService
         var mesInicial = (Math.Max(1, Math.Min(4, trimestre)) - 1) * 3 + 1;
         var inicio = new DateTime(ano, mesInicial, 1);
         var fim = inicio.AddMonths(3).AddDays(-1);
-        return $"{inicio:MMMM/yyyy} a {fim:MMMM/yyyy}";
+        return $"{inicio.ToString("MMMM/yyyy", PtBr)} a {fim.ToString("MMMM/yyyy", PtBr)}";
     }
 
     /// <summary>

@@ -83,7 +83,9 @@ public partial class RelatoriosPage : Page, IRefreshable
 
             // Analytics figures take precedence; the per-report sums are used only when the
             // analytics call failed or returned no item.
-            int trimLicoes = analytics?.Licoes?.Count ?? trimRelatorios.Count;
+            // Only lessons with a roll call count, so lessons still to come don't lower the
+            // average per lesson.
+            int trimLicoes = analytics?.Licoes?.Count(l => l.Presentes + l.Ausentes > 0) ?? trimRelatorios.Count;
             int trimTotalPres = analytics?.TotalPresencas ?? trimRelatorios.Sum(x => x.Relatorio.TotalPresentes);
             int trimTotalAus = analytics?.TotalAusencias ?? trimRelatorios.Sum(x => x.Relatorio.TotalAusentes);
             int trimTotalVis = analytics?.TotalVisitantes ?? trimRelatorios.Sum(x => x.Relatorio.TotalVisitantes);

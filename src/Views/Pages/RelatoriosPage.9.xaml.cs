@@ -66,7 +66,7 @@ public partial class RelatoriosPage : System.Windows.Controls.Page, Services.IRe
 
         // Server analytics take precedence; the local sums over the general reports are used only
         // when analytics is null.
-        int totalLicoes = analytics?.Licoes?.Count ?? licoesRelatorio.Count;
+        int totalLicoes = analytics?.Licoes?.Count(l => l.Presentes + l.Ausentes > 0) ?? licoesRelatorio.Count;
         int presencas = analytics?.TotalPresencas ?? licoesRelatorio.Sum(x => x.Relatorio.TotalPresentes);
         int ausencias = analytics?.TotalAusencias ?? licoesRelatorio.Sum(x => x.Relatorio.TotalAusentes);
         int visitantes = analytics?.TotalVisitantes ?? licoesRelatorio.Sum(x => x.Relatorio.TotalVisitantes);

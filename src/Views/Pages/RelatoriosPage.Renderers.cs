@@ -30,11 +30,15 @@ namespace EBD_Ixvito.Views.Pages {
             }
         }
 
+        private readonly System.Threading.SemaphoreSlim _cargaAnalise = new(1, 1);
+
         /// <summary>
         /// Clears the panel and the section anchors first, so a failed or unknown analysis never
-        /// leaves stale content behind.
+        /// leaves stale content behind. One load runs at a time: a second one waits for the first
+        /// to finish, so their contents never mix in the panel.
         /// </summary>
         private async Task CarregarAnalise(string tipo) {
+            await _cargaAnalise.WaitAsync();
             TbAnaliseEmpty.Visibility = Visibility.Collapsed;
             LoadAnalise.Visibility = Visibility.Visible;
             AnalisePanel.Children.Clear();
@@ -66,6 +70,7 @@ namespace EBD_Ixvito.Views.Pages {
             finally {
                 // The loading indicator is hidden whether the load succeeds or fails.
                 LoadAnalise.Visibility = Visibility.Collapsed;
+                _cargaAnalise.Release();
             }
         }
 

@@ -192,7 +192,7 @@ public partial class TesourariaPage : Page, IRefreshable
             var valorText = valor.Text.Trim();
             // The prefix is stripped before normalising separators so "R$" does not break the
             // parse.
-            if (valorText.StartsWith("R$ ", StringComparison.OrdinalIgnoreCase)) valorText = valorText[2..].Trim();
+            if (valorText.StartsWith("R$", StringComparison.OrdinalIgnoreCase)) valorText = valorText[2..].Trim();
             // Thousands dots are removed and the comma becomes a decimal point, e.g. "1.234,50"
             // becomes "1234.50", which is then parsed invariantly.
             valorText = valorText.Replace(".", "").Replace(",", ".");
@@ -217,7 +217,11 @@ public partial class TesourariaPage : Page, IRefreshable
                     ClasseId = string.IsNullOrEmpty(classeId) ? null : classeId,
                     Observacoes = obs.Text.Trim()
                 };
-                await ConcluirMovimentoAsync((await ApiService.Instance.CriarMovimentacaoFinanceira(request))?.Id, "Movimentação registrada.");
+                var criadoId = (await ApiService.Instance.CriarMovimentacaoFinanceira(request))?.Id;
+                // The new movement becomes the edited one, so a save after a failed receipt upload
+                // updates it instead of creating it again.
+                if (!string.IsNullOrWhiteSpace(criadoId)) mov = new FinanceiroMovimentoDto { Id = criadoId };
+                await ConcluirMovimentoAsync(criadoId, "Movimentação registrada.");
                 return;
             }
             var updateRequest = new FinanceiroMovimentoRequest
@@ -237,12 +241,13 @@ public partial class TesourariaPage : Page, IRefreshable
         }
 
         // The receipt is sent only after the movement is saved, and only when the picked file
-        // still exists: to the edited movement, or to the id the server gave the new one.
+        // still exists: to the edited movement, or to the id the server gave the new one. With no
+        // id the dialog still closes, since saving again would record the movement twice.
         async Task ConcluirMovimentoAsync(string? id, string mensagem)
         {
             if (comprovanteLocal != null && File.Exists(comprovanteLocal))
             {
-                if (string.IsNullOrWhiteSpace(id)) { Toast("Movimentação salva, mas a API não retornou o ID para anexar o comprovante."); return; }
+                if (string.IsNullOrWhiteSpace(id)) { dlg.DialogResult = true; Toast("Movimentação salva, mas a API não retornou o ID para anexar o comprovante."); return; }
                 await ApiService.Instance.UploadComprovanteMovimentacao(id, comprovanteLocal);
             }
             dlg.DialogResult = true;

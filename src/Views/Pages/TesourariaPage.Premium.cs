@@ -258,14 +258,20 @@ public partial class TesourariaPage:Page,IRefreshable
             if(mov==null)resposta=await ApiService.Instance.CriarMovimentacaoFinanceira(request);
             else resposta=await ApiService.Instance.AtualizarMovimentacaoFinanceira(mov.Id,request);
             // When editing, the existing Id is used. A new movement depends on the API returning
-            // the Id.
+            // the Id, and then becomes the edited one, so a save after a failed upload updates it
+            // instead of creating it again.
             var id=mov?.Id??resposta?.Id;
+            if(mov==null&&!string.IsNullOrWhiteSpace(id))mov=new FinanceiroMovimentoDto{Id=id};
             // The receipt is uploaded only after the movement is saved. If the upload fails, the
-            // movement stays saved and the dialog stays open.
+            // movement stays saved and the dialog stays open. With no Id the dialog closes, since
+            // saving again would record the movement twice.
             if(!string.IsNullOrWhiteSpace(comprovanteLocal))
             {
                 if(string.IsNullOrWhiteSpace(id))
+                {
+                    dlg.DialogResult=true;
                     throw new InvalidOperationException("Movimentacao salva, mas a API nao retornou o ID para anexar o comprovante.");
+                }
                 await ApiService.Instance.UploadComprovanteMovimentacao(id,comprovanteLocal);
             }
             // Setting DialogResult closes the dialog. It is reached only when every prior step

@@ -63,9 +63,9 @@ public class PercentToWidthConverter : IValueConverter
     {
         if (value is double d && p is string maxStr && double.TryParse(maxStr, out var max))
             return (d / 100.0) * max;
-        // This fallback is a boxed int, not a double; width bindings get 0 whenever the value or
+        // A double, as the width it binds to, so width bindings get 0 whenever the value or
         // parameter is missing or invalid.
-        return 0;
+        return 0.0;
     }
     public object ConvertBack(object value, Type t, object p, CultureInfo c) => throw new NotImplementedException();
 }

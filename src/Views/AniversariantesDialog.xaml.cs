@@ -63,12 +63,14 @@ namespace EBD_Ixvito.Views
             {
                 var r = await ApiService.Instance.ListarAlunos(null, null);
                 // A null response or any exception leaves an empty list. The dialog still renders
-                // a week and shows the empty message instead of failing.
+                // a week and shows the empty message instead of failing; an exception is shown
+                // first.
                 _alunos = r?.Itens ?? new List<AlunoDto>();
             }
-            catch
+            catch (Exception ex)
             {
                 _alunos = new List<AlunoDto>();
+                EbdDialog.ShowError(ex.Message, "Erro");
             }
             finally
             {

@@ -40,12 +40,20 @@ namespace EBD_Ixvito.Views.Dialogs
             AjustarParaOwner();
 
             // The handlers keep the overlay aligned while the owner moves, resizes or changes
-            // state. They stay attached to the owner after this dialog closes.
+            // state. They are removed from the owner when this dialog closes.
             if (Owner is { } o)
             {
-                o.LocationChanged += (_, _) => AjustarParaOwner();
-                o.SizeChanged     += (_, _) => AjustarParaOwner();
-                o.StateChanged    += (_, _) => AjustarParaOwner();
+                EventHandler aoMover = (_, _) => AjustarParaOwner();
+                SizeChangedEventHandler aoRedimensionar = (_, _) => AjustarParaOwner();
+                o.LocationChanged += aoMover;
+                o.SizeChanged     += aoRedimensionar;
+                o.StateChanged    += aoMover;
+                Closed += (_, _) =>
+                {
+                    o.LocationChanged -= aoMover;
+                    o.SizeChanged     -= aoRedimensionar;
+                    o.StateChanged    -= aoMover;
+                };
             }
 
             AtualizarAlcanceUI();
@@ -117,7 +125,10 @@ namespace EBD_Ixvito.Views.Dialogs
                         System.Windows.Threading.DispatcherPriority.Loaded);
                 }
             }
-            catch { /* ignora falha de carregamento */ }
+            catch (Exception ex)
+            {
+                EbdDialog.ShowError("Erro ao carregar usuários: " + ex.Message, "Erro");
+            }
         }
 
         private void CardTodos_Click(object sender, MouseButtonEventArgs e)
@@ -262,14 +273,11 @@ namespace EBD_Ixvito.Views.Dialogs
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
-            // A close that did not come through CloseDialog (Alt+F4, for example) is cancelled and
-            // sent through CloseDialog, so every close path sets DialogResult the same way.
+            // A close that did not come through CloseDialog (Alt+F4, for example) is sent through
+            // CloseDialog, so every close path sets DialogResult the same way. Set during a close,
+            // DialogResult starts no second one, so this close goes on.
             if (!_isClosing)
-            {
-                e.Cancel = true;
                 CloseDialog();
-                return;
-            }
             base.OnClosing(e);
         }
 

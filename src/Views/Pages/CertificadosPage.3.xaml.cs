@@ -30,6 +30,8 @@ namespace EBD_Ixvito.Views.Pages
                     _currentTemplate.BackgroundImage = dlg.FileName;
                     RenderDesigner(); UpdateBackgroundSwatch();
                 }
+                // A cancelled pick keeps the current background, and the toggles show it again.
+                else UpdateBackgroundSwatch();
                 return;
             }
             if (mode == "solid")

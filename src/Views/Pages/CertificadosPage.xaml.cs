@@ -197,10 +197,14 @@ public partial class CertificadosPage : Page
             return;
         }
 
-        var template = CertificateService.LoadTemplate(dialog.FileName);
-        var path = Path.Combine(CertificateService.ModelsDir, $"{SafeName(template.Name)}-{DateTime.Now:yyyyMMddHHmm}.ebdcert.json");
-        CertificateService.SaveTemplate(template, path);
-        LoadTemplates(path);
+        try
+        {
+            var template = CertificateService.LoadTemplate(dialog.FileName);
+            var path = Path.Combine(CertificateService.ModelsDir, $"{SafeName(template.Name)}-{DateTime.Now:yyyyMMddHHmm}.ebdcert.json");
+            CertificateService.SaveTemplate(template, path);
+            LoadTemplates(path);
+        }
+        catch (Exception ex) { EbdDialog.ShowError(ex.Message, "Certificados"); }
     }
 
     private void BtnDuplicarModelo_Click(object sender, RoutedEventArgs e)

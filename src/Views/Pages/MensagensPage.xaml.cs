@@ -81,8 +81,13 @@ public partial class MensagensPage : Page, IRefreshable
         TabEnviadas.Style  = _caixaAtual == "enviadas"  ? activeStyle : normalStyle;
     }
 
+    private int _cargaAtual;
+
     private async Task CarregarAsync()
     {
+        // Only the newest load fills the list, so a slower answer to an older search or tab
+        // can't replace it.
+        var carga = ++_cargaAtual;
         LoadingPanel.Visibility  = Visibility.Visible;
         EmptyPanel.Visibility    = Visibility.Collapsed;
 
@@ -92,6 +97,7 @@ public partial class MensagensPage : Page, IRefreshable
             // This always asks the server for page 1. Paging and the read and category filters all
             // run locally over _todas.
             var dados = await ApiService.Instance.ListarMensagens(_caixaAtual, busca, 1);
+            if (carga != _cargaAtual) return;
             // _todas is only replaced once the request succeeds. If it fails, the previous list
             // stays in place.
             _todas.Clear();

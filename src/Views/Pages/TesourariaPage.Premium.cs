@@ -16,7 +16,7 @@ namespace EBD_Ixvito.Views.Pages;
 
 public partial class TesourariaPage:Page,IRefreshable
 {
-    private sealed partial class li
+    private sealed class MoneyInputState
     {
         public TextBox tb;
         public bool updating;
@@ -360,7 +360,7 @@ public partial class TesourariaPage:Page,IRefreshable
         }
     }
 
-    private sealed partial class lz
+    private sealed class ContaDialogState
     {
         public TextBlock placeholderNome;
         public TextBox nome;

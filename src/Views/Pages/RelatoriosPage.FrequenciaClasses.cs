@@ -62,8 +62,8 @@ namespace EBD_Ixvito.Views.Pages
         {
             AddAnaliseTitle("Desempenho das Classes");
             AddAnaliseSubtitle($"Ranking, médias e classes que precisam de atenção - {_trim}º Trimestre de {_ano}");
-            ItemResponse<AnalyticsFrequenciaDto?>? val = await ApiService.Instance.GetAnalyticsFrequencia(_ano, _trim);
-            AnalyticsFrequenciaDto? item = val?.Item;
+            ItemResponse<AnalyticsFrequenciaDto?>? frequenciaResponse = await ApiService.Instance.GetAnalyticsFrequencia(_ano, _trim);
+            AnalyticsFrequenciaDto? item = frequenciaResponse?.Item;
             List<FrequenciaPorClasseDto> classesFreq = item?.PorClasse ?? new List<FrequenciaPorClasseDto>();
             // This return avoids calling Average on an empty list, which would throw. It also
             // stops the page from drawing empty charts.
@@ -85,19 +85,19 @@ namespace EBD_Ixvito.Views.Pages
             AddAnaliseSection("RANKING DE FREQUÊNCIA", "Classes ordenadas por presença média no trimestre.", "#3157D5");
             AddHorizontalBarChart(classesFreq.OrderByDescending((FrequenciaPorClasseDto c) => c.MediaPercentual).Select((FrequenciaPorClasseDto c) => new ValueTuple<string, double, Brush>(c.ClasseNome, c.MediaPercentual, MetricBrush(c.MediaPercentual))).ToList(), 210.0);
             AddAnaliseSection("CLASSIFICAÇÃO GERAL", "Resumo visual no padrão dos cards do Android.", "#0F766E");
-            foreach (FrequenciaPorClasseDto item2 in classesFreq.OrderByDescending((FrequenciaPorClasseDto c) => c.MediaPercentual))
+            foreach (FrequenciaPorClasseDto classe in classesFreq.OrderByDescending((FrequenciaPorClasseDto c) => c.MediaPercentual))
             {
-                AnalisePanel.Children.Add(BuildClassProgressCard(item2.ClasseNome, $"{item2.TotalPresentes} presenças em {item2.TotalRegistros} registros", item2.MediaPercentual, $"{item2.MediaPercentual:F0}%", MetricBrush(item2.MediaPercentual)));
+                AnalisePanel.Children.Add(BuildClassProgressCard(classe.ClasseNome, $"{classe.TotalPresentes} presenças em {classe.TotalRegistros} registros", classe.MediaPercentual, $"{classe.MediaPercentual:F0}%", MetricBrush(classe.MediaPercentual)));
             }
             List<FrequenciaPorClasseDto> abaixo = classesFreq.Where((FrequenciaPorClasseDto c) => c.MediaPercentual < media).OrderBy((FrequenciaPorClasseDto c) => c.MediaPercentual).ToList();
             if (abaixo.Any())
             {
                 AddAnaliseSection("CLASSES ABAIXO DA MÉDIA", "Priorize acompanhamento pastoral e revisão da dinâmica.", "#F59E0B");
-                foreach (FrequenciaPorClasseDto c2 in abaixo)
+                foreach (FrequenciaPorClasseDto classe in abaixo)
                 {
                     // Under 50% is shown red and 50–75% amber. These are the same thresholds shown
                     // in the legend of the per-class chart.
-                    AddAnaliseText($"• {c2.ClasseNome} - {c2.MediaPercentual:F1}% de frequência", 12.0, (c2.MediaPercentual < 50.0) ? "#DC2626" : "#F59E0B");
+                    AddAnaliseText($"• {classe.ClasseNome} - {classe.MediaPercentual:F1}% de frequência", 12.0, (classe.MediaPercentual < 50.0) ? "#DC2626" : "#F59E0B");
                 }
             }
         }
@@ -106,10 +106,10 @@ namespace EBD_Ixvito.Views.Pages
         {
             AddAnaliseTitle("Análise de Frequência");
             AddAnaliseSubtitle($"Evolução das lições e média por classe - {_trim}º Trimestre de {_ano}");
-            ItemResponse<AnalyticsFrequenciaDto?>? val = await ApiService.Instance.GetAnalyticsFrequencia(_ano, _trim);
-            ListaResponse<AnalyticsAlunosFaltososDto>? val2 = await ApiService.Instance.GetAnalyticsAlunosFaltosos(_ano, _trim);
-            AnalyticsFrequenciaDto? freq = val?.Item;
-            List<AnalyticsAlunosFaltososDto> faltosos = val2?.Itens ?? new List<AnalyticsAlunosFaltososDto>();
+            ItemResponse<AnalyticsFrequenciaDto?>? frequenciaResponse = await ApiService.Instance.GetAnalyticsFrequencia(_ano, _trim);
+            ListaResponse<AnalyticsAlunosFaltososDto>? faltososResponse = await ApiService.Instance.GetAnalyticsAlunosFaltosos(_ano, _trim);
+            AnalyticsFrequenciaDto? freq = frequenciaResponse?.Item;
+            List<AnalyticsAlunosFaltososDto> faltosos = faltososResponse?.Itens ?? new List<AnalyticsAlunosFaltososDto>();
             // Only a missing result leads to the empty state. A result that has no lessons or
             // classes still goes on to render stats and empty charts.
             if (freq == null)

@@ -14,9 +14,7 @@ using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.Extensions;
 using SkiaSharp;
-using ServicesApiService = EBD_Ixvito.Services.ApiService;
 using static EBD_Ixvito.Services.ApiService;
-using ServicesRelatorioPdfService = EBD_Ixvito.Services.RelatorioPdfService;
 
 namespace EBD_Ixvito.Views.Pages
 {

@@ -166,7 +166,7 @@ public partial class RelatoriosPage : Page, IRefreshable
         var ring = new Ellipse
         {
             Width = size * 0.74, Height = size * 0.74,
-            Stroke = new SolidColorBrush(Color.FromArgb((byte)120, 255, 255, 255)),
+            Stroke = new SolidColorBrush(Color.FromArgb(120, 255, 255, 255)),
             StrokeThickness = Math.Max(1.0, size * 0.03),
             Fill = Brushes.Transparent,
         };
@@ -181,7 +181,7 @@ public partial class RelatoriosPage : Page, IRefreshable
             Text = pos.ToString(),
             FontWeight = FontWeights.Bold,
             FontSize = size * 0.42,
-            Foreground = new SolidColorBrush(Color.FromArgb((byte)220, (byte)60, (byte)42, 0)),
+            Foreground = new SolidColorBrush(Color.FromArgb(220, 60, 42, 0)),
             Width = size,
             TextAlignment = TextAlignment.Center
         };
@@ -294,7 +294,7 @@ public partial class RelatoriosPage : Page, IRefreshable
                 Text = rank.ToString(),
                 FontSize = 30,
                 FontWeight = FontWeights.Bold,
-                Foreground = new SolidColorBrush(Color.FromArgb((byte)110, 60, 42, 0)),
+                Foreground = new SolidColorBrush(Color.FromArgb(110, 60, 42, 0)),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 8, 0, 0)

@@ -177,7 +177,7 @@ public partial class TesourariaPage : Page, IRefreshable
                 ContaDestinoId = contaDestino.Id,
                 Valor = valorNorm,
                 // Dates go to the server as yyyy-MM-dd. Today is used when the picker is cleared.
-                DataMovimento = ((DateTime?)transferData.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
+                DataMovimento = (transferData.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
                 Observacoes = string.IsNullOrWhiteSpace(transferenciaDetalhes.Text) ? null : transferenciaDetalhes.Text.Trim()
             };
             await ApiService.Instance.TransferirEntreContas(transferencia);
@@ -208,7 +208,7 @@ public partial class TesourariaPage : Page, IRefreshable
                 var request = new FinanceiroMovimentoRequest
                 {
                     Tipo = cmbTipo.SelectedValue?.ToString() ?? "ENTRADA",
-                    DataMovimento = ((DateTime?)data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
+                    DataMovimento = (data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
                     Descricao = descricao.Text.Trim(),
                     Categoria = categoria.SelectedValue?.ToString() ?? "",
                     Valor = valorNorm,
@@ -227,7 +227,7 @@ public partial class TesourariaPage : Page, IRefreshable
             var updateRequest = new FinanceiroMovimentoRequest
             {
                 Tipo = cmbTipo.SelectedValue?.ToString() ?? mov.Tipo ?? "ENTRADA",
-                DataMovimento = ((DateTime?)data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
+                DataMovimento = (data.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
                 Descricao = (string.IsNullOrWhiteSpace(descricao.Text) ? mov.Descricao : descricao.Text.Trim()),
                 Categoria = categoria.SelectedValue?.ToString() ?? mov.Categoria,
                 Valor = valorNorm,

@@ -318,7 +318,7 @@ public partial class TesourariaPage : Page, EBD_Ixvito.Services.IRefreshable
         valueGrid.Children.Add(Text(_valoresOcultos ? "R$ *****" : mov.ValorComSinal, 20, mov.Tipo == "SAIDA" ? "DangerBrush" : "SuccessBrush", FontWeights.Bold));
         valueBorder.Child = valueGrid;
         // Moves the amount, the second child, into the auto-width right column.
-        Grid.SetColumn(((Grid)((Border)valueBorder).Child).Children[1], 1);
+        Grid.SetColumn(((Grid)valueBorder.Child).Children[1], 1);
         root.Children.Add(valueBorder);
 
         var details = new Grid();

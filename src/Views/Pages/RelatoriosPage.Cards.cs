@@ -405,7 +405,7 @@ public partial class RelatoriosPage : Page, IRefreshable
         stats.Children.Add(BuildStatCell(revistas?.ToString() ?? "—", "revistas"));
         card.Children.Add(stats);
 
-        var border = new Border
+        return new Border
         {
             Style = (Style)FindResource("RelPremiumCard"),
             Background = ThemeBrush("Surface3Brush"),
@@ -413,7 +413,6 @@ public partial class RelatoriosPage : Page, IRefreshable
             Margin = new Thickness(0, 0, 0, 10),
             Child = card
         };
-        return border;
     }
 
     private UIElement BuildStatCell(string value, string label, string? colorHex = null)

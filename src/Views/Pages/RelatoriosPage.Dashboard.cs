@@ -113,13 +113,12 @@ namespace EBD_Ixvito.Views.Pages {
                 row.BeginAnimation(UIElement.OpacityProperty, fadeIn);
             }
 
-            Border card = new Border {
+            return new Border {
                 Style = (Style)FindResource("RelPremiumCard"),
                 Padding = new Thickness(14),
                 Margin = new Thickness(0, 0, 0, 12),
                 Child = sp
             };
-            return card;
         }
     }
 }

@@ -259,7 +259,7 @@ namespace EBD_Ixvito.Views.Pages {
         /// stretching the page.
         /// </summary>
         private DataGrid BuildAnaliseDataGrid() {
-            DataGrid dg = new DataGrid {
+            return new DataGrid {
                 Style = (Style)FindResource("EbdDataGrid"),
                 RowStyle = (Style)FindResource("EbdDataGridRow"),
                 CellStyle = (Style)FindResource("EbdDataGridCell"),
@@ -268,7 +268,6 @@ namespace EBD_Ixvito.Views.Pages {
                 Margin = new Thickness(0, 0, 0, 16),
                 MaxHeight = 300
             };
-            return dg;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace EBD_Ixvito.Views.Pages;
 /// Chamada por lição e classe: cada aluno ativo marcado presente ou ausente, com a sua oferta,
 /// e os dados da classe (bíblias, revistas, visitantes, anotações). A classe que já enviou mostra
 /// o relatório travado; nele só a oferta pode ser corrigida, e para refazer a chamada ela é excluída.
-/// Envio, correção e exclusão ficam em ChamadaPage.2.xaml.cs.
+/// Envio, correção e exclusão ficam em ChamadaPage.Envio.cs.
 /// </summary>
 public partial class ChamadaPage : Page
 {

@@ -121,7 +121,7 @@ public class AdicionarRevistaDialog
 
         // ── Preset (combo) ───────────────────────────────────────────
         panel.Children.Add(Label("Preset (opcional)"));
-        var cmbTipo = new ComboBox
+        var cmbPreset = new ComboBox
         {
             Style = (Style)Application.Current.FindResource("ComboInput"),
             Height = 42,
@@ -136,13 +136,13 @@ public class AdicionarRevistaDialog
         };
         for (int i = 0; i < catalogo.Length; i++)
         {
-            var (t, ti, _, p) = catalogo[i];
+            var (tipo, titulo, _, preco) = catalogo[i];
             // Any tipo other than "PROFESSOR" is labelled "Aluno" in the display text.
-            items.Add(new ComboOption($"{ti} ({(t == "PROFESSOR" ? "Professor" : "Aluno")}) — R$ {p:N2}", $"CAT:{i}"));
+            items.Add(new ComboOption($"{titulo} ({(tipo == "PROFESSOR" ? "Professor" : "Aluno")}) — R$ {preco:N2}", $"CAT:{i}"));
         }
-        cmbTipo.ItemsSource = items;
-        cmbTipo.SelectedIndex = 0;
-        panel.Children.Add(cmbTipo);
+        cmbPreset.ItemsSource = items;
+        cmbPreset.SelectedIndex = 0;
+        panel.Children.Add(cmbPreset);
 
         // ── Título ──────────────────────────────────────────────────
         panel.Children.Add(Label("Título *"));
@@ -226,19 +226,19 @@ public class AdicionarRevistaDialog
         Grid.SetColumn(precoTb, 1);
         precoGrid.Children.Add(precoTb);
 
-        var btn = new Border
+        var precoBorda = new Border
         {
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(8),
             Height = 42,
             Child = precoGrid
         };
-        btn.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-        btn.SetResourceReference(Border.BackgroundProperty, "Surface2Brush");
+        precoBorda.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
+        precoBorda.SetResourceReference(Border.BackgroundProperty, "Surface2Brush");
 
         var precoCol = new StackPanel();
         precoCol.Children.Add(Label("Preço unitário *"));
-        precoCol.Children.Add(btn);
+        precoCol.Children.Add(precoBorda);
         Grid.SetColumn(precoCol, 2);
         grid.Children.Add(precoCol);
 
@@ -263,11 +263,11 @@ public class AdicionarRevistaDialog
         panel.Children.Add(qtdBox);
 
         // ── Sincroniza: ao escolher um preset, preenche os campos ────
-        cmbTipo.SelectionChanged += (_, _) =>
+        cmbPreset.SelectionChanged += (_, _) =>
         {
             // The "MANUAL" entry and a missing selection both fall through without change, so
             // picking manual mode keeps whatever the fields already hold.
-            var sel = (cmbTipo.SelectedItem as ComboOption)?.Value ?? "";
+            var sel = (cmbPreset.SelectedItem as ComboOption)?.Value ?? "";
             if (sel.StartsWith("CAT:"))
             {
                 // The value was built as "CAT:{i}" from the catalogue index, so it maps straight

@@ -223,11 +223,11 @@ public class ChamadaItemUI : INotifyPropertyChanged
     public int Index { get; set; }
 
     // Paleta fixa para estados semânticos (independe do tema)
-    private static readonly Color CG  = Color.FromArgb(255,  85, 214, 107); // verde status
-    private static readonly Color CR  = Color.FromArgb(255, 255,  90, 100); // vermelho status
-    private static readonly Color CGBg = Color.FromArgb( 30,  85, 214, 107); // verde bg
-    private static readonly Color CRBg = Color.FromArgb( 25, 255,  90, 100); // vermelho bg
-    private static readonly Color CTr  = Color.FromArgb(  0,   0,   0,   0); // transparente
+    private static readonly Color Green = Color.FromArgb(255,  85, 214, 107); // verde status
+    private static readonly Color Red = Color.FromArgb(255, 255,  90, 100); // vermelho status
+    private static readonly Color GreenBg = Color.FromArgb( 30,  85, 214, 107); // verde bg
+    private static readonly Color RedBg = Color.FromArgb( 25, 255,  90, 100); // vermelho bg
+    private static readonly Color Transparent = Color.FromArgb(  0,   0,   0,   0); // transparente
 
     // Neutro tema-reativo
     private static bool IsDark => ThemeService.Instance.IsDark;
@@ -294,8 +294,8 @@ public class ChamadaItemUI : INotifyPropertyChanged
 
     // ── Brushes reativos ──────────────────────────────────────────────
     public SolidColorBrush AvatarColor =>
-        Status == StatusPresenca.Presente ? new SolidColorBrush(CG) :
-        Status == StatusPresenca.Ausente   ? new SolidColorBrush(CR) :
+        Status == StatusPresenca.Presente ? new SolidColorBrush(Green) :
+        Status == StatusPresenca.Ausente   ? new SolidColorBrush(Red) :
                                              new SolidColorBrush(NavyAvatar);
 
     /// <summary>
@@ -303,13 +303,13 @@ public class ChamadaItemUI : INotifyPropertyChanged
     /// each notification.
     /// </summary>
     public SolidColorBrush BackgroundColor =>
-        Status == StatusPresenca.Presente ? new SolidColorBrush(CGBg) :
-        Status == StatusPresenca.Ausente   ? new SolidColorBrush(CRBg) :
-                                             new SolidColorBrush(CTr);
+        Status == StatusPresenca.Presente ? new SolidColorBrush(GreenBg) :
+        Status == StatusPresenca.Ausente   ? new SolidColorBrush(RedBg) :
+                                             new SolidColorBrush(Transparent);
 
     public SolidColorBrush BorderColor =>
-        Status == StatusPresenca.Presente ? new SolidColorBrush(CG) :
-        Status == StatusPresenca.Ausente   ? new SolidColorBrush(CR) :
+        Status == StatusPresenca.Presente ? new SolidColorBrush(Green) :
+        Status == StatusPresenca.Ausente   ? new SolidColorBrush(Red) :
                                              new SolidColorBrush(NeutralBorder);
 
     public SolidColorBrush TextColor => new SolidColorBrush(TextCol);

@@ -120,7 +120,7 @@ namespace EBD_Ixvito.Views.Pages
           ClasseNome = s.ClasseNome,
           ProfessorNome = classes.FirstOrDefault(c => c.Id == s.ClasseId)?.PrimeiroProfessorNome is { Length: > 0 } p ? p : "—",
           FrequenciaMedia = s.FrequenciaMedia,
-          Coluna3 = s.TotalAlunos.ToString()
+          TotalAlunos = s.TotalAlunos.ToString()
         }).OrderByDescending(d => d.FrequenciaMedia ?? -1).ToList();
         LstDesempenho.ItemsSource = linhas;
         TbDesempenhoVazio.Visibility = linhas.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -453,7 +453,7 @@ namespace EBD_Ixvito.Views.Pages
     public string ProfessorNome { get; set; }
     public string ClasseNome { get; set; } = "";
     public double? FrequenciaMedia { get; set; }
-    public string Coluna3 { get; set; } = "—";
+    public string TotalAlunos { get; set; } = "—";
     /// <summary>
     /// One decimal place, so 87.456 shows as "87.5%"; a missing average shows a dash instead of 0%.
     /// </summary>

@@ -106,7 +106,7 @@ public partial class MensagensPage : Page, IRefreshable
             // Atualiza resumo
             int naoLidas = _caixaAtual == "recebidas"
                 ? _todas.Count(m => !m.Lida)
-                : (int)(NotificacaoService.Instance != null ? 0 : 0);
+                : 0;
 
             if (_caixaAtual == "recebidas")
                 TbResumoRecebidas.Text = naoLidas > 0 ? $"{naoLidas} mensage{(naoLidas != 1 ? "ns" : "m")} não lida{(naoLidas != 1 ? "s" : "")}" : "Nenhuma mensagem não lida";

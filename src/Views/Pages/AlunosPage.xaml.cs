@@ -530,7 +530,7 @@ namespace EBD_Ixvito.Views.Pages
         /// <summary>Ícone vetorial para itens do menu de contexto.</summary>
         private object MenuIcon(string pathData, string brushKey = "TextBrush")
         {
-            var path = new System.Windows.Shapes.Path
+            return new System.Windows.Shapes.Path
             {
                 Data = System.Windows.Media.Geometry.Parse(pathData),
                 Width = 16,
@@ -538,7 +538,6 @@ namespace EBD_Ixvito.Views.Pages
                 Stretch = System.Windows.Media.Stretch.Uniform,
                 Fill = (System.Windows.Media.Brush)FindResource(brushKey)
             };
-            return path;
         }
 
         private async System.Threading.Tasks.Task DesativarAlunoAsync(AlunoDto aluno)

@@ -559,11 +559,11 @@ namespace EBD_Ixvito.Views
             PageButtons.Children.Add(PageArrow("M15.5,19 L8.5,12 L15.5,5 L17,6.5 L11.5,12 L17,17.5 Z", _page > 1, () => { _page--; RenderPage(); }));
 
             // Janela de 5 números centrada na página atual (no máximo totalPages)
-            int i1 = Math.Max(1, _page - 2);
-            int i2 = Math.Min(totalPages, i1 + 4);
-            i1 = Math.Max(1, i2 - 4);
+            int first = Math.Max(1, _page - 2);
+            int last = Math.Min(totalPages, first + 4);
+            first = Math.Max(1, last - 4);
 
-            for (int i = i1; i <= i2; i++)
+            for (int i = first; i <= last; i++)
             {
                 // This is a copy of the loop variable, taken for the click handler below so it
                 // keeps the page it was built for.

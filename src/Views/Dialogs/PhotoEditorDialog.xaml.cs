@@ -190,14 +190,14 @@ public partial class PhotoEditorDialog : Window
             var scale = (double)OutputSize / Math.Min(_source.PixelWidth, _source.PixelHeight);
             // Pan was measured in preview pixels; 512/420 ≈ 1.219 converts it, so a 42-pixel drag
             // becomes about 51 output pixels.
-            var dpiScale = OutputSize / (double)PreviewSize;
+            var panScale = OutputSize / (double)PreviewSize;
             var transform = new TransformGroup();
             // Moving the source centre to the origin makes the flip, zoom and rotation pivot on
             // the image centre, matching RenderTransformOrigin 0.5,0.5 in the preview.
             transform.Children.Add(new TranslateTransform(-_source.PixelWidth / 2.0, -_source.PixelHeight / 2.0));
             transform.Children.Add(new ScaleTransform(_flipX * _zoom * scale, _flipY * _zoom * scale));
             transform.Children.Add(new RotateTransform(_rotation));
-            transform.Children.Add(new TranslateTransform((OutputSize / 2) + (_panX * dpiScale), (OutputSize / 2) + (_panY * dpiScale)));
+            transform.Children.Add(new TranslateTransform((OutputSize / 2) + (_panX * panScale), (OutputSize / 2) + (_panY * panScale)));
             dc.PushTransform(transform);
             dc.DrawImage(_source, new Rect(0, 0, _source.PixelWidth, _source.PixelHeight));
             dc.Pop();

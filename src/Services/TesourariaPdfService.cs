@@ -713,7 +713,7 @@ public static class TesourariaPdfService
             // text width does not affect layout.
             var pageInfo = _totalPages.HasValue ? $"Página {_page}/{_totalPages.Value}" : $"Página {_page}";
             Canvas.DrawText(pageInfo, PageW - MarginRight, PageH - 24, SKTextAlign.Right, Fonts.Body7, Paints.Muted);
-            Y = 85f;
+            Y = MarginTop;
             NeedTableHeader = true;
         }
 

@@ -242,7 +242,7 @@ public static class TesourariaPdfService
         }
 
         var x = card.Left + 80;
-        writer.Canvas.DrawText((San(usuario?.IgrejaNome ?? "Igreja")).ToUpper(PtBr), x, card.Top + 28, SKTextAlign.Left, writer.Fonts.Bold9, writer.Paints.Slate);
+        writer.Canvas.DrawText(San(usuario?.IgrejaNome ?? "Igreja").ToUpper(PtBr), x, card.Top + 28, SKTextAlign.Left, writer.Fonts.Bold9, writer.Paints.Slate);
         writer.Canvas.DrawText(title, x, card.Top + 52, SKTextAlign.Left, writer.Fonts.Title, writer.Paints.Dark);
         using (var rule = new SKPaint { IsAntialias = true, StrokeWidth = 2, Color = Amber })
             writer.Canvas.DrawLine(x, card.Top + 62, x + 150, card.Top + 62, rule);

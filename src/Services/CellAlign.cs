@@ -1,8 +1,3 @@
-using System.Windows;
-using EBD_Ixvito.Models;
-using EBD_Ixvito.Services;
-using Newtonsoft.Json;
-
 namespace EBD_Ixvito.Services;
 
 /// <summary>
